@@ -1,0 +1,11 @@
+namespace MelreVan.Remote.Views;
+
+/// <summary>
+/// The steps run in declaration order: connect, then assign ports, then drive.
+/// </summary>
+public enum RemoteStep
+{
+    Connect,
+    Ports,
+    Drive
+}
