@@ -125,7 +125,7 @@ public sealed class PlacedPart
     }
 
     /// <summary>The direction the part points on the mat, as a step in x and z.</summary>
-    public (int, int) Facing => Def.Kind == PartKind.Motor
+    public (int dx, int dz) Facing => Def.Kind == PartKind.Motor
         ? (Rot % 4) switch { 0 => (1, 0), 1 => (0, -1), 2 => (-1, 0), _ => (0, 1) }
         : (Rot % 4) switch { 0 => (0, -1), 1 => (-1, 0), 2 => (0, 1), _ => (1, 0) };
 }

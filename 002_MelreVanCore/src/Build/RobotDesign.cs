@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using MelreVan.Core.Experiments;
 using MelreVan.Core.World;
 
 namespace MelreVan.Core.Build;
