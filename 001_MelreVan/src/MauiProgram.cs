@@ -46,6 +46,7 @@ public static class MauiProgram
         builder.Services.AddTransient<ButtonConfigPage>();
 
         var app = builder.Build();
+        AppServices.Provider = app.Services;
 
         // The profile must be loaded before it is handed to the controller; otherwise the
         // controller would start with whatever Current holds before Load.

@@ -57,7 +57,7 @@ namespace MelreVan.Remote.Models
             var text = $"{DriveMoves[(int)arrow.Move]} · {arrow.SpeedPercent}%";
             // Only the two turn moves show the turn rate; straight and spin-in-place moves leave
             // it out of the summary.
-            if (arrow.Move is DriveMove.TurnLeft or DriveMove.TurnRight)
+            if (arrow.Move is DriveMove.ArcLeft or DriveMove.ArcRight)
                 text += $" · انعطاف {arrow.TurnRatePercent}%";
             return text;
         }

@@ -6,7 +6,7 @@ namespace MelreVan.Remote.Spike;
 /// <summary>
 /// High level control of the robot once programmable mode is active.
 ///
-/// Uploads <see cref="ControllerScript"/>, applies the user's port list and
+/// Uploads <see cref="HubProgram"/>, applies the user's port list and
 /// thereafter translates joystick output and button presses into single-line
 /// text commands for the hub.
 /// </summary>
@@ -82,7 +82,7 @@ public sealed class RobotController : IAsyncDisposable
     }
 
     /// <summary>
-    /// Uploads and starts <see cref="ControllerScript"/>.
+    /// Uploads and starts <see cref="HubProgram"/>.
     /// </summary>
     public async Task UploadAndRunAsync(IProgress<double>? progress = null, CancellationToken ct = default)
     {
@@ -111,8 +111,8 @@ public sealed class RobotController : IAsyncDisposable
         {
             ct.ThrowIfCancellationRequested();
             var negativeAcks = await _client.UploadProgramAsync(
-                "program.py", slot,
-                UseProbeProgram ? ControllerScript.Probe : ControllerScript.Generate(), progress, ct)
+                HubProgram.FileName, slot,
+                UseProbeProgram ? HubProgram.ProbeSource : HubProgram.Source, progress, ct)
                 .ConfigureAwait(false);
 
             // The console tail is cleared before each start. Otherwise a "RDY" left over from an
@@ -120,7 +120,7 @@ public sealed class RobotController : IAsyncDisposable
             lock (_consoleTail) _consoleTail.Clear();
             await _client.StartProgramAsync(slot, ct).ConfigureAwait(false);
 
-            if (await WaitForConsoleAsync("RDY", TimeSpan.FromSeconds(8), ct).ConfigureAwait(false))
+            if (await WaitForConsoleAsync(HubProgram.ReadyToken, TimeSpan.FromSeconds(8), ct).ConfigureAwait(false))
             {
                 if (negativeAcks.Count > 0)
                     Report($"عمل رغم إقرارات سالبة ({string.Join(" · ", negativeAcks)}) — الخانة {slot}.");
@@ -136,11 +136,11 @@ public sealed class RobotController : IAsyncDisposable
         // small one on it: if that prints nothing either, the slot (and
         // perhaps the hub) is not something this app can use.
         var probeSlot = (byte)Math.Clamp(Profile.Slot, 0, 19);
-        await _client.UploadProgramAsync("program.py", probeSlot, ControllerScript.Probe, null, ct)
+        await _client.UploadProgramAsync(HubProgram.ProbeFileName, probeSlot, HubProgram.ProbeSource, null, ct)
                      .ConfigureAwait(false);
         lock (_consoleTail) _consoleTail.Clear();
         await _client.StartProgramAsync(probeSlot, ct).ConfigureAwait(false);
-        var probeRan = await WaitForConsoleAsync("RDY", TimeSpan.FromSeconds(6), ct).ConfigureAwait(false);
+        var probeRan = await WaitForConsoleAsync(HubProgram.ReadyToken, TimeSpan.FromSeconds(6), ct).ConfigureAwait(false);
         Report(probeRan
             ? "برنامج الفحص طبع بنجاح — العطل في برنامج التحكم نفسه."
             : "حتى برنامج من سطر واحد لم يطبع شيئًا — الهاب لا يشغّل ما نرفعه.");

@@ -52,7 +52,7 @@ public partial class ArrowConfigViewModel : ObservableObject, IQueryAttributable
     }
 
     /// <summary>Only the turning moves have a speed ratio between the two wheels.</summary>
-    public bool ShowTurnRate => (DriveMove)MoveIndex is DriveMove.TurnLeft or DriveMove.TurnRight;
+    public bool ShowTurnRate => (DriveMove)MoveIndex is DriveMove.ArcLeft or DriveMove.ArcRight;
 
     public string SpeedText => $"{(int)SpeedPercent}%";
     public string TurnRateText => $"{(int)TurnRatePercent}%";

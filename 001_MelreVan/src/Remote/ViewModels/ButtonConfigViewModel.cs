@@ -57,9 +57,9 @@ public partial class ButtonConfigViewModel : ObservableObject, IQueryAttributabl
             var pc = _store.Current.GetPort((SpikePort)PortIndex);
             var role = PortRow.RoleNames[(int)pc.Role];
             var label = string.IsNullOrWhiteSpace(pc.Label) ? string.Empty : $" «{pc.Label}»";
-            // Warns when the port already serves driving or the turret, because a button command
-            // on it would conflict with them.
-            return pc.Role is MotorRole.Drive or MotorRole.Turret
+            // Warns when the port already drives a wheel, because a button command
+            // on it would conflict with driving.
+            return pc.Role is MotorRole.DriveLeft or MotorRole.DriveRight
                 ? $"⚠ المنفذ {pc.Port} معيّن حاليًا كـ {role}{label} — استخدامه هنا سيتعارض مع القيادة."
                 : $"المنفذ {pc.Port}: {role}{label}";
         }

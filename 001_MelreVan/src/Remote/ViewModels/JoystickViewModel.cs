@@ -113,7 +113,7 @@ public partial class JoystickViewModel : ObservableObject
         SimulatorState = runtime.DescribeState();
 
         var assigned = runtime.Motors
-            .Where(m => _store.Current.GetPort((SpikePort)m.Index).Role != MotorRole.Unassigned)
+            .Where(m => _store.Current.GetPort((SpikePort)m.Index).Role != MotorRole.Unused)
             .Select(m => $"{m.PortName} {m.Velocity}")
             .ToList();
         // For example, two assigned motors give "A 50   ·   B -50"; with none assigned, a

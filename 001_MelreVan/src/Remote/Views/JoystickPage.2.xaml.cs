@@ -1,17 +1,10 @@
-using System.Diagnostics;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
-using MelreVan.Remote.ViewModels;
 
 namespace MelreVan.Remote.Views;
 
 public partial class JoystickPage : ContentPage
 {
-    // Long-press support (one at a time).
-    private Timer? _holdTimer;
-    private string? _holdKey;
-    private int _holdDirHash;
-
     // Named controls.
     private Button UpButton;
     private Button LeftButton;
@@ -33,11 +26,6 @@ public partial class JoystickPage : ContentPage
     private Button LsSquareButton;
     private Button LsCircleButton;
     private Button LsCrossButton;
-
-    public JoystickPage()
-    {
-        InitializeComponent();
-    }
 
     // ---- Layout ----
 
@@ -537,184 +525,4 @@ public partial class JoystickPage : ContentPage
         rootGrid.Children.Add(driveGrid);
         Content = rootGrid;
     }
-
-    // ---- Navigation ----
-
-    private async void OnBackToSetupClicked(object? sender, EventArgs e)
-    {
-        // Leaving through the back button resets the robot mode before navigating. OnDisappearing
-        // also sets None, so both exit paths end in the same mode.
-        App.TcpManager?.SetMode(RobotMode.None);
-        await Shell.Current.GoToAsync("//Setup");
-    }
-
-    protected override void OnDisappearing()
-    {
-        base.OnDisappearing();
-        // Any other way of leaving the page also drops out of MelreVan mode.
-        App.TcpManager?.SetMode(RobotMode.None);
-    }
-
-    // ---- Press & hold repeat ----
-
-    private void OnMoveHoldStart(object? sender, EventArgs e)
-    {
-        if (sender is not Button b) return;
-        var key = ResolveKey(b);
-        var dir = MapToDirection(key);
-        // Stop and unrecognised keys send a single stop and never start a repeat.
-        if (dir == Direction.None)
-        {
-            Send(new DriveCommand(Direction.None));
-            _vm.LastDirection = Direction.None;
-            return;
-        }
-
-        _holdKey = key;
-        _holdDirHash = dir.GetHashCode();
-        _animCycle = 0; // mouth closed when starting a move
-        Send(new DriveCommand(dir));
-        _vm.LastDirection = dir;
-
-        // Disposing the previous timer keeps at most one hold repeating. A second press before
-        // release replaces the first press's repeat.
-        _holdTimer?.Dispose();
-        // The timer first fires after HoldRepeatStartMs, then every HoldRepeatIntervalMs, on a
-        // thread-pool thread. Each tick re-reads _holdKey, so once release clears it, later ticks
-        // return without sending.
-        _holdTimer = new Timer(_ =>
-        {
-            if (_holdKey is null) return;
-            var d = MapToDirection(_holdKey);
-            if (d == Direction.None) return;
-            Send(new DriveCommand(d));
-            _vm.LastDirection = d;
-        }, null, HoldRepeatStartMs, HoldRepeatIntervalMs);
-    }
-
-    private void OnMoveHoldEnd(object? sender, EventArgs e)
-    {
-        // The timer is torn down and the key cleared before the stop is sent, so later ticks find
-        // no key and send nothing after the release.
-        _holdTimer?.Dispose();
-        _holdTimer = null;
-        _holdKey = null;
-        _holdDirHash = 0;
-
-        // Always stop on release — safety first.
-        Send(new DriveCommand(Direction.None));
-        _vm.LastDirection = Direction.None;
-        _animCycle = 0; // mouth back to closed
-    }
-
-    // MelreVan mode: connect on entry.
-    protected override void OnAppearing()
-    {
-        base.OnAppearing();
-
-        // Entering the page switches the connection into MelreVan mode.
-        App.TcpManager?.SetMode(RobotMode.MelreVan);
-
-        _animCycle = 0;
-    }
-
-    // Single dispatch: every arrow button, present or future, flows through DriveCommand
-    // regardless of which auto-binding button name is checked here.
-    private async void OnMoveClicked(object? sender, EventArgs e)
-    {
-        if (sender is not Button b) return;
-        // Confirm which button — useful for debugging AutomationId-bound buttons.
-        Debug.WriteLine($"[Joy] click id={b.AutomationId} automationProp={b.GetValue(AutomationProperties.NameProperty)}");
-        var key = ResolveKey(b);
-        Direction dir = MapToDirection(key);
-        if (dir == Direction.None)
-        {
-            Send(new DriveCommand(Direction.None));
-            _vm.LastDirection = Direction.None;
-            return;
-        }
-        Send(new DriveCommand(dir));
-        _vm.LastDirection = dir;
-    }
-
-    // Map a button (by its resolved key) to a motor direction.
-    // Unknown keys return Direction.None.
-    private static Direction MapToDirection(string? key) => key switch
-    {
-        "Up" or "LsUp"         => Direction.Forward,
-        "Left" or "LsLeft"     => Direction.Left_0_8,
-        "Right" or "LsRight"   => Direction.Right_0_8,
-        "Down" or "LsDown"     => Direction.Backward,
-        "Triangle" or "LsTriangle" => Direction.Triangle,
-        "Square" or "LsSquare" => Direction.Square,
-        "Circle" or "LsCircle" => Direction.Circle,
-        "Cross" or "LsCross"   => Direction.Cross,
-        "StopAll" or "LsHubStop" or "CenterStop" => Direction.None,
-        _ => Direction.None,
-    };
-
-    // Resolve a button to its grid key.
-    // Order: AutomationId > current Text.
-    private static string? ResolveKey(Button? b)
-    {
-        if (b is null) return null;
-        // AutomationId takes priority. A null or empty id falls back to the trimmed button text.
-        // For example, a button with no id and text "▲" resolves to "Up" and then Forward. The
-        // landscape arrows share these symbols, so by text alone they resolve to the same key as
-        // the setup pad.
-        if (string.IsNullOrEmpty(b.AutomationId))
-        {
-            Debug.WriteLine($"[Joy] Resolved: content={b.Text} id={b.AutomationId}");
-            // Null text becomes "", which maps to a null key and so to Direction.None.
-            return MapContentToKey((b.Text ?? "").Trim());
-        }
-        Debug.WriteLine($"[Joy] Resolved: {MapAutomationIdToKey(b.AutomationId)}");
-        return MapAutomationIdToKey(b.AutomationId);
-    }
-
-    // Translate an AutomationId into the grid's canonical key.
-    // "Ls*" (landscape) buttons get their own keys, which map to the same directions.
-    private static string? MapAutomationIdToKey(string id) => id switch
-    {
-        "UpButton" => "Up",        "LsUpButton" => "LsUp",
-        "LeftButton" => "Left",    "LsLeftButton" => "LsLeft",
-        "RightButton" => "Right",  "LsRightButton" => "LsRight",
-        "DownButton" => "Down",    "LsDownButton" => "LsDown",
-        "TriangleButton" => "Triangle",  "LsTriangleButton" => "LsTriangle",
-        "SquareButton" => "Square",      "LsSquareButton" => "LsSquare",
-        "CircleButton" => "Circle",      "LsCircleButton" => "LsCircle",
-        "CrossButton" => "Cross",        "LsCrossButton" => "LsCross",
-        "CenterStopButton" => "CenterStop",
-        "LsHubStopButton" => "LsHubStop",
-        _ => null
-    };
-
-    // Text is used when a button has no AutomationId.
-    private static string? MapContentToKey(string text) => text switch
-    {
-        "▲" when true => "Up",
-        "▼" when true => "Down",
-        "◀" when true => "Left",
-        "▶" when true => "Right",
-        "△" => "Triangle",
-        "□" => "Square",
-        "◯" => "Circle",
-        "✕" => "Cross",
-        "إيقاف طارئ — أوقف كل المحركات" => "StopAll",
-        _ => null,
-    };
-
-    private void Send(DriveCommand cmd)
-    {
-        Debug.WriteLine($"[Joy] Send: {cmd.Direction}");
-        // Every drive command goes out with the same Speed. With no TcpManager the command is
-        // dropped silently.
-        App.TcpManager?.SendDrive(cmd, Speed);
-    }
-
-    /// <summary>
-    /// BindingContext is cast on every access, so it must be a JoystickViewModel before any move
-    /// handler runs, or the cast throws.
-    /// </summary>
-    private JoystickViewModel _vm => (JoystickViewModel)BindingContext;
 }
