@@ -56,7 +56,7 @@ public partial class App : Application
 
             // فقط إذا لم يكن لديه اشتراك صالح (Current = Inactive)، نعرض Paywall
             if (!sub.Current.IsActive && !PaywallShown())
-                await shell.Navigation.PushModalAsync(new PaywallPage(firstRun: false));
+                await shell.Navigation.PushModalAsync(new PaywallPage(manage: false));
         });
     }
 }

@@ -129,7 +129,7 @@ public sealed class ArenaDrawable : IDrawable
         float w = (float)a.Width, h = (float)a.Height;
         // A white floor uses the mat colour rather than pure white, so the grid and white markings
         // remain distinguishable.
-        c.FillColor = a.FloorColor == Core.LegoColor.white
+        c.FillColor = a.FloorColor == Core.LegoColor.White
             ? LegoPalette.Mat
             : LegoPalette.Of(a.FloorColor);
         c.FillRectangle(0, 0, w, h);
@@ -298,25 +298,25 @@ public sealed class ArenaDrawable : IDrawable
             }
             c.FillColor = col;
             c.FillRoundedRectangle(x, y, len, wid,
-                p.Kind == PartKind.Structure ? 1.2f : .35f);
+                p.Kind == PartKind.Hub ? 1.2f : .35f);
             c.StrokeColor = Colors.Black.WithAlpha(.22f);
             c.StrokeSize = .12f;
             c.DrawRoundedRectangle(x, y, len, wid,
-                p.Kind == PartKind.Structure ? 1.2f : .35f);
+                p.Kind == PartKind.Hub ? 1.2f : .35f);
             // A piece without a port has no device. The cases below that need one fall through and
             // draw only the body.
             MelreVan.Core.Device? dev = p.Port is Port port ? hub[port] : null;
             switch (p.Kind)
             {
-                case PartKind.Structure: // مصفوفة المركز
+                case PartKind.Hub: // مصفوفة المركز
                     DrawHubTop(c, hub, x, y, len, wid);
                     break;
-                case PartKind.Color when dev is ColorSensor cs:
-                    c.FillColor = cs.Color == MelreVan.Core.LegoColor.none
+                case PartKind.ColorSensor when dev is ColorSensor cs:
+                    c.FillColor = cs.Color == MelreVan.Core.LegoColor.None
                         ? Color.FromArgb("#55606A") : LegoPalette.Of(cs.Color);
                     c.FillCircle(x + len / 2, y + wid / 2, Math.Min(len, wid) * .3f);
                     break;
-                case PartKind.Distance: // عدستان
+                case PartKind.DistanceSensor: // عدستان
                     c.FillColor = Color.FromArgb("#0B0F12");
                     // The two lenses are placed along the longer side of the piece, a quarter of
                     // its length either side of the centre.
@@ -326,11 +326,11 @@ public sealed class ArenaDrawable : IDrawable
                             y + wid / 2 + (across ? s * wid * .25f : 0),
                             Math.Min(len, wid) * .35f);
                     break;
-                case PartKind.Force when dev is ForceSensor fs:
+                case PartKind.ForceSensor when dev is ForceSensor fs:
                     c.FillColor = fs.IsPressed ? LegoPalette.Amber : LegoPalette.Ink;
                     c.FillCircle(x + len / 2, y + wid / 2, Math.Min(len, wid) * .3f);
                     break;
-                case PartKind.UltrasonicSensor:
+                case PartKind.Caster:
                     c.FillColor = LegoPalette.LightGray;
                     c.FillCircle(x + len / 2, y + wid / 2, Math.Min(len, wid) * .25f);
                     break;

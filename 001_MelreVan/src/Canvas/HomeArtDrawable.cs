@@ -37,7 +37,7 @@ public sealed class HomeArtDrawable : IDrawable
             case "joystick": Joystick(c, w, h); break;
             // The stories tile hands a tile-sized rect at the origin, since the canvas is already
             // translated to r.X, r.Y.
-            case "stories": new StoryCartoonDrawable(StoryTheme.Spaceship).Draw(c, new RectF(0, 0, w, h)); break;
+            case "stories": new StoryCartoonDrawable(StoryTheme.Space).Draw(c, new RectF(0, 0, w, h)); break;
             case "guides": Guides(c, w, h); break;
             case "lessons": Lessons(c, w, h); break;
         }

@@ -32,7 +32,7 @@ public sealed class HubFaceDrawable : IDrawable
         // runs 8 units further down than up because each slot is drawn 26 tall from Y - 9.
         foreach (var slot in Slots)
             if (x >= slot.X - 13 && x <= slot.X + 13 && y >= slot.Y - 13 && y <= slot.Y + 21)
-                return HubPart.Port_A + (int)slot.Port;
+                return HubPart.PortA + (int)slot.Port;
         // The centre circle is tested before the buttons and the body, so it wins where they
         // overlap.
         if (Dist(x, y, 108, 144) <= 15) return HubPart.Center;
@@ -172,10 +172,4 @@ public sealed class StudStripDrawable : IDrawable
         float step = r.Width / _count, rad = Math.Min(step * .28f, r.Height * .42f);
         for (int i = 0; i < _count; i++) LegoPalette.Stud(c, r.X + step * (i + .5f), r.Y + r.Height / 2, rad, _plastic);
     }
-}
-
-/// <summary>Gear the mascot can wear.</summary>
-public enum MascotGear
-{
-    None, Helmet, Mask, StrawHat, Cap, HardHat, PithHelmet, RescueHelmet, Beret, Antennae, HeadMirror, Wrench,
 }

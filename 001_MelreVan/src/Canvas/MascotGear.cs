@@ -15,5 +15,6 @@ public enum MascotGear
     PithHelmet,
     RescueHelmet,
     Beret,
-    Antennae
+    Antennae,
+    Wrench
 }

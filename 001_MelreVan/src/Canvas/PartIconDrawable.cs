@@ -68,21 +68,21 @@ public sealed class PartIconDrawable : IDrawable
         // Each shadow is the body shape offset by (1.5, 2) at 25% black, drawn before the body so
         // only its edge shows.
         c.FillColor = Colors.Black.WithAlpha(0.25f); c.FillRoundedRectangle(x + 1.5f, y + 2, w, h, 2);
-        c.FillColor = body; c.FillRoundedRectangle(x, y, w, h, sy.Kind == PartKind.Structural ? 5f : 2f);
+        c.FillColor = body; c.FillRoundedRectangle(x, y, w, h, sy.Kind == PartKind.Hub ? 5f : 2f);
 
         switch (sy.Kind)
         {
             case PartKind.Brick:
-            case PartKind.Tile:
+            case PartKind.Plate:
                 for (int i = 0; i < len; i++) for (int j = 0; j < wid; j++)
                     LegoPalette.Stud(c, x + (i + 0.5f) * Cell, y + (j + 0.5f) * Cell, 2.7f, body);
-                if (sy.Kind == PartKind.Tile) { c.StrokeColor = Colors.White.WithAlpha(0.5f); c.StrokeSize = 1f; c.DrawLine(x + 2, y + h - 1.5f, x + w - 2, y + h - 1.5f); }
+                if (sy.Kind == PartKind.Plate) { c.StrokeColor = Colors.White.WithAlpha(0.5f); c.StrokeSize = 1f; c.DrawLine(x + 2, y + h - 1.5f, x + w - 2, y + h - 1.5f); }
                 break;
-            case PartKind.Structural:
+            case PartKind.Hub:
                 c.FillColor = LegoPalette.HubWhite; c.FillRoundedRectangle(x + 2, y + 2, w - 4, h - 4, 4);
                 c.FillColor = Microsoft.Maui.Graphics.Color.FromArgb("#DADDE0"); c.FillRoundedRectangle(x + w * 0.3f, y + h * 0.18f, h * 0.64f, h * 0.64f, 2);
                 break;
-            case PartKind.ServoSlot:
+            case PartKind.Caster:
                 c.FillColor = Microsoft.Maui.Graphics.Color.FromArgb("#3EB4D6"); c.FillRoundedRectangle(x, y, Cell * 1.3f, h, 2);
                 c.FillColor = LegoPalette.LightGray; c.FillCircle(x + w * 0.62f, y + h / 2, h * 0.30f);
                 break;
@@ -90,26 +90,26 @@ public sealed class PartIconDrawable : IDrawable
                 c.FillColor = LegoPalette.Ink; c.FillRoundedRectangle(x + 2, y + 2, w - 4, h - 4, 2);
                 c.StrokeColor = Colors.White; c.StrokeSize = 1.5f; c.DrawCircle(x + w / 2, y + h / 2, h * 0.22f);
                 break;
-            case PartKind.IrProx:
+            case PartKind.DistanceSensor:
                 c.FillColor = Microsoft.Maui.Graphics.Color.FromArgb("#0B0F12"); c.StrokeColor = Microsoft.Maui.Graphics.Color.FromArgb("#BFE9FF"); c.StrokeSize = 1f;
                 foreach (float t in new[] { 0.3f, 0.7f }) { c.FillCircle(x + w * t, y + h / 2, h * 0.36f); c.DrawCircle(x + w * t, y + h / 2, h * 0.36f); }
                 break;
-            case PartKind.Servo:
+            case PartKind.ForceSensor:
                 c.FillColor = LegoPalette.Ink; c.FillCircle(x + w / 2, y + h / 2, h * 0.28f);
                 break;
-            case PartKind.Display:
-            case PartKind.HuskyLens:
+            case PartKind.Frame:
+            case PartKind.Beam:
                 // The display inset is one cell on each side; 18 is two cells, so it assumes Cell
                 // stays 9.
-                if (sy.Kind == PartKind.Display) { c.FillColor = Microsoft.Maui.Graphics.Color.FromArgb("#19325A"); c.FillRectangle(x + Cell, y + Cell, w - 18, h - 18); }
+                if (sy.Kind == PartKind.Frame) { c.FillColor = Microsoft.Maui.Graphics.Color.FromArgb("#19325A"); c.FillRectangle(x + Cell, y + Cell, w - 18, h - 18); }
                 c.FillColor = Microsoft.Maui.Graphics.Color.FromArgb("#2A1020");
                 for (int i = 0; i < len; i++)
                 {
                     c.FillCircle(x + (i + 0.5f) * Cell, y + Cell / 2, 1.98f);
-                    if (sy.Kind == PartKind.Display) c.FillCircle(x + (i + 0.5f) * Cell, y + h - Cell / 2, 1.98f);
+                    if (sy.Kind == PartKind.Frame) c.FillCircle(x + (i + 0.5f) * Cell, y + h - Cell / 2, 1.98f);
                 }
                 break;
-            case PartKind.HuskyLensLens:
+            case PartKind.ColorSensor:
                 c.FillColor = Microsoft.Maui.Graphics.Color.FromArgb("#D8DCE0"); c.FillCircle(x + w / 2, y + h / 2, h * 0.32f);
                 break;
         }
@@ -146,7 +146,7 @@ public sealed class PartIconDrawable : IDrawable
         c.FillColor = Colors.Black.WithAlpha(0.25f); c.FillRoundedRectangle(x + 1.5f, y + 2, len, wd, wd / 2);
         c.FillColor = col; c.FillRoundedRectangle(x, y, len, wd, sy.Kind == PartKind.Axle ? 1f : wd / 2);
         c.StrokeColor = Colors.White.WithAlpha(0.35f); c.StrokeSize = 1f; c.DrawRoundedRectangle(x, y, len, wd, sy.Kind == PartKind.Axle ? 1f : wd / 2);
-        if (sy.Kind == PartKind.Staff)
+        if (sy.Kind == PartKind.Pin)
         {
             float cx = x + len / 2;
             c.FillColor = col; c.FillRoundedRectangle(cx - 1.5f, y - 1.5f, 3f, wd + 3f, 1f);

@@ -27,7 +27,7 @@ public sealed class StoryCartoonDrawable : IDrawable
         switch (sz)
         {
             case StoryTheme.Space: Space(c, w, h); break;
-            case StoryTheme.River: River(c, w, h); break;
+            case StoryTheme.Environment: River(c, w, h); break;
             case StoryTheme.Farm: Farm(c, w, h); break;
             case StoryTheme.Ocean: Ocean(c, w, h); break;
             case StoryTheme.City: City(c, w, h); break;

@@ -132,7 +132,7 @@ public sealed class SimHost
         foreach (Port p in Enum.GetValues<Port>()) Engine.Hub.Detach(p);
         foreach (var (port, def) in Robot.Devices)
         {
-            Device device = def.Kind switch
+            MelreVan.Core.Device device = def.Kind switch
             {
                 PartKind.Motor => new Motor(def.MotorType),
                 PartKind.ColorSensor => new ColorSensor(),

@@ -33,13 +33,13 @@ namespace MelreVan.Subscription
 
         /// <summary>Advanced features need the advanced tier; everything else any active tier.</summary>
         public bool CanUse(Feature f) =>
-            f is Feature.NoAds or Feature.AdvancedSimulation
+            f is Feature.Joystick or Feature.Stories
                 ? Current.IsAdvanced
                 : Current.IsBasicOrHigher;
 
         /// <summary>Which features the advanced tier adds on top.</summary>
         public static bool IsAdvancedFeature(Feature f) =>
-            f is Feature.NoAds or Feature.AdvancedSimulation;
+            f is Feature.Joystick or Feature.Stories;
 
         // ---------------------------------------------------------------
         // Local cache (so access survives offline / app restarts)

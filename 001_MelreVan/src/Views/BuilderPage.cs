@@ -115,7 +115,7 @@ public partial class BuilderPage : ContentPage
     {
         var buys = new (string Title, string Price, System.Func<PartDef, bool> Filter)[]
         {
-            ("الإلكترونيات", "SPIKE", d => d.IsDevice || d.Kind == PartKind.Sensor),
+            ("الإلكترونيات", "SPIKE", d => d.IsDevice || d.Kind == PartKind.Caster),
             ("الإطارات", "FRAMES", d => d.Prime && d.Kind == PartKind.Frame),
             ("العوارض", "BEAMS", d => d.Prime && d.Kind == PartKind.Beam),
             ("طوب وبلاطات الطقم", "BRICKS", d => d.Prime && d.Paintable),
@@ -193,7 +193,7 @@ public partial class BuilderPage : ContentPage
         PartKind.Beam => d.Key == "tb3x3" ? "T" :
             d.Shape != null ? $"زاوية {Math.Min(d.W, d.D)}×{Math.Max(d.W, d.D)}" : $"{Math.Max(d.W, d.D)}",
         PartKind.Gear => $"{d.Teeth} سنّة",
-        PartKind.Connector => d.Look == "axle" ? "وصلة محور" : d.Len == 3 ? "وصلة 3" : "وصلة",
+        PartKind.Pin => d.Look == "axle" ? "وصلة محور" : d.Len == 3 ? "وصلة 3" : "وصلة",
         PartKind.Axle => $"محور {d.Len}",
         _ => d.Name
     };
@@ -341,7 +341,7 @@ public partial class BuilderPage : ContentPage
                 int n = withAbove ? Design.StackOf(id).Count : 1;
                 // An id that is no longer found yields an empty name, not an exception.
                 string name = Design.Find(id)?.Def.Name ?? "";
-                Edit(() => Design.Remove(id, withAbove));
+                Edit(() => { if (withAbove) Design.RemoveStack(id); else Design.Remove(id); });
                 Notice(n > 1 ? $"حُذفت {name} و{n - 1} قطع فوقها — «تراجع» يعيدها" : $"حُذفت {name} — «تراجع» يعيدها");
                 break;
             }

@@ -1,5 +1,4 @@
 using MelreVan.Canvas;
-using MelreVan.Controls;
 using MelreVan.Core;
 using MelreVan.Core.Build;
 using MelreVan.Remote.Services;
@@ -366,7 +365,7 @@ public partial class BuilderPage : ContentPage
     private readonly List<(string key, Microsoft.Maui.Controls.Border chip)> _swatches = new();
     private readonly Dictionary<Tool, Microsoft.Maui.Controls.Border> _toolButtons = new();
     private readonly Dictionary<Port, Microsoft.Maui.Controls.Border> _portButtons = new();
-    private string _color = PartCatalog.Colors[0].key;
+    private string _color = PartCatalog.Colors[0].Hex;
     static RobotDesign Design => RobotStore.Design;
 
     public BuilderPage()

@@ -242,7 +242,7 @@ public sealed class ClassroomPage : ContentPage
             }
             // The same code and name are sent again, this time marked as confirmed by the student,
             // so the service can give back the existing place.
-            await Run(async () => (result, msg) = await Cls.JoinClassAsync(code, name, confirmedIdentity: true));
+            await Run(async () => (result, msg) = await Cls.JoinClassAsync(code, name, reclaim: true));
         }
 
         var ok = result == ClassroomService.JoinResult.Joined;
@@ -278,7 +278,7 @@ public sealed class ClassroomPage : ContentPage
             TextColor = LegoPalette.Yellow,
             VerticalOptions = LayoutOptions.Center,
         });
-        headInk.Children.Add(Ui.Text("أنا معلّم", 18, isBold: true));
+        headInk.Children.Add(Ui.Text("أنا معلّم", 18, bold: true));
         head.Add(headInk);
         panel.Children.Add(head);
 

@@ -95,7 +95,7 @@ public sealed class HomePage : ContentPage
         var row = new HorizontalStackLayout { Spacing = 6, HorizontalOptions = LayoutOptions.Center };
         // At most three tiles are shown, while the heading still counts every new badge.
         foreach (var b in badges.Take(3))
-            row.Children.Add(new ContentView { WidthRequest = 96, Content = ProgressPage.BadgeTile(b, earned: true) });
+            row.Children.Add(new ContentView { WidthRequest = 96, Content = ProgressPage.BadgeTile(b, on: true) });
 
         var card = new VerticalStackLayout
         {

@@ -48,7 +48,7 @@ public sealed class PaywallPage : Microsoft.Maui.Controls.ContentPage
 			11, Ui.Res("TextMuted"));
 		header.VerticalOptions = LayoutOptions.Center;
 
-		var closeBtn = Ui.Brick("إغلاق", "\uf00d", Ui.Res("Red"), Colors.White, OnCloseAsync, height: 40, align: 14);
+		var closeBtn = Ui.Brick("إغلاق", "\uf00d", Ui.Res("Red"), Colors.White, OnCloseAsync, height: 40, fontSize: 14);
 		var topBar = new Grid
 		{
 			ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) },
@@ -70,8 +70,8 @@ public sealed class PaywallPage : Microsoft.Maui.Controls.ContentPage
 			FontSize = 14, TextColor = Ui.Res("TextMuted"), HorizontalOptions = LayoutOptions.Center });
 
 		// سحّاب الباقة الشهرية / السنوية
-		_monthly = Ui.Brick("شهري", null, LegoPalette.Yellow, Ui.Res("Ink"), () => { SetYearly(false); return Task.CompletedTask; }, height: 40, align: 15);
-		_yearlyBtn = Ui.Brick("سنوي", null, Ui.Res("PlateStud"), Colors.White, () => { SetYearly(true); return Task.CompletedTask; }, height: 40, align: 15);
+		_monthly = Ui.Brick("شهري", null, LegoPalette.Yellow, Ui.Res("Ink"), () => { SetYearly(false); return Task.CompletedTask; }, height: 40, fontSize: 15);
+		_yearlyBtn = Ui.Brick("سنوي", null, Ui.Res("PlateStud"), Colors.White, () => { SetYearly(true); return Task.CompletedTask; }, height: 40, fontSize: 15);
 		var billing = new Grid
 		{
 			ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Star) },
@@ -94,8 +94,8 @@ public sealed class PaywallPage : Microsoft.Maui.Controls.ContentPage
 		var policy = Ui.Panel(policyBox);
 		policy.Margin = new Thickness(0, 8, 0, 14);
 
-		var promoBtn = Ui.Brick("لدي كود تفعيل", "\uf145", Ui.Res("PlateStud"), Colors.White, OnPromoAsync, height: 46, align: 15);
-		var restoreBtn = Ui.Brick("استعادة مشترياتي", "\uf2f9", Colors.Transparent, Ui.Res("Azure"), OnRestoreAsync, height: 42, align: 14);
+		var promoBtn = Ui.Brick("لدي كود تفعيل", "\uf145", Ui.Res("PlateStud"), Colors.White, OnPromoAsync, height: 46, fontSize: 15);
+		var restoreBtn = Ui.Brick("استعادة مشترياتي", "\uf2f9", Colors.Transparent, Ui.Res("Azure"), OnRestoreAsync, height: 42, fontSize: 14);
 
 		var termsLabel = Ui.Text("بالضغط على «اشترك الآن» فإنك توافق على سياسة الخصوصية وشروط الاستخدام:", 12, Ui.Res("TextMuted"));
 		termsLabel.HorizontalTextAlignment = TextAlignment.Center;
@@ -237,8 +237,8 @@ public sealed class PaywallPage : Microsoft.Maui.Controls.ContentPage
 				new VerticalStackLayout { Spacing = 0, Children = { price, period } },
 				new BoxView { HeightRequest = 1, Color = ink, Opacity = .25 },
 				feats,
-				current ? Ui.Brick("باقتك الحالية ✓", null, Colors.Black.WithAlpha(.2f), ink, null, height: 42, align: 14)
-						: Ui.Brick(HasStore ? "اشترك الآن" : "اطلب كود التفعيل", null, ctaBg, ctaFg, buy, height: 42, align: 15)
+				current ? Ui.Brick("باقتك الحالية ✓", null, Colors.Black.WithAlpha(.2f), ink, null, height: 42, fontSize: 14)
+						: Ui.Brick(HasStore ? "اشترك الآن" : "اطلب كود التفعيل", null, ctaBg, ctaFg, buy, height: 42, fontSize: 15)
 			}
 		};
 		var panel = new Border

@@ -1,4 +1,5 @@
 using Microsoft.Maui.Controls.Shapes;
+using Microsoft.Maui.Layouts;
 using MelreVan.Canvas;
 using MelreVan.Core.Lessons;
 
@@ -91,7 +92,7 @@ public sealed class StoryPage : ContentPage
 
         // The baseplate spans both rows so it shows behind both the header and the scrolling body.
         // It is added first so it is drawn underneath, and it passes touches through.
-        content.Add(new GraphicsView { Drawable = new BaseplateDrawable(), InputTransparent = true }, row: 0, rowSpan: 2);
+        content.AddWithSpan(new GraphicsView { Drawable = new BaseplateDrawable(), InputTransparent = true }, 0, 0, 2, 1);
         content.Add(frame, row: 0);
         content.Add(new ScrollView { Content = _body }, row: 1);
         Content = content;
@@ -381,7 +382,7 @@ public sealed class StoryPage : ContentPage
             go.HorizontalOptions = LayoutOptions.Start;
             go.Margin = new Thickness(0, 2, 0, 2);
             body.Children.Insert(2, go);
-            frame.Add(body, column: 1, columnSpan: 2, row: 0);
+            frame.AddWithSpan(body, 0, 1, 1, 2);
         }
         else
         {

@@ -14,7 +14,7 @@ public partial class StudioPage : ContentPage
 {
     static Thickness Cutout()
     {
-        var (l, r) = MelreVan.SafeEdges.Cutout();
+        var (l, r) = SafeEdges.Cutout();
         return new Thickness(l, 0, r, 0);
     }
 
@@ -151,9 +151,9 @@ public partial class StudioPage : ContentPage
         LegoColor.Black => "أسود", LegoColor.White => "أبيض",
         LegoColor.Red => "أحمر", LegoColor.Green => "أخضر",
         LegoColor.Blue => "أزرق", LegoColor.Yellow => "أصفر",
-        LegoColor.Cyan => "سماوي", LegoColor.Orange => "برتقالي",
-        LegoColor.Magenta => "أرجواني", LegoColor.Violet => "بنفسجي",
-        LegoColor.Teal => "فيروزي", _ => "لا شيء",
+        LegoColor.Azure => "سماوي", LegoColor.Orange => "برتقالي",
+        LegoColor.Magenta => "أرجواني", LegoColor.Purple => "بنفسجي",
+        LegoColor.Turquoise => "فيروزي", _ => "لا شيء",
     };
 
     // ---- Hub face: press/held channel, center = run/stop -----------------
@@ -203,8 +203,8 @@ public partial class StudioPage : ContentPage
             if (_host.IsRunning) OnStop(null, null!);
             else OnRun(null, null!);
         }
-        else if (pressed >= MelreVan.Canvas.HubPart.A)
-            await ChoosePortDevice((Port)(pressed - MelreVan.Canvas.HubPart.A));
+        else if (pressed >= MelreVan.Canvas.HubPart.PortA)
+            await ChoosePortDevice((Port)(pressed - MelreVan.Canvas.HubPart.PortA));
     }
 
     void OnHubCancel(object? s, EventArgs e) => ReleaseHub();   // pointer left the face
@@ -224,8 +224,8 @@ public partial class StudioPage : ContentPage
     {
         if (e.Touches.Length == 0) return;
         var under = _hubFace.HitTest(e.Touches[0]);
-        Port? port = under >= MelreVan.Canvas.HubPart.A
-            ? (Port)(under - MelreVan.Canvas.HubPart.A) : (Port?)null;
+        Port? port = under >= MelreVan.Canvas.HubPart.PortA
+            ? (Port)(under - MelreVan.Canvas.HubPart.PortA) : (Port?)null;
         // Redrawing only when the hovered port changes avoids an invalidate for every pointer
         // move.
         if (port == _hubFace.Hover) return;

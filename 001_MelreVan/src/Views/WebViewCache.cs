@@ -1,7 +1,9 @@
 using System.Security.Cryptography;
 using Microsoft.Maui.Storage;
+#if WINDOWS
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.Web.WebView2.Core;
+#endif
 
 namespace MelreVan.Views;
 
@@ -11,8 +13,9 @@ namespace MelreVan.Views;
 /// </summary>
 internal static class WebViewCache
 {
-    public static void Watch(HybridWebView web, string stampKey, string[]? files, Action beforeReload)
+    public static void Watch(HybridWebView web, string stampKey, string[] files, Action beforeReload)
     {
+#if WINDOWS
         web.HandlerChanged += async (_, _) =>
         {
             if (web.Handler?.PlatformView is not WebView2 platform) return;
@@ -39,6 +42,7 @@ internal static class WebViewCache
             beforeReload();
             source.Reload();
         };
+#endif
     }
 
     /// <summary>SHA-256 over the raw bytes of the package files, in order.</summary>
