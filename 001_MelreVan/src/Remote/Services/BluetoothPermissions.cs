@@ -8,7 +8,7 @@ public static class BluetoothPermissions
         PermissionStatus status;
         try { status = await Permissions.RequestAsync<Permissions.Bluetooth>(); }
         // A target without runtime permissions has nothing to ask.
-        catch (NotImplementedInReferenceAssemblyException) { return (true, string.Empty); }
+        catch (NotImplementedException) { return (true, string.Empty); }
         return status == PermissionStatus.Granted
             ? (true, string.Empty)
             : (false, "لم يُسمح باستخدام البلوتوث. اسمح للتطبيق بالوصول إلى «الأجهزة القريبة» من إعدادات الهاتف.");
