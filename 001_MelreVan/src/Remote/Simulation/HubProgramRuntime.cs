@@ -12,10 +12,10 @@ namespace MelreVan.Remote.Simulation;
 public sealed class HubProgramRuntime
 {
     /// <summary>Drive commands must refresh within this time or the drivetrain stops.</summary>
-    private const int WatchdogMs = 900;
+    private const int WatchdogMs = 4000;
 
     /// <summary>With no input for this long, everything stops.</summary>
-    private const int IdleMs = 4000;
+    private const int IdleMs = 15000;
 
     /// <summary>Six motor ports, A through F.</summary>
     private const int PortCount = 6;
@@ -152,7 +152,7 @@ public sealed class HubProgramRuntime
                             Run(p, t * sg);
                         }
 
-                        // Arms the watchdog; another d must arrive within 900 ms or the drivetrain
+                        // Arms the watchdog; another d must arrive within 4 s or the drivetrain
                         // stops.
                         _driving = true;
                         _lastDrive = nowMs;
