@@ -76,10 +76,15 @@ public sealed class SpikeHubClient : IAsyncDisposable
             await adapter.StopScanningForDevicesAsync().ConfigureAwait(false);
     }
 
-    public Task ConnectAsync(HubScanResult target, Func<ISpikeLink> simulatorFactory, CancellationToken ct)
-        => ConnectAsync(target.Device is { } device
+    public async Task ConnectAsync(HubScanResult target, Func<ISpikeLink> simulatorFactory, CancellationToken ct)
+    {
+        // The old link goes first: a new simulator link disposes the old simulated hub, which would
+        // otherwise count as a drop.
+        await DisconnectAsync().ConfigureAwait(false);
+        await ConnectAsync(target.Device is { } device
             ? new BleSpikeLink(Ble?.Adapter ?? throw new InvalidOperationException("لا يوجد محوّل بلوتوث."), device)
-            : simulatorFactory(), ct);
+            : simulatorFactory(), ct).ConfigureAwait(false);
+    }
 
     /// <summary>Opens the link and asks the hub for its info, which sets the packet and chunk sizes.</summary>
     public async Task ConnectAsync(ISpikeLink link, CancellationToken ct)
