@@ -99,9 +99,11 @@ public sealed class VirtualSpikeHub : IDisposable
                 break;
 
             case SpikeMessageId.ProgramFlowRequest:
-                var started = m[1] == 0 && StartProgram(m[2]);
+                // A stop always succeeds; a start needs the program file in the slot.
+                var accepted = true;
                 if (m[1] != 0) StopProgram();
-                Send([(byte)SpikeMessageId.ProgramFlowResponse, m[1] != 0 || started ? (byte)0 : (byte)1]);
+                else accepted = StartProgram(m[2]);
+                Send([(byte)SpikeMessageId.ProgramFlowResponse, accepted ? (byte)0 : (byte)1]);
                 break;
         }
     }
