@@ -76,7 +76,7 @@ public static class Samples
             Program(Start(
                 Op("control_repeat", ("TIMES", 4)).With(
                     Op("move_move", ("DIRECTION", "forward"), ("UNIT", "cm"), ("VALUE", 30)),
-                    Op("move_steer", ("STEERING", 100), ("UNIT", "degrees"), ("VALUE", 180)))))),
+                    Op("move_steer", ("STEERING", 100), ("UNIT", "degrees"), ("VALUE", 190)))))),
 
         new Sample("wall", "قف قبل الحائط", "يتقدم حتى يرى العائق أقرب من ١٥ سم",
             Program(Start(
@@ -125,7 +125,7 @@ public static class Samples
                     Op("move_move", ("DIRECTION", "forward"), ("UNIT", "cm"), ("VALUE", 15))),
                 Op("event_button", ("BUTTON", "left"), ("EVENT", "pressed")).With(
                     Op("sound_beep_for", ("NOTE", 67), ("SECONDS", 0.1)),
-                    Op("move_steer", ("STEERING", -100), ("UNIT", "degrees"), ("VALUE", 180))))),
+                    Op("move_steer", ("STEERING", -100), ("UNIT", "degrees"), ("VALUE", 190))))),
 
         new Sample("hello", "مرحباً", "يكتب على المصفوفة ويعزف نغمة",
             Program(Start(

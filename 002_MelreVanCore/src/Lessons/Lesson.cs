@@ -35,10 +35,10 @@ public sealed class LessonRun
     public PrimeWorld World => Engine.World;
     public double StartTime { get; }
     /// <summary>
-    /// Each entry holds the body position and heading, then the point mounted on port C. If port C
-    /// has no mount, the body centre is stored instead.
+    /// Each entry holds the body position and heading, then the point mounted on port C, then the
+    /// engine time of the sample. If port C has no mount, the body centre is stored instead.
     /// </summary>
-    public List<(double x, double y, double h, double cx, double cy)> Path { get; } = new();
+    public List<(double x, double y, double h, double cx, double cy, double t)> Path { get; } = new();
     public RobotBody Body => World.Body;
     public double Elapsed => Engine.Time - StartTime;
     public bool Collided => World.Collisions > 0;
@@ -69,7 +69,7 @@ public sealed class LessonRun
         var b = World.Body;
         var (cx, cy) = World.Config.Mounts.TryGetValue(Port.C, out var mount)
             ? World.MountPoint(mount) : (b.X, b.Y);
-        Path.Add((b.X, b.Y, b.HeadingDeg, cx, cy));
+        Path.Add((b.X, b.Y, b.HeadingDeg, cx, cy, Engine.Time));
     }
 
     public double DistanceFromStart

@@ -575,11 +575,11 @@ public static class LessonCatalog
                 // A fixed "wait seconds" block fails here even when the duration is right.
                 if (!r.Uses("sensor_timer")) return new(false, "استخدم بلوك «المؤقت» من الحساسات بدل «انتظر ثوانٍ»");
                 if (r.Collided) return new(false, "اصطدم الروبوت بحافة الساحة");
-                // Moving time is estimated from the path. Each step in which the body moved more
-                // than 0.02 cm (x plus y change) adds 0.05 s, so 60 moving samples gives 3.0 s.
+                // Moving time is measured from the path. Each interval between samples in which the
+                // body moved more than 0.02 cm (x plus y change) adds its own length in time.
                 double secs = 0;
                 for (var i = 1; i < r.Path.Count; i++)
-                    if (Math.Abs(r.Path[i].Item1 - r.Path[i - 1].Item1) + Math.Abs(r.Path[i].Item2 - r.Path[i - 1].Item2) > 0.02) secs += 0.05;
+                    if (Math.Abs(r.Path[i].Item1 - r.Path[i - 1].Item1) + Math.Abs(r.Path[i].Item2 - r.Path[i - 1].Item2) > 0.02) secs += r.Path[i].t - r.Path[i - 1].t;
                 // The accepted window is 2.7 to 3.4 s. It leans late because the timer condition,
                 // greater than 3, only trips after 3 s.
                 if (secs >= 2.7 && secs <= 3.4) return new(true, $"أحسنت! تحرّك الروبوت {secs:0.0} ثانية وقطع {r.Body.TravelledCm:0} سم");
