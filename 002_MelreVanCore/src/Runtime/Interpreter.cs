@@ -62,24 +62,24 @@ public sealed class Interpreter
     {
         if (!IsRunning) return;
         Timer = _engine.Time - _timerZero;
-        FireButtons();
-        // الخيوط الجديدة (الرسائل) تُضاف في آخر القائمة فتعمل في نفس الجولة.
-        for (int i = 0; i < _threads.Count && IsRunning; i++)
+        Thread? t = null;
+        try
         {
-            var t = _threads[i];
-            if (t.Done) continue;
-            try
+            FireButtons();
+            // الخيوط الجديدة (الرسائل) تُضاف في آخر القائمة فتعمل في نفس الجولة.
+            for (int i = 0; i < _threads.Count; i++)
             {
-                if (!t.Steps.MoveNext()) t.Done = true;
-            }
-            catch (Exception ex)
-            {
-                Fail(ex is PrimeRuntimeException p ? new ProgramError(p.BlockId, p.Message)
-                    : new ProgramError(t.Current?.Id ?? "", "خطأ في البلوك: " + ex.Message));
-                return;
+                t = _threads[i];
+                if (!t.Done && !t.Steps.MoveNext()) t.Done = true;
             }
         }
-        _threads.RemoveAll(t => t.Done);
+        catch (Exception ex)
+        {
+            Fail(ex is PrimeRuntimeException p ? new ProgramError(p.BlockId, p.Message)
+                : new ProgramError(t?.Current?.Id ?? "", "خطأ في البلوك: " + ex.Message));
+            return;
+        }
+        _threads.RemoveAll(x => x.Done);
         // A program with button scripts keeps waiting for presses until it is stopped.
         if (IsRunning && _threads.Count == 0 && !Program.Scripts.Any(s => s.Op == "event_button")) Stop();
     }
