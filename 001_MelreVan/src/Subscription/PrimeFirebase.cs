@@ -14,10 +14,16 @@ namespace MelreVan.Subscription
         public static PrimeFirebase Shared { get; } = new();
         public PrimeFirebase() { }
 
+        /// <summary>MELREVAN_FIREBASE_HOST ("host:port", addressed like Firebase's emulators) points the
+        /// database and the sign-in at a local stand-in; unset = the cloud.</summary>
+        static string? Host => Environment.GetEnvironmentVariable("MELREVAN_FIREBASE_HOST") is { Length: > 0 } h ? h : null;
+
         /// <summary>Firebase Realtime Database root URL (empty = not configured → callers
         /// fall back gracefully).</summary>
-        internal const string DatabaseUrl =
+        internal static string DatabaseUrl => Host is { } h ? "http://" + h :
             "https://realtime-db.example";
+
+        static string AuthBase => Host is { } h ? "http://" + h + "/" : "https://";
 
         /// <summary>Firebase Web API key (empty = not configured); used to mint an
         /// anonymous Auth uid for this device.</summary>
@@ -68,7 +74,7 @@ namespace MelreVan.Subscription
                 if (refresh.Length > 0)
                 {
                     // Cheap refresh: 1 request, no sign-up.
-                    const string refreshUrl = "https://securetoken.googleapis.com/v1/token?key=" + WebApiKey;
+                    var refreshUrl = AuthBase + "securetoken.googleapis.com/v1/token?key=" + WebApiKey;
                     var body = "grant_type=refresh_token&refresh_token=" + refresh;
                     resp = await _http.PostAsync(refreshUrl, new StringContent(
                         body, Encoding.UTF8, "application/x-www-form-urlencoded"));
@@ -76,7 +82,7 @@ namespace MelreVan.Subscription
                 else
                 {
                     // First time: mint a new anonymous identity.
-                    const string signupUrl = "https://identitytoolkit.googleapis.com/v1/accounts:signUp?key=" + WebApiKey;
+                    var signupUrl = AuthBase + "identitytoolkit.googleapis.com/v1/accounts:signUp?key=" + WebApiKey;
                     resp = await _http.PostAsync(signupUrl, new StringContent(
                         "{\"returnSecureToken\":true}", Encoding.UTF8, "application/json"));
                 }
