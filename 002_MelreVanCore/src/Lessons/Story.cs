@@ -6,7 +6,7 @@ public sealed record Chapter(
     string Title,
     string Narrative,                 // the player-facing story text
     string Fact,                      // the real-world fact it maps to
-    string Steam,                     // previous → target (the change)
+    string Steam,                     // the STEAM letters it uses, e.g. "STE"
     string? GuideId = null,           // set ⇒ this chapter is a build chapter
     Lesson? Lesson = null)
 {
