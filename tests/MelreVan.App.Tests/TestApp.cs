@@ -1,5 +1,5 @@
+global using Xunit;
 using MelreVan.Host;
-using Xunit;
 
 // Every test shares the one app of this process: they run one after another.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
