@@ -132,6 +132,8 @@ public sealed class AppHost
                 var texts = new List<string>();
                 var inner = new List<Element>();
                 Collect(e, texts, inner, top: true);
+                // An icon-only button (its caption hidden, as on a narrow screen) goes by its caption.
+                if (texts.Count == 0) Collect(e, texts, [], top: true, hidden: true);
                 items.Add(new(string.Join(" ", texts), tap));
                 foreach (var child in inner) Walk(child);
                 return;
@@ -144,12 +146,12 @@ public sealed class AppHost
     }
 
     // Texts inside a tappable element; nested tappables and entries are listed on their own.
-    static void Collect(Element e, List<string> texts, List<Element> inner, bool top)
+    static void Collect(Element e, List<string> texts, List<Element> inner, bool top, bool hidden = false)
     {
-        if (e is VisualElement { IsVisible: false }) return;
+        if (e is VisualElement { IsVisible: false } && !hidden) return;
         if (!top && (Tappable(e) is not null || e is InputView)) { inner.Add(e); return; }
         if (TextOf(e) is { } t) texts.Add(t);
-        foreach (var child in Children(e)) Collect(child, texts, inner, false);
+        foreach (var child in Children(e)) Collect(child, texts, inner, false, hidden);
     }
 
     static IEnumerable<Element> Children(Element e)
