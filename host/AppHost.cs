@@ -79,7 +79,9 @@ public sealed class AppHost
             }
             // A page without a handler queues its alerts until the platform gives it one.
             page.Handler ??= new NullViewHandler(Shell.Handler!.MauiContext!);
+#pragma warning disable CS0618 // Layout raises OnSizeAllocated, as the platform's layout pass does
             page.Layout(_size);
+#pragma warning restore CS0618
             return page;
         }
     }
@@ -134,6 +136,8 @@ public sealed class AppHost
                 Collect(e, texts, inner, top: true);
                 // An icon-only button (its caption hidden, as on a narrow screen) goes by its caption.
                 if (texts.Count == 0) Collect(e, texts, [], top: true, hidden: true);
+                // An unlabelled one (a colour chip, an icon) by its tooltip, as a mouse shows it.
+                if (texts.Count == 0 && ToolTipProperties.GetText(e) is string tip) texts.Add(tip);
                 items.Add(new(string.Join(" ", texts), tap));
                 foreach (var child in inner) Walk(child);
                 return;

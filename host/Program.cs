@@ -11,7 +11,7 @@ Console.WriteLine(await host.Ui.Run(() => Task.FromResult(host.Screen())));
 Console.WriteLine("commands: tap TEXT | type TEXT | back | quit");
 while (Console.ReadLine() is { } line)
 {
-    var (cmd, arg) = line.Trim().Split(' ', 2) switch { [var c, var a] => (c, a.Trim()), [var c] => (c, "") };
+    var (cmd, arg) = line.Trim().Split(' ', 2) switch { [var c, var a] => (c, a.Trim()), var c => (c[0], "") };
     if (cmd == "quit") break;
     var done = await host.Ui.Run(async () => cmd switch
     {

@@ -9,7 +9,6 @@ public class StudioTests
     public async Task Studio_runs_the_editors_program_and_the_robot_moves()
     {
         var web = await WebPage.Of(await TestApp.Open("//studio"));
-        await web.Send("""{"type":"ready"}""");
         await web.Send("""
             {"type":"program","workspace":{},"program":{"scripts":[{"id":"s","op":"event_start","body":[
               {"id":"m","op":"move_move","fields":{"DIRECTION":"forward","UNIT":"cm"},
@@ -26,7 +25,6 @@ public class StudioTests
     public async Task A_sample_chosen_from_examples_is_sent_to_the_editor()
     {
         var web = await WebPage.Of(await TestApp.Open("//studio"));
-        await web.Send("""{"type":"ready"}""");
         var sample = Samples.All[^1];
         await TestApp.Tap("أمثلة");
         await TestApp.Tap(sample.Title);

@@ -22,13 +22,20 @@ public sealed class WebPage : ViewHandler<IHybridWebView, object>
     /// <summary>The commands the app has sent the page so far.</summary>
     public Task<JsonNode[]> Sent() => TestApp.OnUi(() => _sent.ToArray());
 
-    /// <summary>Attaches to the HybridWebView on <paramref name="page"/>.</summary>
-    public static Task<WebPage> Of(Page page) => TestApp.OnUi(() =>
+    /// <summary>The page in the HybridWebView on <paramref name="page"/>; loaded (it sends
+    /// "ready") the first time.</summary>
+    public static async Task<WebPage> Of(Page page)
     {
-        var web = page.GetVisualTreeDescendants().OfType<HybridWebView>().Single();
-        if (web.Handler is not WebPage handler) web.Handler = handler = new WebPage(page.Handler!.MauiContext!);
+        var (handler, loaded) = await TestApp.OnUi(() =>
+        {
+            var web = page.GetVisualTreeDescendants().OfType<HybridWebView>().Single();
+            if (web.Handler is WebPage h) return (h, false);
+            web.Handler = h = new WebPage(page.Handler!.MauiContext!);
+            return (h, true);
+        });
+        if (loaded) await handler.Send("""{"type":"ready"}""");
         return handler;
-    });
+    }
 
     /// <summary>A message from the page, as window.HybridWebView.SendRawMessage delivers it.</summary>
     public async Task Send(string json)

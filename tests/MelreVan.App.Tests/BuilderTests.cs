@@ -1,0 +1,43 @@
+using System.Text.Json.Nodes;
+using MelreVan.Core.Build;
+
+namespace MelreVan.App.Tests;
+
+public class BuilderTests
+{
+    /// <summary>The parts of the last board the builder sent its scene.</summary>
+    static async Task<Dictionary<int, JsonNode>> Board(WebPage scene)
+        => (await scene.Sent()).Last(m => (string?)m["cmd"] == "load")["parts"]!.AsArray()
+            .ToDictionary(p => (int)p!["id"]!, p => p!);
+
+    [Fact]
+    public async Task Builder_edits_through_the_scenes_messages_and_shows_the_build_check()
+    {
+        var scene = await WebPage.Of(await TestApp.Open("builder"));
+        Assert.Contains("الروبوت جاهز للقيادة", await TestApp.Screen());
+        var brick = PartCatalog.All.First(d => d.Paintable);
+        var before = await Board(scene);
+
+        await scene.Send($$"""{"type":"place","key":"{{brick.Key}}","x":-12,"z":-12,"rot":0}""");
+        var id = (await Board(scene)).Keys.Except(before.Keys).Single();
+        Assert.Equal(-12, (int)(await Board(scene))[id]["x"]!);
+
+        await scene.Send($$"""{"type":"move","id":{{id}},"dx":2,"dz":0}""");
+        Assert.Equal(-10, (int)(await Board(scene))[id]["x"]!);
+
+        await scene.Send($$"""{"type":"pick","id":{{id}}}""");
+        await scene.Send("""{"type":"rotate"}""");
+        Assert.Equal(1, (int)(await Board(scene))[id]["rot"]!);
+
+        var placed = (string?)(await Board(scene))[id]["color"];
+        var (hex, name) = PartCatalog.Colors.First(c => c.Hex != placed);
+        await TestApp.Tap(name);   // the colour chip
+        await scene.Send($$"""{"type":"paint","id":{{id}}}""");
+        Assert.Equal(hex, (string?)(await Board(scene))[id]["color"]);
+
+        await scene.Send($$"""{"type":"remove","id":{{id}}}""");
+        Assert.False((await Board(scene)).ContainsKey(id));
+        await scene.Send("""{"type":"undo"}""");
+        Assert.True((await Board(scene)).ContainsKey(id));
+    }
+}
