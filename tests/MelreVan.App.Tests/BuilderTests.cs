@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using MelreVan.Core.Build;
+using MelreVan.Views;
 
 namespace MelreVan.App.Tests;
 
@@ -39,5 +40,19 @@ public class BuilderTests
         Assert.False((await Board(scene)).ContainsKey(id));
         await scene.Send("""{"type":"undo"}""");
         Assert.True((await Board(scene)).ContainsKey(id));
+    }
+
+    [Fact]
+    public async Task A_build_guide_completes_with_place_it_for_me()
+    {
+        var guide = BuildGuides.All.Where(g => !g.InStory).MinBy(g => g.Steps.Count)!;
+        LessonsPage.Show = LessonsPage.Part.Build;   // as the home page's "كتيّبات البناء" sets it
+        await TestApp.Open("lessons");
+        await TestApp.Tap($"البناء {guide.Number}: {guide.Title}");
+        if (TestApp.Host.Dialog?.Title == guide.Title) await TestApp.Tap("ابدأ");
+        for (var i = 0; i < guide.Steps.Count; i++)
+            await TestApp.Tap("ضعها لي", settle: 1);
+        Assert.Contains("اكتمل الروبوت!", await TestApp.Screen());
+        Assert.True(BuilderPage.IsGuideDone(guide));
     }
 }

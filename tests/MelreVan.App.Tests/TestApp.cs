@@ -74,11 +74,12 @@ public static class TestApp
     /// <summary>The current screen as text (see AppHost.Screen).</summary>
     public static Task<string> Screen() => OnUi(() => Host.Screen());
 
-    /// <summary>Taps what shows <paramref name="text"/>, then lets the app run.</summary>
-    public static async Task Tap(string text)
+    /// <summary>Taps what shows <paramref name="text"/>, then lets the app run (at most
+    /// <paramref name="settle"/> seconds: a passing notice need not be waited out).</summary>
+    public static async Task Tap(string text, double settle = 10)
     {
         Assert.True(await OnUi(() => Host.Tap(text)), $"nothing shows \"{text}\":\n{await Screen()}");
-        await Settle();
+        await Settle(settle);
     }
 
     /// <summary>Types into the focused or first empty entry.</summary>
