@@ -92,7 +92,7 @@ public sealed class AppHost
     {
         var end = DateTime.UtcNow + max;
         await Task.Delay(100);
-        while (Ui.Busy && Dialog is null && !Quitting.IsCompleted && DateTime.UtcNow < end)
+        while (Ui.Busy && Dialog is null && DateTime.UtcNow < end)
             await Task.Delay(50);
     }
 
@@ -200,7 +200,7 @@ public sealed class AppHost
         {
             case null: return false;
             case Entry entry: _focused = entry; return true;
-            case IButton button: button.Clicked(); return true;
+            case IButton button: button.Pressed(); button.Released(); button.Clicked(); return true;
             case View view:
                 foreach (var g in view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList())
                     g.GetType().GetMethod("SendTapped", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!

@@ -25,7 +25,8 @@ public class StoryTests
         await TestApp.Open("story");
         await TestApp.Tap("ابدأ المهمة ←");
         Assert.IsType<StudioPage>(await TestApp.OnUi(() => TestApp.Host.CurrentPage));
-        await TestApp.Tap("الساحة");   // the lesson panel sits over the arena
+        if ((await TestApp.Screen()).Contains("[الساحة]"))
+            await TestApp.Tap("الساحة");   // the lesson panel sits over the arena
         Assert.Contains(lesson.Title, await TestApp.Screen());
     }
 }
