@@ -7,7 +7,7 @@ namespace MelreVan.Host;
 /// <summary>
 /// Starts the real app the way a platform head does (UI thread, Essentials, window, handlers,
 /// alerts, layout) and plays its screen as text: what is shown, tap, type and back.
-/// All members but Start and the tasks run on the UI thread.
+/// StartAsync and Settle may be called from any thread; the other members run on the UI thread.
 /// </summary>
 public sealed class AppHost
 {
