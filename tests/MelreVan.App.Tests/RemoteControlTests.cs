@@ -16,10 +16,13 @@ public class RemoteControlTests
         var simulator = TestApp.Services.GetRequiredService<HubSimulator>();
         var console = new System.Text.StringBuilder();
         robot.Client.ConsoleOutput += (_, text) => { lock (console) console.Append(text); };
+        robot.Profile.GetPort(SpikePort.D).Role = MotorRole.Unused;
 
-        // Connect, upload and start the hub program.
-        await robot.ConnectAndPrepareAsync(HubScanResult.Simulator(), simulator.CreateLink);
-        Assert.True(robot.IsProgramRunning);
+        // Connect from the connect page: upload and start the hub program.
+        await TestApp.Open("remote");
+        await TestApp.Tap("لا يوجد هاب؟ جرّب الهاب التجريبي");
+        await Until(() => robot.IsProgramRunning, 20);
+        await Until(() => TestApp.Screen().Result.Contains("متصل ✓"));
         var motors = simulator.Active!.Runtime!.Motors;
         // The port setup reaches the hub program, which answers CFG after RDY.
         await Until(() => { lock (console) return console.ToString().Contains("RDY\nCFG"); });
@@ -38,7 +41,6 @@ public class RemoteControlTests
         button.Port = SpikePort.D;
         button.Mode = RunMode.Continuous;
         button.SpeedPercent = 50;
-        profile.GetPort(SpikePort.D).Role = MotorRole.Unused;
         await robot.RunButtonAsync(FaceButton.Triangle);
         var buttonVelocity = profile.MaxVelocity / 2 * (profile.GetPort(SpikePort.D).Reversed ? -1 : 1);
         await Until(() => motors[(int)SpikePort.D].Velocity == buttonVelocity);
@@ -60,12 +62,10 @@ public class RemoteControlTests
         await robot.EmergencyStopAsync();
         await Until(() => motors.All(m => m.Velocity == 0));
 
-        // Disconnect the way the connect page does.
-        await robot.Client.StopProgramAsync((byte)profile.Slot);
+        // Disconnect from the connect page.
+        await TestApp.Tap("افصل");
+        await Until(() => !robot.IsConnected && !simulator.IsActive);
         Assert.False(robot.IsProgramRunning);
-        await robot.Client.DisconnectAsync();
-        simulator.Release();
-        Assert.False(robot.IsConnected);
     }
 
     [Theory]
@@ -83,12 +83,12 @@ public class RemoteControlTests
         });
     }
 
-    private static async Task Until(Func<bool> condition)
+    private static async Task Until(Func<bool> condition, double seconds = 3)
     {
         var clock = Stopwatch.StartNew();
         while (!condition())
         {
-            Assert.True(clock.Elapsed < TimeSpan.FromSeconds(3), "timed out");
+            Assert.True(clock.Elapsed < TimeSpan.FromSeconds(seconds), "timed out");
             await Task.Delay(20);
         }
     }
