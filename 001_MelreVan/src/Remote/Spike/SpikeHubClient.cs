@@ -98,9 +98,7 @@ public sealed class SpikeHubClient : IAsyncDisposable
         await link.OpenAsync(ct).ConfigureAwait(false);
         Write("متصل بـ " + link.Name);
 
-        await _gate.WaitAsync(ct).ConfigureAwait(false);
-        try { Info = SpikeMessages.ParseInfoResponse(await RequestAsync(SpikeMessages.InfoRequest(), ct).ConfigureAwait(false)); }
-        finally { _gate.Release(); }
+        Info = SpikeMessages.ParseInfoResponse(await LockedRequestAsync(SpikeMessages.InfoRequest(), ct).ConfigureAwait(false));
         Write($"الهاب: البرنامج الثابت {Info.FirmwareVersion} · حزمة {Info.MaxPacketSize}B · جزء {Info.MaxChunkSize}B");
     }
 
@@ -126,6 +124,7 @@ public sealed class SpikeHubClient : IAsyncDisposable
     /// </summary>
     public async Task<bool?> StopAnyRunningProgramAsync(CancellationToken ct)
     {
+        // A stop ends the running program whatever slot it names.
         var reply = await LockedRequestAsync(SpikeMessages.ProgramFlowRequest(true, 0), ct).ConfigureAwait(false);
         var status = SpikeMessages.ParseStatus(reply);
         return status < 0 ? null : status == 0;
