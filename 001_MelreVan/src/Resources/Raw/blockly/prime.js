@@ -186,6 +186,7 @@ function replace(fill) {
   clearError();
   Blockly.Events.disable();
   try { ws.clear(); fill(); } finally { Blockly.Events.enable(); }
+  ws.clearUndo();
   sendProgram();
 }
 

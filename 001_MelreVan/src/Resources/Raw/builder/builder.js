@@ -4,7 +4,6 @@
 'use strict';
 
 const send = m => window.HybridWebView.SendRawMessage(JSON.stringify(m));
-window.onerror = msg => send({ type: 'jsError', message: String(msg) });
 
 const cv = document.getElementById('board');
 const g = cv.getContext('2d');
