@@ -5,14 +5,14 @@ using MelreVan.Core.Lessons;
 using MelreVan.Services;
 using MelreVan.Subscription;
 using MelreVan.Views;
+using Xunit;
 
 namespace MelreVan.App.Tests;
 
-/// <summary>The classroom against the Firebase stand-in (stubs/ClassroomServer), through ClassroomService
-/// and the classroom pages, with MELREVAN_FIREBASE_HOST pointing the app at it.</summary>
+/// <summary>The classroom against the Firebase stand-in (stubs/ClassroomServer), through the classroom
+/// pages and ClassroomService, with MELREVAN_FIREBASE_HOST pointing the app at it.</summary>
 public class ClassroomTests
 {
-    const string Offline = "تعذّر الاتصال. تحقق من الإنترنت وأعد المحاولة";
     static readonly FirebaseStandIn Server = Start();
     static readonly HttpClient Http = new();
     static ClassroomService Cls => ClassroomService.Instance;
@@ -27,38 +27,51 @@ public class ClassroomTests
     static string Url(string path) => $"http://127.0.0.1:{Server.Port}/{path}";
 
     /// <summary>Another device: signs in anonymously and writes its nodes, as ClassroomService does.</summary>
-    static async Task<string> OtherDeviceAsync(Func<string, IEnumerable<(string path, object value)>> writes)
+    static async Task OtherDeviceAsync(Func<string, (string path, object value)[]> writes)
     {
         var signUp = await Http.PostAsJsonAsync(Url("identitytoolkit.googleapis.com/v1/accounts:signUp?key=k"), new { returnSecureToken = true });
         var uid = (await signUp.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("localId").GetString()!;
         foreach (var (path, value) in writes(uid))
             (await Http.PutAsJsonAsync(Url(path + ".json"), value)).EnsureSuccessStatusCode();
-        return uid;
+    }
+
+    /// <summary>The screen once it shows <paramref name="text"/> (pages load from the server after they appear).</summary>
+    static async Task<string> ScreenWith(string text)
+    {
+        for (int i = 0; i < 50 && !(await TestApp.Screen()).Contains(text); i++) await Task.Delay(100);
+        return await TestApp.Screen();
     }
 
     [Fact]
     public async Task Student_joins_by_code_takes_back_their_place_shows_on_the_board_and_leaves()
     {
         var lesson = LessonCatalog.All[^1];
-        // The teacher's device made the class; the student's earlier device left a place there.
-        await OtherDeviceAsync(t => new[] { ("classrooms/KLM234/info", (object)new { name = "الصف الخامس", teacherUid = t }) });
-        await OtherDeviceAsync(old => new[]
-        {
-            ($"classrooms/KLM234/members/{old}", (object)new { name = "سارة علي", joinedAt = 1 }),
+        // The teacher's device made the class; the student's earlier device left a place in it.
+        await OtherDeviceAsync(t => [("classrooms/KLM234/info", new { name = "الصف الخامس", teacherUid = t })]);
+        await OtherDeviceAsync(old =>
+        [
+            ($"classrooms/KLM234/members/{old}", new { name = "سارة علي", joinedAt = 1 }),
             ($"classrooms/KLM234/progress/{old}", new { name = "سارة علي", done = "l:" + lesson.Id }),
-        });
+        ]);
 
-        Assert.Equal(ClassroomService.JoinResult.NameTaken, (await Cls.JoinClassAsync("klm-234", "سارة  علي")).result);
-        Assert.Equal(ClassroomService.JoinResult.Joined, (await Cls.JoinClassAsync("klm-234", "سارة  علي", reclaim: true)).result);
+        await TestApp.Open("class");
+        await TestApp.Tap("كود الفصل");
+        await TestApp.Type("klm-234");
+        await TestApp.Tap("اسمك");
+        await TestApp.Type("سارة  علي");
+        await TestApp.Tap("انضمام");
+        await TestApp.Tap("نعم، هذا أنا");   // "is this you?"
+        Assert.Contains("عدت إلى مكانك في «الصف الخامس» مع تقدّمك", await TestApp.Screen());
         Assert.True(StudioPage.IsDone(lesson));
 
-        // TODO board page
-        var me = Assert.Single((await Cls.LoadClassAsync("KLM234"))!.Students);
-        Assert.Equal((await Cls.MyUidAsync(), "سارة علي", ProgressService.Snapshot().Points), (me.Uid, me.Name, me.Points));
-        Assert.True(me.JoinedAt > 0 && me.UpdatedAt > 0);
+        await TestApp.Tap("ترتيب الفصل");
+        var s = ProgressService.Snapshot();
+        Assert.Contains($"سارة علي (أنت)\n{s.Level.Name} · {s.Earned.Count} جائزة\n{s.Points}", await ScreenWith("(أنت)"));
 
-        await Cls.LeaveClassAsync();
-        Assert.Null(Cls.JoinedCode);
+        await TestApp.Back();
+        await TestApp.Tap("مغادرة الفصل");
+        await TestApp.Tap("مغادرة");
+        Assert.Contains("غادرت الفصل", await TestApp.Screen());
         Assert.Empty((await Cls.LoadClassAsync("KLM234"))!.Students);
     }
 
@@ -69,20 +82,28 @@ public class ClassroomTests
         Preferences.Default.Set("class_teacher", "ACT1VE");
         try
         {
-            var (ok, _, code) = await Cls.CreateClassAsync("الصف السادس");
-            Assert.True(ok);
-            Assert.Contains(Cls.MyClasses, c => c.Code == code);
-            Assert.Equal(ClassroomService.JoinResult.Joined, (await Cls.JoinClassAsync(code!, "عمر")).result);
+            await TestApp.Open("class");
+            await TestApp.Tap("اسم الفصل الجديد");
+            await TestApp.Type("الصف السادس");
+            await TestApp.Tap("إنشاء فصل");
+            var code = Assert.Single(Cls.MyClasses).Code;
+            Assert.Contains($"كوده {code}", await TestApp.Screen());
 
-            // TODO dashboard page
-            var student = Assert.Single((await Cls.LoadClassAsync(code!))!.Students);
-            Assert.Equal("عمر", student.Name);
+            await OtherDeviceAsync(uid =>
+            [
+                ($"classrooms/{code}/members/{uid}", new { name = "عمر", joinedAt = new Dictionary<string, string> { [".sv"] = "timestamp" } }),
+                ($"classrooms/{code}/progress/{uid}", new { name = "عمر", points = 30, lessons = 3, level = "بنّاء", updatedAt = new Dictionary<string, string> { [".sv"] = "timestamp" } }),
+            ]);
+            (ClassDashboardPage.Code, ClassDashboardPage.Title0) = (code, "الصف السادس");   // as the class row's button does
+            await TestApp.Open("classdash");
+            Assert.Contains("عمر\nبنّاء · 0 جائزة · نشِط الآن\n30", await ScreenWith("عمر"));
 
-            Assert.True(await Cls.RemoveStudentAsync(code!, student.Uid));
-            Assert.False(await Cls.StillMemberAsync());
-            Assert.False(Cls.ClassWasDeleted);
-            Assert.True(await Cls.DeleteClassAsync(code!));
-            Assert.Null(await Cls.LoadClassAsync(code!));
+            await TestApp.Tap("إخراج من الفصل");
+            await TestApp.Tap("إخراج");
+            Assert.Contains("لا يوجد طلاب بعد", await ScreenWith("لا يوجد طلاب بعد"));
+            await TestApp.Tap("حذف الفصل");
+            await TestApp.Tap("حذف نهائي");
+            Assert.Null(await Cls.LoadClassAsync(code));
             Assert.Empty(Cls.MyClasses);
         }
         finally { Cls.SignOutTeacher(); }
@@ -91,9 +112,15 @@ public class ClassroomTests
     [Fact]
     public async Task Teacher_activation_and_a_promo_code_are_refused()
     {
-        Assert.Equal((false, Offline), await Cls.ActivateTeacherAsync("TEACH1"));
+        const string offline = "تعذّر الاتصال. تحقق من الإنترنت وأعد المحاولة";
+        await TestApp.Open("class");
+        await TestApp.Tap("كود المعلّم");
+        await TestApp.Type("TEACH1");
+        await TestApp.Tap("تفعيل حساب المعلّم");
+        Assert.Contains(offline, await TestApp.Screen());
         Assert.False(Cls.IsTeacher);
-        Assert.Equal((false, Offline), await SubscriptionService.Instance.ApplyPromoCodeAsync("PROMO1"));
+
+        Assert.Equal((false, offline), await SubscriptionService.Instance.ApplyPromoCodeAsync("PROMO1"));
         Assert.False(SubscriptionService.Instance.Current.IsActive);
     }
 }
