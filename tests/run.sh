@@ -3,3 +3,4 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet test MelreVan.slnx
+node --test tests/web/
