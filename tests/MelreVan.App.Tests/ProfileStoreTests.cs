@@ -1,24 +1,27 @@
-using Xunit;
 using MelreVan.Remote.Models;
 using MelreVan.Remote.Services;
+using MelreVan.Remote.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace MelreVan.App.Tests;
 
 public class ProfileStoreTests
 {
     [Fact]
-    public async Task Profile_survives_a_save_and_a_new_load()
+    public async Task Port_setup_and_controls_survive_a_save_and_a_new_load()
     {
-        var store = new ProfileStore();
-        store.Load();
-        store.Current.MaxVelocity = 720;
-        var port = store.Current.GetPort(SpikePort.C);
-        (port.Role, port.Reversed, port.Label) = (MotorRole.Action, true, "ذراع");
+        // The app's own store and port setup, as the remote pages get them.
+        var store = TestApp.Services.GetRequiredService<ProfileStore>();
+        var setup = TestApp.Services.GetRequiredService<PortSetupViewModel>();
+        setup.Reload();
+        var row = setup.Ports.Single(p => p.PortName == "C");
+        (row.RoleIndex, row.Reversed, row.Label) = ((int)MotorRole.Action, true, "ذراع");
+        setup.MaxVelocity = 720;
         var arrow = store.Current.GetArrow(ArrowKey.Left);
         (arrow.Move, arrow.TurnRatePercent) = (DriveMove.ArcLeft, 25);
         var button = store.Current.GetButton(FaceButton.Circle);
         (button.Port, button.Mode, button.Amount, button.Configured) = (SpikePort.C, RunMode.Seconds, 2.5, true);
-        await store.SaveAsync();
+        await setup.SaveCommand.ExecuteAsync(null);
 
         var reloaded = new ProfileStore();
         reloaded.Load();
