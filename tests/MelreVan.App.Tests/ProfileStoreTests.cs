@@ -13,15 +13,19 @@ public class ProfileStoreTests
         // The app's own store and port setup, as the remote pages get them.
         var store = TestApp.Services.GetRequiredService<ProfileStore>();
         var setup = TestApp.Services.GetRequiredService<PortSetupViewModel>();
-        setup.Reload();
-        var row = setup.Ports.Single(p => p.PortName == "C");
-        (row.RoleIndex, row.Reversed, row.Label) = ((int)MotorRole.Action, true, "ذراع");
-        setup.MaxVelocity = 720;
-        var arrow = store.Current.GetArrow(ArrowKey.Left);
-        (arrow.Move, arrow.TurnRatePercent) = (DriveMove.ArcLeft, 25);
-        var button = store.Current.GetButton(FaceButton.Circle);
-        (button.Port, button.Mode, button.Amount, button.Configured) = (SpikePort.C, RunMode.Seconds, 2.5, true);
-        await setup.SaveCommand.ExecuteAsync(null);
+        // On the UI thread, as the port page would (its controls may be bound to this view model).
+        await TestApp.OnUi(async () =>
+        {
+            setup.Reload();
+            var row = setup.Ports.Single(p => p.PortName == "C");
+            (row.RoleIndex, row.Reversed, row.Label) = ((int)MotorRole.Action, true, "ذراع");
+            setup.MaxVelocity = 720;
+            var arrow = store.Current.GetArrow(ArrowKey.Left);
+            (arrow.Move, arrow.TurnRatePercent) = (DriveMove.ArcLeft, 25);
+            var button = store.Current.GetButton(FaceButton.Circle);
+            (button.Port, button.Mode, button.Amount, button.Configured) = (SpikePort.C, RunMode.Seconds, 2.5, true);
+            await setup.SaveCommand.ExecuteAsync(null);
+        });
 
         var reloaded = new ProfileStore();
         reloaded.Load();
