@@ -15,9 +15,7 @@ public class LessonTests
         var web = await WebPage.Of(await TestApp.OnUi(() => TestApp.Host.CurrentPage));
         await web.Send($$"""{"type":"program","workspace":{},"program":{{lesson.Solution.ToJson()}}}""");
         await TestApp.Tap("تشغيل");
-        for (var i = 0; i < 100 && !(await TestApp.Screen()).Contains("الدرس التالي"); i++)
-            await Task.Delay(200);
-        return await TestApp.Screen();
+        return await TestApp.ScreenWhen(s => s.Contains("الدرس التالي"));
     }
 
     [Fact]

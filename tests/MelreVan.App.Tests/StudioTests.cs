@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using MelreVan.Core;
 
 namespace MelreVan.App.Tests;
@@ -14,12 +15,16 @@ public class StudioTests
               {"id":"m","op":"move_move","fields":{"DIRECTION":"forward","UNIT":"cm"},
                "inputs":{"VALUE":{"id":"n","op":"math_number","fields":{"NUM":"20"}}}}]}]}}
             """);
+        if ((await TestApp.Screen()).Contains("[الساحة]")) await TestApp.Tap("الساحة");
+        var before = Motors(await TestApp.Screen());
+        Assert.NotEmpty(before);
         await TestApp.Tap("تشغيل");
-        await Task.Delay(1000);
-        var screen = await TestApp.Screen();
-        // The drive motors' readouts have turned.
-        Assert.Matches(@"موتور \S+\n\W*[1-9]\d*°", screen);
+        // The motors' readouts turn.
+        Assert.NotEqual(before, Motors(await TestApp.ScreenWhen(s => Motors(s) != before)));
     }
+
+    static string Motors(string screen)
+        => string.Join(",", Regex.Matches(screen, @"موتور \S+\n\W*(-?\d+)°").Select(m => m.Groups[1].Value));
 
     [Fact]
     public async Task A_sample_chosen_from_examples_is_sent_to_the_editor()

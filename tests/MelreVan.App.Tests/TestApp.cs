@@ -74,6 +74,20 @@ public static class TestApp
     /// <summary>The current screen as text (see AppHost.Screen).</summary>
     public static Task<string> Screen() => OnUi(() => Host.Screen());
 
+    /// <summary>The screen once it <paramref name="shows"/> what the app is still working towards
+    /// (a running program, a simulated robot); as it is after <paramref name="seconds"/> otherwise.</summary>
+    public static async Task<string> ScreenWhen(Func<string, bool> shows, double seconds = 20)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        var screen = await Screen();
+        while (!shows(screen) && DateTime.UtcNow < end)
+        {
+            await Task.Delay(100);
+            screen = await Screen();
+        }
+        return screen;
+    }
+
     /// <summary>Taps what shows <paramref name="text"/>, then lets the app run (at most
     /// <paramref name="settle"/> seconds: a passing notice need not be waited out).</summary>
     public static async Task Tap(string text, double settle = 10)
