@@ -1,4 +1,3 @@
-using System.Globalization;
 using MelreVan.Core.Blocks;
 
 namespace MelreVan.Core.Runtime;
@@ -357,9 +356,7 @@ public sealed class Interpreter
 
     /// <summary>Numbers and numeric text are kept as double.</summary>
     private static object Store(object? v)
-        => v is string s && s.Trim().Length > 0
-           && double.TryParse(s.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d
-            : v is string or bool ? v : V.Num(v);
+        => v is string s && V.TryNum(s, out var d) ? d : v is string or bool ? v : V.Num(v);
 
     private sealed class Thread(Node hat)
     {

@@ -73,7 +73,7 @@ internal static class V
     /// <summary>
     /// Surrounding spaces are ignored, so " 5 " reads as 5.
     /// </summary>
-    private static bool TryNum(string s, out double d)
+    internal static bool TryNum(string s, out double d)
         => double.TryParse(s.Trim(), NumberStyles.Float, Inv, out d) && s.Trim().Length > 0;
 }
 
