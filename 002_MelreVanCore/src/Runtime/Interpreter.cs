@@ -21,7 +21,7 @@ public sealed class Interpreter
     public ProgramError? Error { get; private set; }
     public IReadOnlyDictionary<string, object> Variables => _vars;
     /// <summary>Seconds since the program started or the timer was last reset.</summary>
-    public double Timer { get; private set; }
+    public double Timer => _engine.Time - _timerZero;
     /// <summary>Ids of the blocks the live threads are at.</summary>
     public IReadOnlyList<string> ActiveBlockIds
         => _threads.Where(t => !t.Done && t.Current?.Id != null).Select(t => t.Current!.Id!).ToList();
@@ -41,7 +41,6 @@ public sealed class Interpreter
         _threads.Clear();
         _vars.Clear();
         Error = null;
-        Timer = 0;
         _timerZero = _engine.Time;
         _engine.Drive.ResetSettings();
         (_left, _right) = (Hub.LeftButton, Hub.RightButton);
@@ -60,7 +59,6 @@ public sealed class Interpreter
     public void Tick()
     {
         if (!IsRunning) return;
-        Timer = _engine.Time - _timerZero;
         Thread? t = null;
         try
         {
@@ -247,7 +245,6 @@ public sealed class Interpreter
                 break;
             case "sensor_reset_timer":
                 _timerZero = _engine.Time;
-                Timer = 0;
                 break;
 
             case "data_set":
@@ -324,7 +321,7 @@ public sealed class Interpreter
         "operator_gt" => V.Compare(Arg(n, "OPERAND1"), Arg(n, "OPERAND2")) > 0,
         "operator_equals" => V.Compare(Arg(n, "OPERAND1"), Arg(n, "OPERAND2")) == 0,
         "operator_or" => Bool(n, "OPERAND1") || Bool(n, "OPERAND2"),
-        "sensor_timer" => _engine.Time - _timerZero,
+        "sensor_timer" => Timer,
         "hub_angle" => Word(n, "AXIS") switch
         {
             "pitch" => Hub.Imu.Pitch,
