@@ -42,7 +42,7 @@ internal static class Font5x5
     public static List<bool[]> Columns(string text)
     {
         var cols = new List<bool[]>();
-        foreach (char c in text ?? "")
+        foreach (char c in text)
         {
             if (cols.Count > 0) cols.Add(new bool[5]);
             var rows = (Glyphs.TryGetValue(char.ToUpperInvariant(c), out var g) ? g : Fallback).Split(' ');

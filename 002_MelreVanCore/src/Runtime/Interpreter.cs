@@ -24,7 +24,7 @@ public sealed class Interpreter
     public double Timer => _engine.Time - _timerZero;
     /// <summary>Ids of the blocks the live threads are at.</summary>
     public IReadOnlyList<string> ActiveBlockIds
-        => _threads.Where(t => !t.Done && t.Current?.Id != null).Select(t => t.Current!.Id!).ToList();
+        => _threads.Where(t => t.Current?.Id != null).Select(t => t.Current!.Id!).ToList();
     public event Action<ProgramError>? ErrorRaised;
 
     private PrimeHub Hub => _engine.Hub;
@@ -78,7 +78,7 @@ public sealed class Interpreter
         }
         _threads.RemoveAll(x => x.Done);
         // A program with button scripts keeps waiting for presses until it is stopped.
-        if (IsRunning && _threads.Count == 0 && !Program.Scripts.Any(s => s.Op == "event_button")) Stop();
+        if (_threads.Count == 0 && !Program.Scripts.Any(s => s.Op == "event_button")) Stop();
     }
 
     private void Fail(ProgramError error)
