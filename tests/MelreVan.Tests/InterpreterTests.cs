@@ -57,12 +57,13 @@ public class InterpreterTests
     }
 
     [Fact]
-    public void Blocking_move_is_released_by_a_stop_from_another_script()
+    public void Blocking_move_is_released_by_a_later_command_from_another_script()
     {
         var engine = Run(Program(
             Start(Op("move_move", ("DIRECTION", "forward"), ("UNIT", "cm"), ("VALUE", 100)),
                   Op("data_set", ("VAR", "t"), ("VALUE", Op("sensor_timer")))),
-            Start(Op("control_wait", ("SECONDS", 0.5)), Op("move_stop"))), 5);
+            Start(Op("control_wait", ("SECONDS", 0.5)),
+                  Op("move_move", ("DIRECTION", "forward"), ("UNIT", "seconds"), ("VALUE", 0.2)))), 5);
 
         Assert.False(engine.Interpreter.IsRunning);
         Assert.InRange((double)engine.Interpreter.Variables["t"], 0.5, 0.53);
