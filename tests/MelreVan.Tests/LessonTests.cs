@@ -65,9 +65,8 @@ public class LessonTests
         Assert.True(engine.Interpreter.IsRunning);
         Assert.Equal(0, engine.World!.Body.TravelledCm);
 
+        // Held for longer than the move takes: a press starts the script once.
         engine.Hub.RightButton = true;
-        engine.RunFor(0.05);
-        engine.Hub.RightButton = false;
         engine.RunFor(3);
         Assert.True(engine.Interpreter.IsRunning);
         Assert.InRange(engine.World.Body.TravelledCm, 14, 16);
