@@ -25,7 +25,6 @@ public static class LessonRunner
         var config = robot.Config;
         config.Drivable = robot.Check.CanDrive;
         engine.World = new PrimeWorld(arena, config);
-        engine.World.UpdateSensors(engine.Hub);
         engine.Drive.DefaultLeft = config.LeftWheel;
         engine.Drive.DefaultRight = config.RightWheel;
         return engine;
