@@ -35,13 +35,6 @@ public class ClassroomTests
             (await Http.PutAsJsonAsync(Url(path + ".json"), value)).EnsureSuccessStatusCode();
     }
 
-    /// <summary>The screen once it shows <paramref name="text"/> (pages load from the server after they appear).</summary>
-    static async Task<string> ScreenWith(string text)
-    {
-        for (int i = 0; i < 50 && !(await TestApp.Screen()).Contains(text); i++) await Task.Delay(100);
-        return await TestApp.Screen();
-    }
-
     [Fact]
     public async Task Student_joins_by_code_takes_back_their_place_shows_on_the_board_and_leaves()
     {
@@ -66,7 +59,7 @@ public class ClassroomTests
 
         await TestApp.Tap("ترتيب الفصل");
         var s = ProgressService.Snapshot();
-        Assert.Contains($"سارة علي (أنت)\n{s.Level.Name} · {s.Earned.Count} جائزة\n{s.Points}", await ScreenWith("(أنت)"));
+        Assert.Contains($"سارة علي (أنت)\n{s.Level.Name} · {s.Earned.Count} جائزة\n{s.Points}", await TestApp.ScreenWhen(screen => screen.Contains("(أنت)")));
 
         await TestApp.Back();
         await TestApp.Tap("مغادرة الفصل");
@@ -96,11 +89,11 @@ public class ClassroomTests
             ]);
             (ClassDashboardPage.Code, ClassDashboardPage.Title0) = (code, "الصف السادس");   // as the class row's button does
             await TestApp.Open("classdash");
-            Assert.Contains("عمر\nبنّاء · 0 جائزة · نشِط الآن\n30", await ScreenWith("عمر"));
+            Assert.Contains("عمر\nبنّاء · 0 جائزة · نشِط الآن\n30", await TestApp.ScreenWhen(screen => screen.Contains("عمر")));
 
             await TestApp.Tap("إخراج من الفصل");
             await TestApp.Tap("إخراج");
-            Assert.Contains("لا يوجد طلاب بعد", await ScreenWith("لا يوجد طلاب بعد"));
+            Assert.Contains("لا يوجد طلاب بعد", await TestApp.ScreenWhen(screen => screen.Contains("لا يوجد طلاب بعد")));
             await TestApp.Tap("حذف الفصل");
             await TestApp.Tap("حذف نهائي");
             Assert.Null(await Cls.LoadClassAsync(code));
