@@ -1,30 +1,19 @@
 using System.Net.Http.Json;
 using System.Text.Json;
-using ClassroomServer;
 using MelreVan.Core.Lessons;
 using MelreVan.Services;
-using MelreVan.Subscription;
 using MelreVan.Views;
-using Xunit;
 
 namespace MelreVan.App.Tests;
 
-/// <summary>The classroom against the Firebase stand-in (stubs/ClassroomServer), through the classroom
-/// pages and ClassroomService, with MELREVAN_FIREBASE_HOST pointing the app at it.</summary>
+/// <summary>The classroom against the Firebase stand-in (TestApp.Firebase), through the classroom
+/// pages and ClassroomService.</summary>
 public class ClassroomTests
 {
-    static readonly FirebaseStandIn Server = Start();
     static readonly HttpClient Http = new();
     static ClassroomService Cls => ClassroomService.Instance;
 
-    static FirebaseStandIn Start()
-    {
-        var server = FirebaseStandIn.Start();
-        Environment.SetEnvironmentVariable("MELREVAN_FIREBASE_HOST", "127.0.0.1:" + server.Port);
-        return server;
-    }
-
-    static string Url(string path) => $"http://127.0.0.1:{Server.Port}/{path}";
+    static string Url(string path) => $"http://127.0.0.1:{TestApp.Firebase.Port}/{path}";
 
     /// <summary>Another device: signs in anonymously and writes its nodes, as ClassroomService does.</summary>
     static async Task OtherDeviceAsync(Func<string, (string path, object value)[]> writes)
@@ -103,17 +92,13 @@ public class ClassroomTests
     }
 
     [Fact]
-    public async Task Teacher_activation_and_a_promo_code_are_refused()
+    public async Task Teacher_activation_is_refused()
     {
-        const string offline = "تعذّر الاتصال. تحقق من الإنترنت وأعد المحاولة";
         await TestApp.Open("class");
         await TestApp.Tap("كود المعلّم");
         await TestApp.Type("TEACH1");
         await TestApp.Tap("تفعيل حساب المعلّم");
-        Assert.Contains(offline, await TestApp.Screen());
+        Assert.Contains("تعذّر الاتصال. تحقق من الإنترنت وأعد المحاولة", await TestApp.Screen());
         Assert.False(Cls.IsTeacher);
-
-        Assert.Equal((false, offline), await SubscriptionService.Instance.ApplyPromoCodeAsync("PROMO1"));
-        Assert.False(SubscriptionService.Instance.Current.IsActive);
     }
 }

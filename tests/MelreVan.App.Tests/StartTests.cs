@@ -32,7 +32,7 @@ public class StartTests
         var screen = await TestApp.Screen();
         Assert.StartsWith("== PromoCodePage", screen);
         Assert.Contains("<4MY-TEST-0000>", screen);
-        Assert.Matches("الكود غير صحيح|تعذّر الاتصال|لم يُجهَّز|تم استخدام|حدث خطأ", screen);
+        Assert.Contains("تعذّر الاتصال. تحقق من الإنترنت وأعد المحاولة", screen);   // the stand-in drops promo_codes/
         Assert.False(SubscriptionService.Instance.Current.IsActive);
     }
 

@@ -1,4 +1,5 @@
 global using Xunit;
+using ClassroomServer;
 using MelreVan.Host;
 
 // Every test shares the one app of this process: they run one after another.
@@ -13,6 +14,17 @@ namespace MelreVan.App.Tests;
 /// </summary>
 public static class TestApp
 {
+    /// <summary>The Firebase stand-in (stubs/ClassroomServer) that MELREVAN_FIREBASE_HOST points the
+    /// app at, so that no test reaches the cloud.</summary>
+    public static FirebaseStandIn Firebase { get; } = StartFirebase();
+
+    static FirebaseStandIn StartFirebase()
+    {
+        var server = FirebaseStandIn.Start();
+        Environment.SetEnvironmentVariable("MELREVAN_FIREBASE_HOST", "127.0.0.1:" + server.Port);
+        return server;
+    }
+
     static readonly Lazy<Task<AppHost>> Started = new(StartAsync);
     static readonly List<Exception> Errors = [];
 
