@@ -63,25 +63,16 @@ static class Essentials
             lock (_values)
             {
                 if (value is null) _values.Remove(Key(key, sharedName));
-                else _values[Key(key, sharedName)] = value switch
-                {
-                    DateTime d => d.ToString("O", CultureInfo.InvariantCulture),
-                    DateTimeOffset d => d.ToString("O", CultureInfo.InvariantCulture),
-                    _ => Convert.ToString(value, CultureInfo.InvariantCulture)!,
-                };
+                else _values[Key(key, sharedName)] = Convert.ToString(value, CultureInfo.InvariantCulture)!;
                 Save();
             }
         }
 
         public T Get<T>(string key, T defaultValue, string? sharedName = null)
         {
-            string? s;
             lock (_values)
-                if (!_values.TryGetValue(Key(key, sharedName), out s)) return defaultValue;
-            object v = typeof(T) == typeof(DateTime) ? DateTime.Parse(s, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind)
-                     : typeof(T) == typeof(DateTimeOffset) ? DateTimeOffset.Parse(s, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind)
-                     : Convert.ChangeType(s, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T), CultureInfo.InvariantCulture);
-            return (T)v;
+                return _values.TryGetValue(Key(key, sharedName), out var s)
+                    ? (T)Convert.ChangeType(s, typeof(T), CultureInfo.InvariantCulture) : defaultValue;
         }
 
         void Save() => File.WriteAllText(_file, JsonSerializer.Serialize(_values));
