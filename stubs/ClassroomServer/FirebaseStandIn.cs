@@ -5,8 +5,6 @@
 //    securetoken.googleapis.com/v1/token refreshes them.
 // Licence checks are refused: requests for promo_codes/, subscriptions/, teacher_codes/ and the root are
 // dropped (connection closed, no HTTP answer), so the app behaves there exactly as when offline.
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
 
@@ -20,11 +18,11 @@ public sealed class FirebaseStandIn
     readonly JsonObject _tree = new();
     readonly Dictionary<string, string> _refreshTokens = new(); // refresh token → uid
 
-    public int Port { get; }
+    /// <summary>The port it serves on (the one the system gave, when started on port 0).</summary>
+    public int Port => new Uri(_app.Urls.Single()).Port;
 
     FirebaseStandIn(int port)
     {
-        Port = port;
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
         _app = builder.Build();
@@ -35,19 +33,10 @@ public sealed class FirebaseStandIn
     /// <summary>Starts serving on 127.0.0.1:port (0 = a free port).</summary>
     public static FirebaseStandIn Start(int port = 0)
     {
-        if (port == 0)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-        }
         var server = new FirebaseStandIn(port);
         server._app.StartAsync().GetAwaiter().GetResult();
         return server;
     }
-
-    public void Stop() => _app.StopAsync().GetAwaiter().GetResult();
 
     async Task Handle(HttpContext ctx)
     {
