@@ -20,7 +20,7 @@ while (Console.ReadLine() is { } line)
         "back" => await Back(),
         _ => false,
     });
-    if (!done) Console.WriteLine(cmd is "tap" or "type" or "back" ? $"nothing to {cmd}: {arg}" : "commands: tap TEXT | type TEXT | back | quit");
+    if (!done) Console.WriteLine(cmd is "tap" or "type" ? $"nothing to {cmd}: {arg}" : "commands: tap TEXT | type TEXT | back | quit");
     await Settle();
     Console.WriteLine(await host.Ui.Run(() => Task.FromResult(host.Screen())));
 }
