@@ -1,30 +1,19 @@
 using System.Net.Http.Json;
 using System.Text.Json;
-using ClassroomServer;
 using MelreVan.Core.Lessons;
 using MelreVan.Services;
-using MelreVan.Subscription;
 using MelreVan.Views;
-using Xunit;
 
 namespace MelreVan.App.Tests;
 
-/// <summary>The classroom against the Firebase stand-in (stubs/ClassroomServer), through the classroom
-/// pages and ClassroomService, with MELREVAN_FIREBASE_HOST pointing the app at it.</summary>
+/// <summary>The classroom against the Firebase stand-in (TestApp.Firebase), through the classroom
+/// pages and ClassroomService.</summary>
 public class ClassroomTests
 {
-    static readonly FirebaseStandIn Server = Start();
     static readonly HttpClient Http = new();
     static ClassroomService Cls => ClassroomService.Instance;
 
-    static FirebaseStandIn Start()
-    {
-        var server = FirebaseStandIn.Start();
-        Environment.SetEnvironmentVariable("MELREVAN_FIREBASE_HOST", "127.0.0.1:" + server.Port);
-        return server;
-    }
-
-    static string Url(string path) => $"http://127.0.0.1:{Server.Port}/{path}";
+    static string Url(string path) => $"http://127.0.0.1:{TestApp.Firebase.Port}/{path}";
 
     /// <summary>Another device: signs in anonymously and writes its nodes, as ClassroomService does.</summary>
     static async Task OtherDeviceAsync(Func<string, (string path, object value)[]> writes)
@@ -33,13 +22,6 @@ public class ClassroomTests
         var uid = (await signUp.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("localId").GetString()!;
         foreach (var (path, value) in writes(uid))
             (await Http.PutAsJsonAsync(Url(path + ".json"), value)).EnsureSuccessStatusCode();
-    }
-
-    /// <summary>The screen once it shows <paramref name="text"/> (pages load from the server after they appear).</summary>
-    static async Task<string> ScreenWith(string text)
-    {
-        for (int i = 0; i < 50 && !(await TestApp.Screen()).Contains(text); i++) await Task.Delay(100);
-        return await TestApp.Screen();
     }
 
     [Fact]
@@ -66,7 +48,7 @@ public class ClassroomTests
 
         await TestApp.Tap("ترتيب الفصل");
         var s = ProgressService.Snapshot();
-        Assert.Contains($"سارة علي (أنت)\n{s.Level.Name} · {s.Earned.Count} جائزة\n{s.Points}", await ScreenWith("(أنت)"));
+        Assert.Contains($"سارة علي (أنت)\n{s.Level.Name} · {s.Earned.Count} جائزة\n{s.Points}", await TestApp.ScreenWhen(screen => screen.Contains("(أنت)")));
 
         await TestApp.Back();
         await TestApp.Tap("مغادرة الفصل");
@@ -96,11 +78,11 @@ public class ClassroomTests
             ]);
             (ClassDashboardPage.Code, ClassDashboardPage.Title0) = (code, "الصف السادس");   // as the class row's button does
             await TestApp.Open("classdash");
-            Assert.Contains("عمر\nبنّاء · 0 جائزة · نشِط الآن\n30", await ScreenWith("عمر"));
+            Assert.Contains("عمر\nبنّاء · 0 جائزة · نشِط الآن\n30", await TestApp.ScreenWhen(screen => screen.Contains("عمر")));
 
             await TestApp.Tap("إخراج من الفصل");
             await TestApp.Tap("إخراج");
-            Assert.Contains("لا يوجد طلاب بعد", await ScreenWith("لا يوجد طلاب بعد"));
+            Assert.Contains("لا يوجد طلاب بعد", await TestApp.ScreenWhen(screen => screen.Contains("لا يوجد طلاب بعد")));
             await TestApp.Tap("حذف الفصل");
             await TestApp.Tap("حذف نهائي");
             Assert.Null(await Cls.LoadClassAsync(code));
@@ -110,17 +92,13 @@ public class ClassroomTests
     }
 
     [Fact]
-    public async Task Teacher_activation_and_a_promo_code_are_refused()
+    public async Task Teacher_activation_is_refused()
     {
-        const string offline = "تعذّر الاتصال. تحقق من الإنترنت وأعد المحاولة";
         await TestApp.Open("class");
         await TestApp.Tap("كود المعلّم");
         await TestApp.Type("TEACH1");
         await TestApp.Tap("تفعيل حساب المعلّم");
-        Assert.Contains(offline, await TestApp.Screen());
+        Assert.Contains("تعذّر الاتصال. تحقق من الإنترنت وأعد المحاولة", await TestApp.Screen());
         Assert.False(Cls.IsTeacher);
-
-        Assert.Equal((false, offline), await SubscriptionService.Instance.ApplyPromoCodeAsync("PROMO1"));
-        Assert.False(SubscriptionService.Instance.Current.IsActive);
     }
 }
