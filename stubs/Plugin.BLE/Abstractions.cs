@@ -3,23 +3,14 @@ using Plugin.BLE.Abstractions.Contracts;
 
 namespace Plugin.BLE.Abstractions
 {
-    public enum DeviceState { Disconnected, Connecting, Connected, Limited }
+    public enum DeviceState { Disconnected, Connected }
 
-    public enum CharacteristicWriteType { Default, WithResponse, WithoutResponse }
+    public enum CharacteristicWriteType { WithResponse, WithoutResponse }
 
     [Flags]
-    public enum CharacteristicPropertyType
-    {
-        Broadcast = 1, Read = 2, WriteWithoutResponse = 4, Write = 8, Notify = 16, Indicate = 32,
-    }
+    public enum CharacteristicPropertyType { WriteWithoutResponse = 4, Write = 8 }
 
-    public enum AdvertisementRecordType
-    {
-        UuidsIncomple16Bit = 0x02, UuidsComplete16Bit = 0x03,
-        UuidsIncomplete128Bit = 0x06, UuidsComplete128Bit = 0x07,
-        ShortLocalName = 0x08, CompleteLocalName = 0x09,
-        ServiceData = 0x16, ManufacturerSpecificData = 0xFF,
-    }
+    public enum AdvertisementRecordType { UuidsIncomple16Bit = 0x02, UuidsComplete16Bit = 0x03 }
 
     public class AdvertisementRecord(AdvertisementRecordType type, byte[] data)
     {
@@ -27,9 +18,8 @@ namespace Plugin.BLE.Abstractions
         public byte[] Data { get; } = data;
     }
 
-    public readonly struct ConnectParameters(bool autoConnect = false, bool forceBleTransport = false)
+    public readonly struct ConnectParameters(bool forceBleTransport = false)
     {
-        public bool AutoConnect { get; } = autoConnect;
         public bool ForceBleTransport { get; } = forceBleTransport;
     }
 }
@@ -39,11 +29,6 @@ namespace Plugin.BLE.Abstractions.EventArgs
     public class DeviceEventArgs : System.EventArgs
     {
         public IDevice? Device { get; set; }
-    }
-
-    public class DeviceErrorEventArgs : DeviceEventArgs
-    {
-        public string? ErrorMessage { get; set; }
     }
 
     public class CharacteristicUpdatedEventArgs(ICharacteristic characteristic) : System.EventArgs

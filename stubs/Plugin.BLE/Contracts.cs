@@ -2,23 +2,19 @@
 // so nothing implements a device, service or characteristic.
 namespace Plugin.BLE.Abstractions.Contracts;
 
-public enum BluetoothState { Unknown, Unavailable, Unauthorized, TurningOn, On, TurningOff, Off }
+public enum BluetoothState { Unavailable, On }
 
 public interface IBluetoothLE
 {
     BluetoothState State { get; }
-    bool IsAvailable { get; }
-    bool IsOn { get; }
     IAdapter Adapter { get; }
 }
 
 public interface IAdapter
 {
-    event EventHandler<EventArgs.DeviceEventArgs>? DeviceAdvertised;
     event EventHandler<EventArgs.DeviceEventArgs>? DeviceDiscovered;
     event EventHandler<EventArgs.DeviceEventArgs>? DeviceDisconnected;
-    event EventHandler<EventArgs.DeviceErrorEventArgs>? DeviceConnectionLost;
-    event EventHandler? ScanTimeoutElapsed;
+    event EventHandler<EventArgs.DeviceEventArgs>? DeviceConnectionLost;
     bool IsScanning { get; }
     int ScanTimeout { get; set; }
     Task StartScanningForDevicesAsync(Guid[]? serviceUuids = null, Func<IDevice, bool>? deviceFilter = null,

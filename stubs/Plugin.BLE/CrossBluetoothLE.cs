@@ -13,18 +13,14 @@ public static class CrossBluetoothLE
     private sealed class NoBluetooth : IBluetoothLE
     {
         public BluetoothState State => BluetoothState.Unavailable;
-        public bool IsAvailable => false;
-        public bool IsOn => false;
         public IAdapter Adapter { get; } = new NoAdapter();
     }
 
     private sealed class NoAdapter : IAdapter
     {
-        public event EventHandler<DeviceEventArgs>? DeviceAdvertised { add { } remove { } }
         public event EventHandler<DeviceEventArgs>? DeviceDiscovered { add { } remove { } }
         public event EventHandler<DeviceEventArgs>? DeviceDisconnected { add { } remove { } }
-        public event EventHandler<DeviceErrorEventArgs>? DeviceConnectionLost { add { } remove { } }
-        public event EventHandler? ScanTimeoutElapsed { add { } remove { } }
+        public event EventHandler<DeviceEventArgs>? DeviceConnectionLost { add { } remove { } }
 
         public bool IsScanning => false;
         public int ScanTimeout { get; set; } = 10000;
