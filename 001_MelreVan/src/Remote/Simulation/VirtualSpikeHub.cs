@@ -11,7 +11,6 @@ namespace MelreVan.Remote.Simulation;
 /// </summary>
 public sealed class VirtualSpikeHub : IDisposable
 {
-    private const string CommandFile = "cmd.txt";
     private const int MaxPacketSize = 509;
     private const int MaxChunkSize = 1000;
 
@@ -95,7 +94,7 @@ public sealed class VirtualSpikeHub : IDisposable
                     _slots[s][n].AddRange(chunk.ToArray());
                 }
                 Send([(byte)SpikeMessageId.TransferChunkResponse, ok ? (byte)0 : (byte)1]);
-                if (ok && _upload!.Value.Name == CommandFile && _upload.Value.Slot == _runningSlot) ReadCommands();
+                if (ok && _upload!.Value.Name == HubProgram.CommandFile && _upload.Value.Slot == _runningSlot) ReadCommands();
                 break;
 
             case SpikeMessageId.ProgramFlowRequest:
@@ -139,7 +138,7 @@ public sealed class VirtualSpikeHub : IDisposable
     /// </summary>
     private void ReadCommands()
     {
-        var data = Encoding.UTF8.GetString(_slots[_runningSlot!.Value][CommandFile].ToArray());
+        var data = Encoding.UTF8.GetString(_slots[_runningSlot!.Value][HubProgram.CommandFile].ToArray());
         if (!data.EndsWith('\n')) return;
         foreach (var line in data.Split('\n'))
         {

@@ -14,6 +14,11 @@ public static class HubProgram
     public const string ReadyToken = "RDY";
 
     /// <summary>
+    /// The file the runtime polls in its own slot for one line "&lt;seq&gt; &lt;command&gt;".
+    /// </summary>
+    public const string CommandFile = "cmd.txt";
+
+    /// <summary>
     /// Shares its name with the runtime, so uploading the probe replaces the runtime in the same
     /// slot, and the reverse.
     /// </summary>

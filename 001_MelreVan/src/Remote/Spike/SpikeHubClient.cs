@@ -16,8 +16,6 @@ public sealed class SpikeHubClient : IAsyncDisposable
     public static readonly Guid RxCharacteristicUuid = Guid.Parse("0000FD02-0001-1000-8000-00805F9B34FB");
     public static readonly Guid TxCharacteristicUuid = Guid.Parse("0000FD02-0002-1000-8000-00805F9B34FB");
 
-    /// <summary>The command file the hub program polls in its own slot.</summary>
-    private const string CommandFile = "cmd.txt";
     private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(5);
 
     /// <summary>
@@ -186,7 +184,7 @@ public sealed class SpikeHubClient : IAsyncDisposable
         {
             var line = Encoding.UTF8.GetBytes($"{++_commandSeq} {command}\n");
             var strategy = _strategy ?? UploadStrategy.All(Info?.MaxChunkSize ?? 448)[0];
-            if (await SendFileAsync(CommandFile, slot, line, strategy, null, ct).ConfigureAwait(false) is { } why)
+            if (await SendFileAsync(HubProgram.CommandFile, slot, line, strategy, null, ct).ConfigureAwait(false) is { } why)
                 throw new IOException(why);
         }
         finally { _gate.Release(); }
