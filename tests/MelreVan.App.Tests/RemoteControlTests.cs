@@ -46,23 +46,29 @@ public class RemoteControlTests
         await Until(() => motors[(int)SpikePort.D].Velocity == buttonVelocity);
         await Holds(TimeSpan.FromSeconds(4.5), () => motors[(int)SpikePort.D].Velocity == buttonVelocity);
 
-        // A held arrow drives at the profile's speeds and keeps driving past the heartbeat.
+        // ▲ held on the drive page drives at the profile's speeds and keeps driving past the heartbeat.
         var (left, right) = robot.ComputeVelocities(profile.GetArrow(ArrowKey.Up));
         Assert.NotEqual(0, left);
         bool Driving() => Enum.GetValues<SpikePort>().Where(p => p != SpikePort.D)
             .All(p => motors[(int)p].Velocity == Expected(p, left, right));
-        await robot.PressArrowAsync(ArrowKey.Up);
+        await TestApp.Tap("قُد الروبوت ←");
+        var setup = await Find<Microsoft.Maui.Controls.Switch>(_ => true);
+        await TestApp.OnUi(() => setup.IsToggled = false);   // drive mode
+        await TestApp.Settle();
+        var up = await Find<Button>(b => b.Text == "▲" && b.IsVisible && ((View)b.Parent).IsVisible);
+        await TestApp.OnUi(() => ((IButton)up).Pressed());
         await Until(Driving);
         await Holds(TimeSpan.FromSeconds(5), Driving);
 
         // Release stops the drive; the button's motor keeps running until the emergency stop.
-        await robot.ReleaseArrowAsync(ArrowKey.Up);
+        await TestApp.OnUi(() => ((IButton)up).Released());
         await Until(() => motors.Where(m => m.Index != (int)SpikePort.D).All(m => m.Velocity == 0));
         Assert.Equal(buttonVelocity, motors[(int)SpikePort.D].Velocity);
         await robot.EmergencyStopAsync();
         await Until(() => motors.All(m => m.Velocity == 0));
 
         // Disconnect from the connect page.
+        await TestApp.Open("remote");
         await TestApp.Tap("افصل");
         await Until(() => !robot.IsConnected && !simulator.IsActive);
         Assert.False(robot.IsProgramRunning);
@@ -82,6 +88,9 @@ public class RemoteControlTests
             _ => SpikeCrc.Mpeg2(data, 0),
         });
     }
+
+    static Task<T> Find<T>(Func<T, bool> which) where T : VisualElement
+        => TestApp.OnUi(() => TestApp.Host.CurrentPage.GetVisualTreeDescendants().OfType<T>().First(which));
 
     private static async Task Until(Func<bool> condition, double seconds = 3)
     {

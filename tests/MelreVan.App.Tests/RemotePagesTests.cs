@@ -1,7 +1,5 @@
 using MelreVan.Remote.Models;
 using MelreVan.Remote.Services;
-using MelreVan.Remote.Simulation;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace MelreVan.App.Tests;
 
@@ -17,35 +15,6 @@ public class RemotePagesTests
 
     static Task<T> Find<T>(Func<T, bool> which) where T : VisualElement
         => TestApp.OnUi(() => TestApp.Host.CurrentPage.GetVisualTreeDescendants().OfType<T>().First(which));
-
-    static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 100 && !done(); i++) await Task.Delay(100);
-        Assert.True(done());
-    }
-
-    [Fact]
-    public async Task Connect_to_the_simulated_hub_and_drive_with_the_joystick_page()
-    {
-        await TestApp.Open("remote");
-        await TestApp.Tap("جرّب الهاب التجريبي");
-        Assert.Contains("متصل ✓", await TestApp.Screen());
-        await TestApp.Tap("قُد الروبوت ←");
-        var setup = await Find<Switch>(_ => true);
-        await TestApp.OnUi(() => setup.IsToggled = false);   // drive mode
-        await TestApp.Settle();
-
-        // Held ▲ drives the simulated hub's motors; letting go stops them.
-        var up = await Find<Button>(b => b.Text == "▲" && b.IsVisible && ((View)b.Parent).IsVisible);
-        var motors = TestApp.Services.GetRequiredService<HubSimulator>().Active!.Runtime!.Motors;
-        await TestApp.OnUi(() => ((IButton)up).Pressed());
-        await Until(() => motors.Any(m => m.Velocity != 0));
-        await TestApp.OnUi(() => ((IButton)up).Released());
-        await Until(() => motors.All(m => m.Velocity == 0));
-
-        await TestApp.Open("remote");
-        await TestApp.Tap("افصل");
-    }
 
     [Fact]
     public async Task Port_setup_is_saved()
