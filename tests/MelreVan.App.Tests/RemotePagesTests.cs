@@ -24,9 +24,13 @@ public class RemotePagesTests
         var flipped = !reversed.IsToggled;
         await TestApp.OnUi(() => reversed.IsToggled = flipped);
         await TestApp.Type("الذراع");
+        var topSpeed = await Find<Slider>(_ => true);
+        var velocity = topSpeed.Value == 720 ? 650 : 720;
+        await TestApp.OnUi(() => topSpeed.Value = velocity);
         await TestApp.Tap("حفظ الإعداد");
         Assert.Equal(flipped, Saved().GetPort(SpikePort.A).Reversed);
         Assert.Equal("الذراع", Saved().GetPort(SpikePort.A).Label);
+        Assert.Equal(velocity, Saved().MaxVelocity);
     }
 
     [Fact]
