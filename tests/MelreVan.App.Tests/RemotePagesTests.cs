@@ -37,6 +37,8 @@ public class RemotePagesTests
     public async Task An_arrows_configuration_is_saved()
     {
         await TestApp.Open("remote-drive");
+        var setup = await Find<Switch>(_ => true);
+        await TestApp.OnUi(() => setup.IsToggled = true);   // setup mode (another test may have left drive mode)
         await TestApp.Tap("▲");   // setup mode: opens the arrow's configuration
         Assert.Contains("السهم الأعلى", await TestApp.Screen());
         var speed = await Find<Slider>(_ => true);
