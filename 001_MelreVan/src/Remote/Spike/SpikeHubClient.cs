@@ -49,12 +49,17 @@ public sealed class SpikeHubClient : IAsyncDisposable
 
     public BluetoothState BluetoothState => Ble?.State ?? BluetoothState.Unavailable;
 
+    private static IAdapter Adapter => Ble?.Adapter ?? throw new InvalidOperationException("لا يوجد محوّل بلوتوث.");
+
+    /// <summary>The upload strategies for the hub's chunk size, in the order they are tried.</summary>
+    private IReadOnlyList<UploadStrategy> Strategies => UploadStrategy.All(Info?.MaxChunkSize ?? 448);
+
     // ------------------------------------------------------------------
     // Scan + connect
     // ------------------------------------------------------------------
     public async Task ScanAsync(Action<HubScanResult> found, TimeSpan duration, CancellationToken ct)
     {
-        var adapter = Ble?.Adapter ?? throw new InvalidOperationException("لا يوجد محوّل بلوتوث.");
+        var adapter = Adapter;
         var seen = new HashSet<Guid>();
         void OnDiscovered(object? sender, DeviceEventArgs e)
         {
@@ -80,7 +85,7 @@ public sealed class SpikeHubClient : IAsyncDisposable
         // otherwise count as a drop.
         await DisconnectAsync().ConfigureAwait(false);
         await ConnectAsync(target.Device is { } device
-            ? new BleSpikeLink(Ble?.Adapter ?? throw new InvalidOperationException("لا يوجد محوّل بلوتوث."), device)
+            ? new BleSpikeLink(Adapter, device)
             : simulatorFactory(), ct).ConfigureAwait(false);
     }
 
@@ -153,7 +158,7 @@ public sealed class SpikeHubClient : IAsyncDisposable
         await _gate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            foreach (var strategy in UploadStrategy.All(Info?.MaxChunkSize ?? 448))
+            foreach (var strategy in Strategies)
             {
                 progress?.Report(0);
                 if (!SpikeMessages.ParseAck(await RequestAsync(SpikeMessages.ClearSlotRequest(slot), ct).ConfigureAwait(false)))
@@ -183,7 +188,7 @@ public sealed class SpikeHubClient : IAsyncDisposable
         try
         {
             var line = Encoding.UTF8.GetBytes($"{++_commandSeq} {command}\n");
-            var strategy = _strategy ?? UploadStrategy.All(Info?.MaxChunkSize ?? 448)[0];
+            var strategy = _strategy ?? Strategies[0];
             if (await SendFileAsync(HubProgram.CommandFile, slot, line, strategy, null, ct).ConfigureAwait(false) is { } why)
                 throw new IOException(why);
         }
