@@ -1,3 +1,4 @@
+using System.Globalization;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Handlers;
@@ -6,7 +7,7 @@ namespace MelreVan.Host;
 
 /// <summary>
 /// Starts the real app the way a platform head does (UI thread, Essentials, window, handlers,
-/// alerts, layout) and plays its screen as text: what is shown, tap, type and back.
+/// alerts, layout, web views) and plays its screen as text: what is shown, and a user's input.
 /// StartAsync and Settle may be called from any thread; the other members run on the UI thread.
 /// </summary>
 public sealed class AppHost
@@ -17,6 +18,9 @@ public sealed class AppHost
     readonly TaskCompletionSource _quit = new(TaskCreationOptions.RunContinuationsAsynchronously);
     readonly Rect _size;
     Entry? _focused;
+    IButton? _held;
+    GraphicsView? _touched;
+    Lazy<WebViews> _webViews = null!;
 
     AppHost(UiThread ui, Rect size) { Ui = ui; _size = size; }
 
@@ -46,6 +50,7 @@ public sealed class AppHost
         var mauiApp = MauiProgram.CreateMauiApp();
         Services = mauiApp.Services;
         var context = new MauiContext(new DialogServices(Services, this));
+        _webViews = new(() => new WebViews(Ui, context));
         var app = (Application)Services.GetRequiredService<IApplication>();   // sets Application.Current
         app.Handler = Handler(context, new() { ["Terminate"] = (_, _, _) => _quit.TrySetResult() });
         Window = (Window)((IApplication)app).CreateWindow(new ActivationState(context));
@@ -63,7 +68,8 @@ public sealed class AppHost
     }
 
     /// <summary>The page on screen: the top modal page, else the shell's current page (tab pages
-    /// are created here, as the platform creates them when it shows a tab). It is laid out.</summary>
+    /// are created here, as the platform creates them when it shows a tab). Its views get their
+    /// handlers, as a platform gives them when it shows them, and it is laid out.</summary>
     public Page CurrentPage
     {
         get
@@ -77,11 +83,16 @@ public sealed class AppHost
                     content.GetOrCreateContent();
                 page = Shell.CurrentPage;
             }
-            // A page without a handler queues its alerts until the platform gives it one.
-            page.Handler ??= new NullViewHandler(Shell.Handler!.MauiContext!);
+            // Every view shown gets a handler, as on a platform: a page without one queues its
+            // alerts, and layout runs through them.
+            var context = Shell.Handler!.MauiContext!;
+            foreach (var view in page.GetVisualTreeDescendants().OfType<VisualElement>())
+                view.Handler ??= view is HybridWebView web ? _webViews.Value.HandlerOf(web) : new NullViewHandler(context);
 #pragma warning disable CS0618 // Layout raises OnSizeAllocated, as the platform's layout pass does
             page.Layout(_size);
 #pragma warning restore CS0618
+            ((IView)page).Measure(_size.Width, _size.Height);
+            ((IView)page).Arrange(_size);
             return page;
         }
     }
@@ -98,14 +109,24 @@ public sealed class AppHost
 
     // ── the screen as text ──
 
-    /// <summary>The visible texts of the current page in order: tappable ones in [brackets],
-    /// entries in &lt;angle brackets&gt;, a waiting dialog on top.</summary>
+    /// <summary>The visible texts of the current page in order: tappable ones in [brackets], with
+    /// their state for switches, sliders and pickers, entries in &lt;angle brackets&gt;, drawn views
+    /// in {braces} with their size, web views' addresses, a waiting dialog on top.</summary>
     public string Screen()
     {
         var page = CurrentPage;
         var lines = new List<string> { $"== {page.GetType().Name}" + (string.IsNullOrEmpty(page.Title) ? "" : $": {page.Title}") };
         foreach (var item in Items(page))
-            lines.Add(item.Target is Entry ? $"<{item.Text}>" : item.Target is null ? item.Text : $"[{item.Text}]");
+            lines.Add(item.Target switch
+            {
+                Entry => $"<{item.Text}>",
+                null => item.Text,
+                GraphicsView g => $"{{{item.Text} {g.Width:0}×{g.Height:0}}}",
+                Switch s => $"[{item.Text}: {(s.IsToggled ? "on" : "off")}]",
+                Slider s => $"[{item.Text}: {s.Value:0.##} ({s.Minimum:0.##}–{s.Maximum:0.##})]",
+                Picker p => $"[{item.Text}: {(p.SelectedIndex >= 0 && p.SelectedIndex < p.Items.Count ? p.Items[p.SelectedIndex] : "—")}]",
+                _ => $"[{item.Text}]",
+            });
         if (Dialog is { } d)
         {
             lines.Add($"== {d.Title}");
@@ -117,13 +138,37 @@ public sealed class AppHost
 
     record Item(string Text, VisualElement? Target);
 
+    /// <summary>A drawn view is listed when it takes touches: its StartInteraction has a handler.</summary>
+    static readonly System.Reflection.FieldInfo Touched = typeof(GraphicsView).GetField(
+        nameof(GraphicsView.StartInteraction), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
+
     /// <summary>Texts and tappable elements under <paramref name="root"/> in visual order.</summary>
     static List<Item> Items(Element root)
     {
         var items = new List<Item>();
+        var counts = new Dictionary<string, int>();
+        // Controls without a text go by their kind and number: switch1, slider2, picker1 (and its
+        // title); drawn views by their drawable: HubFace, Arena.
+        int Count(string kind) => counts[kind] = counts.GetValueOrDefault(kind) + 1;
+        string Name(string kind) => kind + Count(kind);
+        string Drawn(IDrawable d)
+        {
+            var kind = d.GetType().Name.Replace("Drawable", "");
+            var n = Count(kind);
+            return n == 1 ? kind : kind + n;
+        }
         void Walk(Element e)
         {
             if (e is VisualElement { IsVisible: false }) return;
+            switch (e)
+            {
+                case Switch s: items.Add(new(Name("switch"), s)); return;
+                case Slider s: items.Add(new(Name("slider"), s)); return;
+                case Picker p: items.Add(new(Name("picker") + (string.IsNullOrEmpty(p.Title) ? "" : " " + p.Title), p)); return;
+                case GraphicsView { Drawable: { } d, InputTransparent: false } g when Touched.GetValue(g) is not null:
+                    items.Add(new(Drawn(d), g)); return;
+                case HybridWebView { Handler: WebViewHandler h }: items.Add(new("web: " + h.Address, null)); return;
+            }
             if (e is Entry or Editor && e is InputView input)
             {
                 items.Add(new(string.IsNullOrEmpty(input.Text) ? input.Placeholder ?? "" : input.Text, (VisualElement)e));
@@ -153,7 +198,7 @@ public sealed class AppHost
     static void Collect(Element e, List<string> texts, List<Element> inner, bool top, bool hidden = false)
     {
         if (e is VisualElement { IsVisible: false } && !hidden) return;
-        if (!top && (Tappable(e) is not null || e is InputView)) { inner.Add(e); return; }
+        if (!top && (Tappable(e) is not null || e is InputView or Switch or Slider or Picker)) { inner.Add(e); return; }
         if (TextOf(e) is { } t) texts.Add(t);
         foreach (var child in Children(e)) Collect(child, texts, inner, false, hidden);
     }
@@ -194,18 +239,115 @@ public sealed class AppHost
             Answer(button);
             return true;
         }
-        var items = Items(CurrentPage).Where(i => i.Target is not null).ToList();
-        var item = items.FirstOrDefault(i => i.Text == text) ?? items.FirstOrDefault(i => i.Text.Contains(text));
-        switch (item?.Target)
+        switch (Find(text))
         {
             case null: return false;
             case Entry entry: _focused = entry; return true;
             case IButton button: button.Pressed(); button.Released(); button.Clicked(); return true;
+            case Switch s: s.IsToggled = !s.IsToggled; return true;
+            case Picker picker: _ = Choose(picker); return true;
             case View view:
                 foreach (var g in view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList())
                     g.GetType().GetMethod("SendTapped", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
                         .Invoke(g, [view, null]);
                 return true;
+            default: return false;
+        }
+    }
+
+    /// <summary>The element on screen showing <paramref name="text"/>: exact match first, else the
+    /// first containing it.</summary>
+    VisualElement? Find(string text)
+    {
+        var items = Items(CurrentPage).Where(i => i.Target is not null).ToList();
+        return (items.FirstOrDefault(i => i.Text == text) ?? items.FirstOrDefault(i => i.Text.Contains(text)))?.Target;
+    }
+
+    /// <summary>A tapped picker offers its items as a choice, as a phone does.</summary>
+    async Task Choose(Picker picker)
+    {
+        var pick = await Show(new Dialog(picker.Title, null, null, null, picker.Items));
+        if (pick is not null) picker.SelectedIndex = picker.Items.IndexOf(pick);
+    }
+
+    /// <summary>Presses the button showing <paramref name="text"/> and holds it (one finger: a
+    /// button still held is released first).</summary>
+    public bool Press(string text)
+    {
+        if (Find(text) is not IButton button) return false;
+        Release();
+        (_held = button).Pressed();
+        return true;
+    }
+
+    /// <summary>Lets go of the held button: Released, then Clicked.</summary>
+    public bool Release()
+    {
+        if (_held is not { } button) return false;
+        _held = null;
+        button.Released();
+        button.Clicked();
+        return true;
+    }
+
+    /// <summary>Moves the slider <paramref name="name"/> to <paramref name="value"/>.</summary>
+    public bool Set(string name, double value)
+    {
+        if (Find(name) is not Slider slider) return false;
+        slider.Value = value;
+        return true;
+    }
+
+    /// <summary>A finger down on the drawn view <paramref name="name"/>, at <paramref name="at"/> in
+    /// its coordinates. The view is drawn at its laid-out size first, as a platform draws before a
+    /// user can touch: a drawable's hit test uses the scale of its last Draw.</summary>
+    public bool Down(string name, PointF at)
+    {
+        if (Find(name) is not GraphicsView { Drawable: { } drawable } view) return false;
+        var bounds = new RectF(0, 0, (float)view.Width, (float)view.Height);
+        using (var canvas = new PictureCanvas(0, 0, bounds.Width, bounds.Height))
+            drawable.Draw(canvas, bounds);
+        ((IGraphicsView)(_touched = view)).StartInteraction([at]);
+        return true;
+    }
+
+    /// <summary>The finger moves to <paramref name="to"/>.</summary>
+    public bool Move(PointF to)
+    {
+        if (_touched is null) return false;
+        ((IGraphicsView)_touched).DragInteraction([to]);
+        return true;
+    }
+
+    /// <summary>The finger lifts at <paramref name="at"/>.</summary>
+    public bool Up(PointF at)
+    {
+        if (_touched is not { } view) return false;
+        _touched = null;
+        ((IGraphicsView)view).EndInteraction([at], new RectF(0, 0, (float)view.Width, (float)view.Height).Contains(at));
+        return true;
+    }
+
+    /// <summary>Runs one command line of the user's (see README); false if it could not.</summary>
+    public async Task<bool> Command(string line)
+    {
+        var (cmd, arg) = line.Trim().Split(' ', 2) switch { [var c, var a] => (c, a.Trim()), var c => (c[0], "") };
+        var words = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        string Name(int numbers) => string.Join(' ', words[..^numbers]);
+        float? Number(int fromEnd) => words.Length >= fromEnd && float.TryParse(words[^fromEnd], CultureInfo.InvariantCulture, out var v) ? v : null;
+        PointF? Point() => Number(2) is { } x && Number(1) is { } y ? new PointF(x, y) : null;
+        switch (cmd)
+        {
+            case "": return true;
+            case "tap": return Tap(arg);
+            case "type": return Type(arg);
+            case "press": return Press(arg);
+            case "release": return Release();
+            case "set": return Number(1) is { } value && words.Length > 1 && Set(Name(1), value);
+            case "down": return Point() is { } at && words.Length > 2 && Down(Name(2), at);
+            case "move": return Point() is { } to && Move(to);
+            case "up": return Point() is { } up && Up(up);
+            case "back": await Back(); return true;
             default: return false;
         }
     }
@@ -273,6 +415,24 @@ public sealed class AppHost
     {
         public NullViewHandler(IMauiContext context) : base(new PropertyMapper<IView, NullViewHandler>()) => SetMauiContext(context);
         protected override object CreatePlatformView() => new();
+
+        // The platform's part of layout: a layout measures and arranges its children; any view
+        // takes its requested size and its margin. Texts measure nothing here.
+        public override Size GetDesiredSize(double widthConstraint, double heightConstraint)
+        {
+            var view = VirtualView;
+            var margin = view.Margin;
+            var size = view is ICrossPlatformLayout layout
+                ? layout.CrossPlatformMeasure(widthConstraint - margin.HorizontalThickness, heightConstraint - margin.VerticalThickness)
+                : Size.Zero;
+            return new Size((Microsoft.Maui.Primitives.Dimension.IsExplicitSet(view.Width) ? view.Width : size.Width) + margin.HorizontalThickness,
+                            (Microsoft.Maui.Primitives.Dimension.IsExplicitSet(view.Height) ? view.Height : size.Height) + margin.VerticalThickness);
+        }
+
+        public override void PlatformArrange(Rect frame)
+        {
+            if (VirtualView is ICrossPlatformLayout layout) layout.CrossPlatformArrange(new Rect(Point.Zero, frame.Size));
+        }
     }
 }
 

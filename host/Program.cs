@@ -1,6 +1,7 @@
 using MelreVan.Host;
 
-// The console head: starts the app, shows its screen as text and reads tap/type/back/quit.
+// The console head: starts the app, shows its screen as text and reads the user's commands.
+const string Usage = "commands: tap TEXT | type TEXT | press TEXT | release | set SLIDER VALUE | down VIEW X Y | move X Y | up X Y | back | quit";
 var dataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MelreVan");
 var host = await AppHost.StartAsync(dataDir);
 host.Ui.Error += e => Console.Error.WriteLine(e);
@@ -8,23 +9,13 @@ _ = host.Quitting.ContinueWith(_ => Environment.Exit(0));
 
 await Settle();
 Console.WriteLine(await host.Ui.Run(() => Task.FromResult(host.Screen())));
-Console.WriteLine("commands: tap TEXT | type TEXT | back | quit");
+Console.WriteLine(Usage);
 while (Console.ReadLine() is { } line)
 {
-    var (cmd, arg) = line.Trim().Split(' ', 2) switch { [var c, var a] => (c, a.Trim()), var c => (c[0], "") };
-    if (cmd == "quit") break;
-    var done = await host.Ui.Run(async () => cmd switch
-    {
-        "tap" => host.Tap(arg),
-        "type" => host.Type(arg),
-        "back" => await Back(),
-        _ => false,
-    });
-    if (!done) Console.WriteLine(cmd is "tap" or "type" ? $"nothing to {cmd}: {arg}" : "commands: tap TEXT | type TEXT | back | quit");
+    if (line.Trim() == "quit") break;
+    if (!await host.Ui.Run(() => host.Command(line))) Console.WriteLine($"cannot: {line}\n{Usage}");
     await Settle();
     Console.WriteLine(await host.Ui.Run(() => Task.FromResult(host.Screen())));
 }
-
-async Task<bool> Back() { await host.Back(); return true; }
 
 Task Settle() => host.Settle(TimeSpan.FromSeconds(10));
