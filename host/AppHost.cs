@@ -234,7 +234,7 @@ public sealed class AppHost
     {
         if (Dialog is { } d)
         {
-            var button = d.Buttons.FirstOrDefault(b => b == text) ?? d.Buttons.FirstOrDefault(b => b.Contains(text));
+            var button = Match(d.Buttons, b => b, text);
             if (button is null) return false;
             Answer(button);
             return true;
@@ -255,13 +255,13 @@ public sealed class AppHost
         }
     }
 
-    /// <summary>The element on screen showing <paramref name="text"/>: exact match first, else the
-    /// first containing it.</summary>
+    /// <summary>The element on screen showing <paramref name="text"/>.</summary>
     VisualElement? Find(string text)
-    {
-        var items = Items(CurrentPage).Where(i => i.Target is not null).ToList();
-        return (items.FirstOrDefault(i => i.Text == text) ?? items.FirstOrDefault(i => i.Text.Contains(text)))?.Target;
-    }
+        => Match(Items(CurrentPage).Where(i => i.Target is not null).ToList(), i => i.Text, text)?.Target;
+
+    /// <summary>What shows <paramref name="text"/>: exact match first, else the first containing it.</summary>
+    static T? Match<T>(IReadOnlyList<T> shown, Func<T, string> textOf, string text) where T : class
+        => shown.FirstOrDefault(x => textOf(x) == text) ?? shown.FirstOrDefault(x => textOf(x).Contains(text));
 
     /// <summary>A tapped picker offers its items as a choice, as a phone does.</summary>
     async Task Choose(Picker picker)
