@@ -191,6 +191,12 @@ public sealed class AppHost
             foreach (var child in Children(e)) Walk(child);
         }
         Walk(root);
+        // A control whose text repeats an earlier one's, or is empty, goes by its number among the
+        // controls showing that text: «2×4 #2», «#1».
+        var shown = new Dictionary<string, int>();
+        for (var i = 0; i < items.Count; i++)
+            if (items[i] is { Target: not null, Text: var text } && (shown[text] = shown.GetValueOrDefault(text) + 1) is var n && (n > 1 || text == ""))
+                items[i] = items[i] with { Text = $"{text} #{n}".TrimStart() };
         return items;
     }
 
