@@ -148,15 +148,8 @@ public sealed class AppHost
         var items = new List<Item>();
         var counts = new Dictionary<string, int>();
         // Controls without a text go by their kind and number: switch1, slider2, picker1 (and its
-        // title); drawn views by their drawable: HubFace, Arena.
-        int Count(string kind) => counts[kind] = counts.GetValueOrDefault(kind) + 1;
-        string Name(string kind) => kind + Count(kind);
-        string Drawn(IDrawable d)
-        {
-            var kind = d.GetType().Name.Replace("Drawable", "");
-            var n = Count(kind);
-            return n == 1 ? kind : kind + n;
-        }
+        // title); drawn views by their drawable: HubFace, Arena (a repeat is numbered below).
+        string Name(string kind) => kind + (counts[kind] = counts.GetValueOrDefault(kind) + 1);
         void Walk(Element e)
         {
             if (e is VisualElement { IsVisible: false }) return;
@@ -166,7 +159,7 @@ public sealed class AppHost
                 case Slider s: items.Add(new(Name("slider"), s)); return;
                 case Picker p: items.Add(new(Name("picker") + (string.IsNullOrEmpty(p.Title) ? "" : " " + p.Title), p)); return;
                 case GraphicsView { Drawable: { } d, InputTransparent: false } g when Touched.GetValue(g) is not null:
-                    items.Add(new(Drawn(d), g)); return;
+                    items.Add(new(d.GetType().Name.Replace("Drawable", ""), g)); return;
                 case HybridWebView { Handler: WebViewHandler h }: items.Add(new("web: " + h.Address, null)); return;
             }
             if (e is Entry or Editor && e is InputView input)
