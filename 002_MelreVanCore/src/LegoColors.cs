@@ -8,7 +8,7 @@ public static class LegoColors
         // Numeric text counts only if it names a defined enum value. Otherwise the text is matched
         // as a name, ignoring case.
         if (int.TryParse(s, out int n) && Enum.IsDefined(typeof(LegoColor), n)) return (LegoColor)n;
-        return Enum.TryParse<LegoColor>(s, ignoreCase: true, out var c) ? c : LegoColor.None;
+        return Enum.TryParse<LegoColor>(s, ignoreCase: true, out var c) && Enum.IsDefined(c) ? c : LegoColor.None;
     }
 
     /// <summary>

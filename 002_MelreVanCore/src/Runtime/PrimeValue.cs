@@ -64,7 +64,7 @@ internal static class V
         switch (v)
         {
             case double n: d = n; return true;
-            case bool b: d = b ? 1 : 0; return false;
+            case bool b: d = b ? 1 : 0; return true;
             case string s: return TryNum(s, out d);
             default: d = 0; return false;
         }
