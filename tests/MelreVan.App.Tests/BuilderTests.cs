@@ -50,6 +50,11 @@ public class BuilderTests
         await TestApp.Open("lessons");
         await TestApp.Tap($"البناء {guide.Number}: {guide.Title}");
         if (TestApp.Host.Dialog?.Title == guide.Title) await TestApp.Tap("ابدأ");
+        // A rotation tapped before the scene has loaded is queued; once the scene is ready it gets
+        // the guide's step as the builder has it, not the queued rotation after it.
+        await TestApp.Tap("تدوير (R)");
+        var scene = await WebPage.Of(TestApp.Host.CurrentPage);
+        Assert.Equal(guide.Steps[0].Rot, (int)(await scene.Sent()).Last(m => (string?)m["cmd"] == "tool")["rot"]!);
         for (var i = 0; i < guide.Steps.Count; i++)
             await TestApp.Tap("ضعها لي", settle: 1);
         Assert.Contains("اكتمل الروبوت!", await TestApp.Screen());

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using MelreVan.Remote.Models;
 using MelreVan.Remote.Simulation;
 using MelreVan.Remote.Spike;
+using MelreVan.Remote.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -72,6 +73,31 @@ public class RemoteControlTests
         await TestApp.Tap("افصل");
         await Until(() => !robot.IsConnected && !simulator.IsActive);
         Assert.False(robot.IsProgramRunning);
+
+        // A hub that no longer answers is let go all the same once its stops time out.
+        var deaf = new DeafLink(simulator.CreateLink());
+        await robot.Client.ConnectAsync(deaf, CancellationToken.None);
+        deaf.Deaf = true;
+        var connect = TestApp.Services.GetRequiredService<ConnectViewModel>();
+        await TestApp.OnUi(() => connect.DisconnectCommand.ExecuteAsync(null));
+        Assert.False(robot.IsConnected || simulator.IsActive);
+    }
+
+    /// <summary>A link whose writes stop reaching the hub once it is deaf.</summary>
+    sealed class DeafLink(ISpikeLink link) : ISpikeLink
+    {
+        public bool Deaf;
+        public string Name => link.Name;
+        public bool IsOpen => link.IsOpen;
+        public int InitialPacketSize => link.InitialPacketSize;
+        public bool SupportsReliableWrites => link.SupportsReliableWrites;
+        public event EventHandler<byte[]> DataReceived { add => link.DataReceived += value; remove => link.DataReceived -= value; }
+        public event EventHandler Closed { add => link.Closed += value; remove => link.Closed -= value; }
+        public Task OpenAsync(CancellationToken ct) => link.OpenAsync(ct);
+        public Task WriteAsync(byte[] packet, bool reliable, CancellationToken ct)
+            => Deaf ? Task.CompletedTask : link.WriteAsync(packet, reliable, ct);
+        public Task CloseAsync() => link.CloseAsync();
+        public ValueTask DisposeAsync() => link.DisposeAsync();
     }
 
     [Theory]

@@ -120,7 +120,7 @@ public sealed class PartIconDrawable : IDrawable
     {
         // Transposes the cell grid when the part is deeper than wide, matching the
         // long-side-across orientation used elsewhere.
-        bool tr = sy.D >= sy.W;
+        bool tr = sy.D > sy.W;
         // Three full passes paint every shadow, then every body cell, then every stud, so no
         // cell's shadow lands on a neighbour's body.
         for (int pass = 0; pass < 3; pass++)

@@ -140,7 +140,11 @@ public sealed class ClassroomService
                 ["name"] = name, ["teacherCode"] = TeacherCode, ["teacherUid"] = uid, ["createdAt"] = ServerTime,
             });
             if (!ok) return (false, "تعذّر إنشاء الفصل. تأكد من تفعيل حساب المعلّم", null);
-            await Fb.PutJsonAsync($"teacher_classes/{TeacherCode}/{code}", name);
+            if (!await Fb.PutJsonAsync($"teacher_classes/{TeacherCode}/{code}", name))
+            {
+                await Fb.DeleteAsync($"classrooms/{code}");
+                return (false, "تعذّر إنشاء الفصل. تأكد من تفعيل حساب المعلّم", null);
+            }
             SaveMyClasses(MyClasses.Append(new MyClass(code, name)));
             return (true, $"تم إنشاء الفصل «{name}»", code);
         }
@@ -225,13 +229,13 @@ public sealed class ClassroomService
         // عودة إلى «شخصيّته الأولى» فيقبل الفصل اسمها الأصليّ، لا ما كتبه الآن
         if (twins.Count > 0 && twinName != null) studentName = twinName;
 
-        if (JoinedCode is { } prev && prev != code) await LeaveClassAsync();   // فصل واحد في كل مرة
-
         if (!await Fb.PutJsonAsync($"classrooms/{code}/members/{uid}", new Dictionary<string, object>
         {
             ["name"] = studentName, ["joinedAt"] = ServerTime,
         }))
             return (false, "تعذّر الانضمام للفصل", false);
+
+        if (JoinedCode is { } prev && prev != code) await LeaveClassAsync();   // فصل واحد في كل مرة
 
         // حذف السجلّات القديمة التي تحمل الاسم نفسه
         foreach (var twin in twins)

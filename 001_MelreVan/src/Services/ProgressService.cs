@@ -90,13 +90,13 @@ public static class ProgressService
 
     /// <summary>أعلى رتبة يبلغها المنجزُ من رتب مُثبَّتة بالنقاط القصوى.</summary>
     public static LevelDef LevelFor(int points, int max) =>
-        Levels.Last(l => points >= Math.Ceiling(l.Share * max));
+        Levels.Last(l => points >= Math.Ceiling((decimal)l.Share * max));
     /// <summary>
     /// Returns null once the top level is reached. LevelFor relies on the first level having share
     /// 0, so Last always finds a match even when max is 0.
     /// </summary>
     public static LevelDef? NextLevel(int points, int max) =>
-        Levels.FirstOrDefault(l => points < Math.Ceiling(l.Share * max));
+        Levels.FirstOrDefault(l => points < Math.Ceiling((decimal)l.Share * max));
 
     /// <summary>
     /// Shares must rise in order and start at 0, or LevelFor and NextLevel pick the wrong level.

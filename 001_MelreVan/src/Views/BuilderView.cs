@@ -134,11 +134,11 @@ public sealed class BuilderView : ContentView
             // Ready is set before flushing so anything sent from a Ready handler goes straight out
             // instead of being queued again.
             _ready = true;
-            Ready?.Invoke();
-            // Handlers of Ready run before the backlog is flushed, so anything they send lands
-            // behind older queued commands.
+            // The backlog is flushed before the handlers of Ready run, so anything they send lands
+            // behind the older queued commands.
             foreach (JsonObject q in _queued) _web.SendRawMessage(q.ToJsonString());
             _queued.Clear();
+            Ready?.Invoke();
             return;
         }
         Message?.Invoke(type, msg);

@@ -227,6 +227,7 @@ public sealed class ClassroomPage : ContentPage
         var result = ClassroomService.JoinResult.Failed;
         var msg = "";
         await Run(async () => (result, msg) = await Cls.JoinClassAsync(code, name));
+        if (msg.Length == 0) return;   // Run skipped the work: another action is still running
 
         // الاسم محجوز في هذا الفصل: إنه أنت إن عدت، أو طالب آخر يحمل الاسم
         // نفسه — في هذه الحالة يكتب اسمه الكامل ليتميّز.

@@ -44,8 +44,8 @@ public sealed class Readout(string tag, Color color) : Observable
     public string Value
     {
         get => _value;
-        // The isolates are added on every set, so the getter returns wrapped text and assigning it
-        // back nests another pair; the equality check compares the wrapped form.
-        set => Set(ref _value, "\u2066" + value + "\u2069");
+        // Isolates already around the value are trimmed before the pair is added, so text read back
+        // from the getter and assigned again keeps one pair; the equality check compares the wrapped form.
+        set => Set(ref _value, "\u2066" + value?.Trim('\u2066', '\u2069') + "\u2069");
     }
 }

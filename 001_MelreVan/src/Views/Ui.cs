@@ -41,10 +41,10 @@ internal static class Ui
             {
                 Command = new Command(async () =>
                 {
-                    // Any exception from the tap is dropped here, so it never surfaces through the
-                    // command.
+                    // An exception from the tap is shown to the user, so it never surfaces through the
+                    // command unnoticed.
                     try { await tap(); }
-                    catch { }
+                    catch (Exception ex) { await Shell.Current.DisplayAlertAsync("حدث خطأ", ex.Message, "حسناً"); }
                 }),
             });
         return brick;

@@ -13,7 +13,7 @@ namespace MelreVan.Views;
 /// </summary>
 internal static class WebViewCache
 {
-    public static void Watch(HybridWebView web, string stampKey, string[] files, Action beforeReload)
+    public static void Watch(HybridWebView web, string stampKey, string[]? files, Action beforeReload)
     {
 #if WINDOWS
         web.HandlerChanged += async (_, _) =>
@@ -46,10 +46,10 @@ internal static class WebViewCache
     }
 
     /// <summary>SHA-256 over the raw bytes of the package files, in order.</summary>
-    private static async Task<string> StampAsync(string[] files)
+    private static async Task<string> StampAsync(string[]? files)
     {
         using var sha = SHA256.Create();
-        foreach (var name in files)
+        foreach (var name in files ?? [])
         {
             await using var stream = await FileSystem.OpenAppPackageFileAsync(name);
             using var ms = new MemoryStream();

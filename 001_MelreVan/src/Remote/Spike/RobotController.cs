@@ -225,11 +225,12 @@ public sealed class RobotController : IAsyncDisposable
     {
         var arrow = Profile.GetArrow(key);
         var (l, r) = ComputeVelocities(arrow);
-        // The generation is bumped before the held command is stored and sent. Any earlier drive
-        // send still waiting on the lock is then discarded.
-        var generation = Interlocked.Increment(ref _driveGeneration);
+        // The held command is stored before the generation is bumped, so a heartbeat that reads the
+        // new generation also reads the new command. Any earlier drive send still waiting on the
+        // lock is then discarded.
         _heldArrow = key;
         _heldDriveCommand = $"d {l} {r}";
+        var generation = Interlocked.Increment(ref _driveGeneration);
         StartHeartbeat();
         await SendDriveAsync(_heldDriveCommand, generation, ct).ConfigureAwait(false);
     }
@@ -239,9 +240,9 @@ public sealed class RobotController : IAsyncDisposable
         // A release only counts for the arrow that is currently held. Releasing an arrow that
         // another press has already replaced must not stop the newer movement.
         if (_heldArrow != key) return;
-        var generation = Interlocked.Increment(ref _driveGeneration);
         _heldArrow = null;
         _heldDriveCommand = null;
+        var generation = Interlocked.Increment(ref _driveGeneration);
         StopHeartbeat();
         await SendDriveAsync("s", generation, ct).ConfigureAwait(false);
     }
@@ -317,10 +318,11 @@ public sealed class RobotController : IAsyncDisposable
     public Task EmergencyStopAsync(CancellationToken ct = default)
     {
         // The emergency stop takes a new generation, so any queued drive send is dropped and
-        // cannot follow the "x".
-        var generation = Interlocked.Increment(ref _driveGeneration);
+        // cannot follow the "x". The held command is cleared first, so a heartbeat that reads the
+        // new generation finds nothing to resend.
         _heldArrow = null;
         _heldDriveCommand = null;
+        var generation = Interlocked.Increment(ref _driveGeneration);
         StopHeartbeat();
         return SendDriveAsync("x", generation, ct);
     }
@@ -359,13 +361,16 @@ public sealed class RobotController : IAsyncDisposable
         // reset the period and never stack extra timers.
         _heartbeatTimer ??= new Timer(delegate
         {
+            // The generation is read before the held command, and presses, releases and stops
+            // store the command before bumping it. So a resend either carries a stale generation and
+            // is dropped, or carries the current one with the current command: it never outranks a
+            // newer press, release or stop.
+            var generation = Volatile.Read(ref _driveGeneration);
             if (_heldDriveCommand is not { } cmd) return;
             // _sending stops heartbeat sends from piling up when one write takes longer than the
             // 1.5 s period. The continuation clears the flag whether the send succeeded or failed.
             if (Interlocked.Exchange(ref _sending, 1) == 1) return;
-            // The heartbeat reads the current generation rather than capturing one. This means a
-            // resend never outranks a newer press, release or stop.
-            _ = SendDriveAsync(cmd, Volatile.Read(ref _driveGeneration), CancellationToken.None)
+            _ = SendDriveAsync(cmd, generation, CancellationToken.None)
                 .ContinueWith(delegate { Interlocked.Exchange(ref _sending, 0); }, TaskScheduler.Default);
         }, null, Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
         _heartbeatTimer.Change(DriveHeartbeat, DriveHeartbeat);

@@ -398,9 +398,14 @@ public partial class ConnectViewModel : ObservableObject
         try
         {
             // Motors are stopped first, then the program in the profile's slot, and only then the
-            // link, so the robot is not left driving once control is gone.
-            await _robot.EmergencyStopAsync();
-            await _robot.Client.StopProgramAsync((byte)_robot.Profile.Slot);
+            // link, so the robot is not left driving once control is gone. A hub that does not
+            // answer the stops is still let go.
+            try
+            {
+                await _robot.EmergencyStopAsync();
+                await _robot.Client.StopProgramAsync((byte)_robot.Profile.Slot);
+            }
+            catch (Exception ex) { Append("خطأ أثناء قطع الاتصال: " + ex.Message); }
             await _robot.Client.DisconnectAsync();
             // Called on every disconnect, whether the hub was real or simulated.
             _simulator.Release();
