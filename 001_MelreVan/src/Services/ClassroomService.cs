@@ -139,12 +139,13 @@ public sealed class ClassroomService
             {
                 ["name"] = name, ["teacherCode"] = TeacherCode, ["teacherUid"] = uid, ["createdAt"] = ServerTime,
             });
-            if (!ok) return (false, "تعذّر إنشاء الفصل. تأكد من تفعيل حساب المعلّم", null);
-            if (!await Fb.PutJsonAsync($"teacher_classes/{TeacherCode}/{code}", name))
+            // A class missing from the teacher's index would be lost on a restore, so it is taken back.
+            if (ok && !await Fb.PutJsonAsync($"teacher_classes/{TeacherCode}/{code}", name))
             {
                 await Fb.DeleteAsync($"classrooms/{code}");
-                return (false, "تعذّر إنشاء الفصل. تأكد من تفعيل حساب المعلّم", null);
+                ok = false;
             }
+            if (!ok) return (false, "تعذّر إنشاء الفصل. تأكد من تفعيل حساب المعلّم", null);
             SaveMyClasses(MyClasses.Append(new MyClass(code, name)));
             return (true, $"تم إنشاء الفصل «{name}»", code);
         }
