@@ -51,7 +51,7 @@ public sealed class RobotDesign
         var depth = rot % 2 == 0 ? def.D : def.W;
         // The board spans -12 to 12 in both axes. A part starts at X and covers up to X+width, so
         // X=10 with width 2 just fits.
-        if (x < -12 || z < -12 || x + width > 12 || z + depth > 12) return "خارج لوح البناء";
+        if (x < -Half || z < -Half || x + width > Half || z + depth > Half) return "خارج لوح البناء";
         if (def.Kind == PartKind.Hub && Parts.Any(p => p.Def.Kind == PartKind.Hub))
             return "الروبوت له وحدة تحكم واحدة فقط";
         if (def.NeedsPort && FreePort() is null) return "كل المنافذ الستة مستخدمة";
@@ -162,7 +162,7 @@ public sealed class RobotDesign
         // it skips Undo.
         void Undo() { foreach (var p in group) { p.X -= dx; p.Z -= dz; p.Y -= dy; } }
         foreach (var p in group)
-            if (p.X + dx < -12 || p.Z + dz < -12 || p.X + p.SizeX + dx > 12 || p.Z + p.SizeZ + dz > 12) return "خارج لوح البناء";
+            if (p.X + dx < -Half || p.Z + dz < -Half || p.X + p.SizeX + dx > Half || p.Z + p.SizeZ + dz > Half) return "خارج لوح البناء";
         foreach (var p in group) { p.X += dx; p.Z += dz; }
         // The group settles by the dragged part alone, with the moving parts ignored as supports.
         // Everything in the group keeps its height relative to that part.
@@ -278,19 +278,19 @@ public sealed class RobotDesign
                 p.X = (int)Math.Floor(nx - ((p.SizeX - 1) / 2.0) + 0.5);
                 p.Z = (int)Math.Floor(nz - ((p.SizeZ - 1) / 2.0) + 0.5);
             }
-        int fix = 0, fixZ = 0;
+        int fixX = 0, fixZ = 0;
         foreach (var p in group)
         {
             // A single shift for the whole group that pulls it back inside the board. If the group
             // is wider than the board, the check below still fails.
-            fix = Math.Max(fix, -12 - p.X);
-            fix = Math.Min(fix, 12 - (p.X + p.SizeX));
-            fixZ = Math.Max(fixZ, -12 - p.Z);
-            fixZ = Math.Min(fixZ, 12 - (p.Z + p.SizeZ));
+            fixX = Math.Max(fixX, -Half - p.X);
+            fixX = Math.Min(fixX, Half - (p.X + p.SizeX));
+            fixZ = Math.Max(fixZ, -Half - p.Z);
+            fixZ = Math.Min(fixZ, Half - (p.Z + p.SizeZ));
         }
-        foreach (var p in group) { p.X += fix; p.Z += fixZ; }
+        foreach (var p in group) { p.X += fixX; p.Z += fixZ; }
         foreach (var p in group)
-            if (p.X < -12 || p.Z < -12 || p.X + p.SizeX > 12 || p.Z + p.SizeZ > 12)
+            if (p.X < -Half || p.Z < -Half || p.X + p.SizeX > Half || p.Z + p.SizeZ > Half)
             { Undo(); return "لا مكان لتدويرها هنا"; }
         // As in Move, the group drops to rest on whatever is now under the pivot part.
         var dy = DropLevel(part, moving) - part.Y;
@@ -358,7 +358,7 @@ public sealed class RobotDesign
         if (Find(motorId) is { } m) { m.DriveGear = null; m.DrivenGear = null; }
     }
 
-    public string? SetWheel(int id, bool on, int size = 56)
+    public string? SetWheel(int id, bool on, int size = Wheels.Large)
     {
         if (Find(id) is not { Def.Kind: PartKind.Motor } m) return null;
         // العجلة تُركّب فقط على موتور محوره لليمين أو اليسار.
@@ -367,7 +367,7 @@ public sealed class RobotDesign
         var oldSize = m.WheelSize;
         m.Wheel = on;
         // Any size other than 24 is stored as 56.
-        if (on) m.WheelSize = size == 24 ? 24 : 56;
+        if (on) m.WheelSize = size == Wheels.Small ? Wheels.Small : Wheels.Large;
         // Taking the wheel off also drops the gears, since they only drive the wheel.
         if (!on) { m.DriveGear = null; m.DrivenGear = null; }
         if (on && WheelClash(new[] { id }) is { } clash) { m.Wheel = wasOn; m.WheelSize = oldSize; return clash; }
@@ -378,8 +378,8 @@ public sealed class RobotDesign
     {
         if (Find(id) is not { Def.Kind: PartKind.Motor }) return null;
         // بلا عجلة → 56 مم → مصغّرة 24 مم → بلا عجلة.
-        if (!Find(id)!.Wheel) return SetWheel(id, true, 56);
-        return Find(id)!.WheelSize == 56 ? SetWheel(id, true, 24) : SetWheel(id, false);
+        if (!Find(id)!.Wheel) return SetWheel(id, true, Wheels.Large);
+        return Find(id)!.WheelSize == Wheels.Large ? SetWheel(id, true, Wheels.Small) : SetWheel(id, false);
     }
 
     /// <summary>يضبط منفذ القطعة، ويعطي منفذها القديم للقطعة التي كانت تستخدم المنفذ الجديد.</summary>
@@ -467,7 +467,7 @@ public sealed class RobotDesign
                 notes.Add($"تروس العجلة {side} {wheel.DriveGear}:{wheel.DrivenGear}: {speed}، والاتجاه معكوس");
             }
             // One stud is 0.8 cm. Wheel centres at X -5 and 5 give a track of 10 studs, or 8 cm.
-            config.TrackCm = (WheelX(right) - WheelX(left)) * 0.8;
+            config.TrackCm = (WheelX(right) - WheelX(left)) * PartCatalog.StudCm;
             notes.Add($"عرض المحور {config.TrackCm:0.0} سم");
         }
 
@@ -477,12 +477,12 @@ public sealed class RobotDesign
         foreach (var p in Parts.Where(p => p.Def.Kind != PartKind.ForceSensor))
             foreach (var (x, z) in Corners(p))
                 contact = Math.Max(contact, Math.Sqrt(Sz(z) * Sz(z) + Sx(x) * Sx(x)));
-        var wheelSpokes = new List<(double z, double x)>();
+        var wheelCentres = new List<(double z, double x)>();
         foreach (var w in new[] { left, right }.OfType<PlacedPart>())
         {
             var wz = Sz(WheelZ(w));
             var wx = Sx(WheelX(w));
-            wheelSpokes.Add((wz, wx));
+            wheelCentres.Add((wz, wx));
             // The wheel size in mm divided by 20 gives the radius in cm, so 56 gives 2.8. The
             // wheel is taken to be 0.7 cm thick on each side of its centre.
             var r = w.WheelSize / 20.0;
@@ -490,17 +490,17 @@ public sealed class RobotDesign
         }
         config.BodyRadiusCm = Math.Round(contact, 2);
 
-        const double scale = 0.8;  // سم لكل نتوء
+        const double scale = PartCatalog.StudCm;  // سم لكل نتوء
         // The X axis is flipped so that the top side of the design becomes the front. Z becomes
         // the forward axis of the robot frame.
         double Sx(double x) => -(x - cx) * scale;   // الجهة العلوية من التصميم = الأمام
         double Sz(double z) => -(z - cz) * scale;
-        double wheelR = (left?.WheelSize ?? 56) / 20.0;
+        double wheelR = (left?.WheelSize ?? Wheels.Large) / 20.0;
         FootRect ToRect((double X0, double X1, double Z0, double Z1, double Y0, double Y1) b)
             => new(Sz(b.Z1), Sz(b.Z0), Sx(b.X1), Sx(b.X0));
         config.Footprint = Parts.Where(p => p.Def.Kind != PartKind.ForceSensor && !p.Def.IsConnector)
             .SelectMany(p => BoxesOf(p).Select(ToRect))
-            .Concat(wheelSpokes.Select(w => new FootRect(w.z - wheelR, w.z + wheelR, w.x - 0.7, w.x + 0.7)))
+            .Concat(wheelCentres.Select(w => new FootRect(w.z - wheelR, w.z + wheelR, w.x - 0.7, w.x + 0.7)))
             .ToList();
 
         foreach (var part in Parts.Where(p => p.Port is not null))
@@ -550,7 +550,7 @@ public sealed class RobotDesign
             // The arm's half width is the largest forward or back distance of any part in the arm
             // stacks from the pivot.
             double halfWidth = reach.Max(f => Math.Abs(f - pivot));
-            arms.Add(new ArmInfo(m.Port!.Value, pivot, (m.Y + m.Def.H / 2.0) * 0.32, halfWidth));
+            arms.Add(new ArmInfo(m.Port!.Value, pivot, (m.Y + m.Def.H / 2.0) * PartCatalog.PlateCm, halfWidth));
         }
 
         // View data for the renderer: parts ordered by height, with footprint and color in centered coordinates.
@@ -573,7 +573,7 @@ public sealed class RobotDesign
             Devices = devices,
             TopView = topView,
             Arms = arms,
-            Wheels = wheelSpokes,
+            Wheels = wheelCentres,
             Check = new BuildCheck(errors.Count == 0, errors, notes),
         };
     }

@@ -119,12 +119,12 @@ public sealed class PrimeWorld
                     double a = (Body.HeadingDeg + mount.AngleDeg) * Math.PI / 180;
                     double d = Raycast(x, y, Math.Cos(a), Math.Sin(a));
                     // Outside the sensor's 4–200 cm range the reading is -1.
-                    ds.DistanceCm = d >= 4 && d <= 200 ? Math.Round(d, 1) : -1;
+                    ds.DistanceCm = d >= DistanceSensor.MinCm && d <= DistanceSensor.MaxCm ? Math.Round(d, 1) : -1;
                     break;
                 }
                 case ForceSensor fs:
                     // Full 10 N at 1 cm into a wall.
-                    fs.Newtons = Math.Min(10, Depth(x, y) * 10);
+                    fs.Newtons = Math.Min(ForceSensor.MaxNewtons, Depth(x, y) * 10);
                     break;
                 default:
                     break;
