@@ -46,11 +46,11 @@ public sealed record BuildGuide(string Id, int Number, string Title, string Goal
                 // chassis.
                 var motor = MotorOn(d, s.Port) ??
                     throw new InvalidOperationException($"guide {Id}: no motor on {s.Port}");
-                var gear = d.AddGear(motor.Id, PartCatalog.Get(s.Key).Teeth);
+                var error = d.AddGear(motor.Id, PartCatalog.Get(s.Key).Teeth);
                 // A non-null result from AddGear is the reason the gear could not be added, and it
                 // is carried into the exception message.
-                if (gear is not null)
-                    throw new InvalidOperationException($"guide {Id}: {gear}");
+                if (error is not null)
+                    throw new InvalidOperationException($"guide {Id}: {error}");
                 continue;
             }
 

@@ -34,7 +34,7 @@ namespace MelreVan.Core.Build
         /// <summary>
         /// The list is read by index: element 0 is the left wheel and element 1 the right wheel.
         /// </summary>
-        public IReadOnlyList<(double X, double Z)> Wheels { get; init; } = Array.Empty<(double, double)>(); // left, right
+        public IReadOnlyList<(double Forward, double Left)> Wheels { get; init; } = Array.Empty<(double, double)>(); // left, right
         public IReadOnlyList<TopPiece> TopView { get; init; } = Array.Empty<TopPiece>();
         /// <summary>
         /// Defaults to CanDrive false with no errors or notes, so a robot built without running the

@@ -102,7 +102,7 @@ public static class LessonCatalog
         if (r.Collided) return new(false, "اصطدم الروبوت. المربع أكبر من اللازم؟");
         // The farthest the body got from the start. Without it, a robot that never moved would be
         // at distance 0 and pass the closure test. An empty path gives 0.
-        var reach = r.Path.Count == 0 ? 0 : r.Path.Max(p => Math.Sqrt(LessonRun.Sq(p.Item1 - r.World.Arena.StartX) + LessonRun.Sq(p.Item2 - r.World.Arena.StartY)));
+        var reach = r.Path.Count == 0 ? 0 : r.Path.Max(p => Math.Sqrt(LessonRun.Sq(p.x - r.World.Arena.StartX) + LessonRun.Sq(p.y - r.World.Arena.StartY)));
         // Both thresholds must hold: at least 100 cm travelled (four 30 cm sides is 120) and at
         // least 25 cm reached from the start, which rules out driving back and forth.
         if (r.Body.TravelledCm < 100 || reach < 25) return new(false, "الروبوت لم يرسم أربعة أضلاع بعد");
@@ -324,9 +324,9 @@ public static class LessonCatalog
                 // against the score.
                 var steady = r.Path.Where((_, i) => i > 20).ToList();
                 if (steady.Count == 0) return new(false, "لم يتحرك الروبوت");
-                // Item4/Item5 are the point tested against the line. A point counts when it lies
+                // cx/cy are the point tested against the line. A point counts when it lies
                 // on the line or within 3 cm of its edge.
-                var on = steady.Count(p => line.Contains(p.Item4, p.Item5) || NearLine(line, p.Item4, p.Item5, 3)) / (double)steady.Count;
+                var on = steady.Count(p => line.Contains(p.cx, p.cy) || NearLine(line, p.cx, p.cy, 3)) / (double)steady.Count;
                 // The distance requirement is checked before the ratio, so a robot parked on the
                 // line cannot pass by staying on it.
                 if (r.Body.TravelledCm < 150) return new(false, $"قطع الروبوت {r.Body.TravelledCm:0} سم فقط. المطلوب 150 سم على الأقل");
@@ -481,9 +481,9 @@ public static class LessonCatalog
             Check = r =>
             {
                 if (!r.Uses("data_change")) return new(false, "استخدم متغيراً وزِده بـ «غيّر … بمقدار 1» عند كل خط");
-                // Item4 of the last sample is taken as the x reached. An empty path gives 0, so no
+                // cx of the last sample is taken as the x reached. An empty path gives 0, so no
                 // stripe counts as crossed.
-                var end = r.Path.Count > 0 ? r.Path[^1].Item4 : 0;
+                var end = r.Path.Count > 0 ? r.Path[^1].cx : 0;
                 // A stripe counts as crossed only when the point is past its far edge. Exactly
                 // four means ending beyond 124 and at or before 144.
                 var crossed = Stripes.Count(x => end > x + 4);
@@ -491,8 +491,8 @@ public static class LessonCatalog
                     : $"تجاوز الروبوت {crossed} خطوط. أوقفه بعد الرابع مباشرة");
                 // Accepts any variable holding 4, whatever its name. The small tolerance absorbs
                 // floating-point drift in the double value.
-                var counter = r.Engine.Interpreter.Variables.Values.Any(v => v is double d && Math.Abs(d - 4) < 1e-9);
-                if (!counter) return new(false, "وقف في المكان الصحيح، لكن لا يوجد متغير قيمته 4. هل تزيده عند كل خط؟");
+                var hasFour = r.Engine.Interpreter.Variables.Values.Any(v => v is double d && Math.Abs(d - 4) < 1e-9);
+                if (!hasFour) return new(false, "وقف في المكان الصحيح، لكن لا يوجد متغير قيمته 4. هل تزيده عند كل خط؟");
                 return !r.Uses("light_write") ? new(false, "اكتب قيمة المتغير على المصفوفة بـ «اكتب»")
                                               : new(true, "أحسنت! عدّ الروبوت 4 خطوط وكتب العدد");
             },
@@ -535,7 +535,7 @@ public static class LessonCatalog
                 // A collision fails either card colour before the end position is examined.
                 if (r.Collided) return new(false, "اصطدم الروبوت. جرّب مرة أخرى");
                 var card = r.World.Arena.Floor.OfType<FloorRect>().First(f => f.Color is LegoColor.Green or LegoColor.Red);
-                var end = r.Path.Count > 0 ? r.Path[^1].Item4 : 0;
+                var end = r.Path.Count > 0 ? r.Path[^1].cx : 0;
                 // On red, the robot passes when it ends over the card, allowing a 1 cm margin on
                 // each side.
                 if (card.Color == LegoColor.Red)
@@ -579,7 +579,7 @@ public static class LessonCatalog
                 // body moved more than 0.02 cm (x plus y change) adds its own length in time.
                 double secs = 0;
                 for (var i = 1; i < r.Path.Count; i++)
-                    if (Math.Abs(r.Path[i].Item1 - r.Path[i - 1].Item1) + Math.Abs(r.Path[i].Item2 - r.Path[i - 1].Item2) > 0.02) secs += r.Path[i].t - r.Path[i - 1].t;
+                    if (Math.Abs(r.Path[i].x - r.Path[i - 1].x) + Math.Abs(r.Path[i].y - r.Path[i - 1].y) > 0.02) secs += r.Path[i].t - r.Path[i - 1].t;
                 // The accepted window is 2.7 to 3.4 s. It leans late because the timer condition,
                 // greater than 3, only trips after 3 s.
                 if (secs >= 2.7 && secs <= 3.4) return new(true, $"أحسنت! تحرّك الروبوت {secs:0.0} ثانية وقطع {r.Body.TravelledCm:0} سم");
@@ -690,8 +690,8 @@ public static class LessonCatalog
                 if (r.Collided) return new(false, "اصطدم الروبوت. هل الاستدارة إلى اليمين؟");
                 // Same farthest-reach guard as the square, with lower limits suited to three 30 cm
                 // sides (90 cm in total).
-                var zone = r.Path.Count == 0 ? 0 : r.Path.Max(p => Math.Sqrt(LessonRun.Sq(p.Item1 - r.World.Arena.StartX) + LessonRun.Sq(p.Item2 - r.World.Arena.StartY)));
-                if (r.Body.TravelledCm < 75 || zone < 20) return new(false, "الروبوت لم يرسم ثلاثة أضلاع بعد");
+                var reach = r.Path.Count == 0 ? 0 : r.Path.Max(p => Math.Sqrt(LessonRun.Sq(p.x - r.World.Arena.StartX) + LessonRun.Sq(p.y - r.World.Arena.StartY)));
+                if (r.Body.TravelledCm < 75 || reach < 20) return new(false, "الروبوت لم يرسم ثلاثة أضلاع بعد");
                 return r.DistanceFromStart <= 6 ? new(true, $"أحسنت! أُغلق المثلث (الفرق {r.DistanceFromStart:0.0} سم)")
                     : new(false, $"المثلث لم يُغلق: الروبوت على بعد {r.DistanceFromStart:0} سم من البداية. راجع حساب الاستدارة");
             },

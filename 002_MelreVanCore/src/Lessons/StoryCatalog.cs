@@ -21,10 +21,10 @@ public static class StoryCatalog
     }
 
     // فصل برمجة: درس من الكتالوج بمعرّف جديد، على روبوت الحكاية.
-    private static Chapter Code(string id, int number, string guide, string of,
+    private static Chapter Code(string id, int number, string guide, string sourceId,
         string title, string narrative, string fact, string steam)
     {
-        var l = LessonCatalog.All.First(x => x.Id == of);
+        var l = LessonCatalog.All.First(x => x.Id == sourceId);
         return new(title, narrative, fact, steam, Lesson: new Lesson
         {
             Id = id, Number = number, Title = title, Concept = l.Concept,

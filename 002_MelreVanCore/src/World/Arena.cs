@@ -54,11 +54,11 @@ public sealed class FloorLine : FloorShape
     {
         // Compared against squared distances, so this is (Width/2)²; a point within half the
         // stroke width of any segment is on the line.
-        double half = Width * Width / 4;
+        double halfWidthSq = Width * Width / 4;
         // Steps one point (two doubles) at a time and stops before a dangling x; fewer than two
         // points means nothing is ever contained.
         for (int i = 0; i + 3 < Points.Length; i += 2)
-            if (Geometry.SegmentDistanceSq(x, y, Points[i], Points[i + 1], Points[i + 2], Points[i + 3]) <= half)
+            if (Geometry.SegmentDistanceSq(x, y, Points[i], Points[i + 1], Points[i + 2], Points[i + 3]) <= halfWidthSq)
                 return true;
         return false;
     }
