@@ -1,5 +1,3 @@
-using MelreVan.Remote.Models;
-
 namespace MelreVan.Remote.Models
 {
     /// <summary>

@@ -140,16 +140,16 @@ public sealed class HubProgramRuntime
                     case 'd':
                         // d takes left and right speeds; each side's motors get speed times
                         // polarity.
-                        var v = int.Parse(args[0], CultureInfo.InvariantCulture);
-                        var t = int.Parse(args[1], CultureInfo.InvariantCulture);
-                        foreach (var (p, sg) in _left)
+                        var left = int.Parse(args[0], CultureInfo.InvariantCulture);
+                        var right = int.Parse(args[1], CultureInfo.InvariantCulture);
+                        foreach (var (p, polarity) in _left)
                         {
-                            Run(p, v * sg);
+                            Run(p, left * polarity);
                         }
 
-                        foreach (var (p, sg) in _right)
+                        foreach (var (p, polarity) in _right)
                         {
-                            Run(p, t * sg);
+                            Run(p, right * polarity);
                         }
 
                         // Arms the watchdog; another d must arrive within 4 s or the drivetrain
@@ -174,34 +174,34 @@ public sealed class HubProgramRuntime
                         break;
 
                     case 'm':
-                        var mp = int.Parse(args[0], CultureInfo.InvariantCulture);
-                        var mv = int.Parse(args[1], CultureInfo.InvariantCulture);
-                        var mmode = int.Parse(args[2], CultureInfo.InvariantCulture);
-                        var mv2 = int.Parse(args[3], CultureInfo.InvariantCulture);
-                        var mbrake = int.Parse(args[4], CultureInfo.InvariantCulture);
+                        var port = int.Parse(args[0], CultureInfo.InvariantCulture);
+                        var velocity = int.Parse(args[1], CultureInfo.InvariantCulture);
+                        var mode = int.Parse(args[2], CultureInfo.InvariantCulture);
+                        var amount = int.Parse(args[3], CultureInfo.InvariantCulture);
+                        var brake = int.Parse(args[4], CultureInfo.InvariantCulture);
                         // Any earlier job on this port is dropped first, so a stop or run-forever
                         // cancels a pending move.
-                        _jobs.Remove(mp);
-                        switch (mmode)
+                        _jobs.Remove(port);
+                        switch (mode)
                         {
                             case 3:
-                                Stop(mp, mbrake);
+                                Stop(port, brake);
                                 break;
                             case 2: // run-forever
-                                Run(mp, mv);
+                                Run(port, velocity);
                                 break;
                             case 0: // run-for-degrees
                                 // Run-for-degrees measures from zero, so the target is travel from
                                 // this point.
-                                Motors[mp].Position = 0;
-                                Run(mp, mv);
-                                _jobs[mp] = new Job { Kind = 0, Target = mv2, Brake = mbrake, SlowVelocity = mv };
+                                Motors[port].Position = 0;
+                                Run(port, velocity);
+                                _jobs[port] = new Job { Kind = 0, Target = amount, Brake = brake, SlowVelocity = velocity };
                                 break;
                             default: // run-for-time
-                                Run(mp, mv);
-                                // For run-for-time, v2 is milliseconds, stored as an absolute
+                                Run(port, velocity);
+                                // For run-for-time, amount is milliseconds, stored as an absolute
                                 // deadline.
-                                _jobs[mp] = new Job { Kind = 1, Target = nowMs + mv2, Brake = mbrake, SlowVelocity = mv };
+                                _jobs[port] = new Job { Kind = 1, Target = nowMs + amount, Brake = brake, SlowVelocity = velocity };
                                 break;
                         }
 

@@ -11,13 +11,13 @@ public static class SpikeMessages
     /// <summary>
     /// InfoRequest is the lone message id byte with no payload.
     /// </summary>
-    public static byte[] InfoRequest() => new byte[] { 0x00 };
+    public static byte[] InfoRequest() => new byte[] { (byte)SpikeMessageId.InfoRequest };
 
     public static HubInfo ParseInfoResponse(ReadOnlySpan<byte> p)
     {
         // Seventeen bytes is the id plus two version triples of 1+1+2 bytes and four 16-bit size
         // fields.
-        if (p.Length < 17 || p[0] != 0x01)
+        if (p.Length < 17 || p[0] != (byte)SpikeMessageId.InfoResponse)
         {
             throw new InvalidDataException($"Not an InfoResponse (len={p.Length}).");
         }
@@ -33,7 +33,7 @@ public static class SpikeMessages
             BinaryPrimitives.ReadUInt16LittleEndian(p[15..]));
     }
 
-    public static byte[] ClearSlotRequest(byte slot) => new byte[] { 0x46, slot };
+    public static byte[] ClearSlotRequest(byte slot) => new byte[] { (byte)SpikeMessageId.ClearSlotRequest, slot };
 
     /// <summary>
     /// StartFileUploadRequest: name (up to 31 bytes), ownerId, slot, CRC32.
@@ -50,7 +50,7 @@ public static class SpikeMessages
 
         // Layout: id, name bytes, owner id, slot, then a 4-byte little-endian CRC.
         var msg = new byte[1 + name.Length + 1 + 1 + 4];
-        msg[0] = 0x0C;
+        msg[0] = (byte)SpikeMessageId.StartFileUploadRequest;
         name.CopyTo(msg, 1);
         // The name is not NUL-terminated; the owner id byte sits directly after it.
         msg[1 + name.Length] = 0; // owner id
@@ -66,7 +66,7 @@ public static class SpikeMessages
     {
         // Layout: id, 4-byte running CRC, 2-byte length, payload at offset 7.
         var msg = new byte[1 + 4 + 2 + chunk.Length];
-        msg[0] = 0x10;
+        msg[0] = (byte)SpikeMessageId.TransferChunkRequest;
         BinaryPrimitives.WriteUInt32LittleEndian(msg.AsSpan(1), runningCrc);
         // The length is cast to 16 bits, so a chunk over 65535 bytes writes a truncated length
         // while still copying every byte.
@@ -76,7 +76,7 @@ public static class SpikeMessages
     }
 
     /// <summary>StartProgramRequest (stop=false) / TerminateProgramRequest (stop=true).</summary>
-    public static byte[] ProgramFlowRequest(bool stop, byte slot) => new byte[] { 0x1E, stop ? (byte)1 : (byte)0, slot };
+    public static byte[] ProgramFlowRequest(bool stop, byte slot) => new byte[] { (byte)SpikeMessageId.ProgramFlowRequest, stop ? (byte)1 : (byte)0, slot };
 
     /// <summary>
     /// Asks for device notifications at the given interval; the interval is written little-endian
@@ -84,7 +84,7 @@ public static class SpikeMessages
     /// </summary>
     public static byte[] DeviceNotificationRequest(ushort intervalMs)
     {
-        var msg = new byte[] { 0x28, 0x00, 0x00 };
+        var msg = new byte[] { (byte)SpikeMessageId.DeviceNotificationRequest, 0x00, 0x00 };
         BinaryPrimitives.WriteUInt16LittleEndian(msg.AsSpan(1), intervalMs);
         return msg;
     }
@@ -94,7 +94,7 @@ public static class SpikeMessages
     {
         // The length prefix is 16 bits, so payload length must fit in a ushort.
         var msg = new byte[1 + 2 + payload.Length];
-        msg[0] = 0x32;
+        msg[0] = (byte)SpikeMessageId.TunnelMessage;
         BinaryPrimitives.WriteUInt16LittleEndian(msg.AsSpan(1), (ushort)payload.Length);
         payload.CopyTo(msg.AsSpan(3));
         return msg;

@@ -8,9 +8,9 @@ using MelreVan.Remote.Spike;
 namespace MelreVan.Remote.ViewModels;
 
 /// <summary>
-/// One arrow (W/A/S/D): what it makes the robot do, the speed it does it at, a live
+/// One arrow (▲/▼/◀/▶): what it makes the robot do, the speed it does it at, a live
 /// preview of the resulting wheel speeds, and a test. Pushed from the drive page with
-/// <c>?key=W</c>.
+/// <c>?key=Up</c>.
 /// </summary>
 public partial class ArrowConfigViewModel : ObservableObject, IQueryAttributable
 {

@@ -33,7 +33,7 @@ public partial class PortRow : ObservableObject
     [ObservableProperty] private string _label;
 
     /// <summary>True once the port has a role other than unused.</summary>
-    public bool IsAssigned => RoleIndex != 0;
+    public bool IsAssigned => RoleIndex != (int)MotorRole.Unused;
 
     /// <summary>
     /// The role is written straight into the live profile entry; nothing in this class saves the

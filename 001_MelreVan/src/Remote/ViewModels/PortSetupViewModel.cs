@@ -56,10 +56,8 @@ public partial class PortSetupViewModel : ObservableObject
         _store.Current.MaxVelocity = (int)Math.Round(MaxVelocity);
         await _store.SaveAsync();
         _robot.Profile = _store.Current;
-        // Role index 1 counts as left drive and 2 as right; these counts must follow the order of
-        // `PortRow.RoleNames`.
-        var left = Ports.Count(p => p.RoleIndex == 1);
-        var right = Ports.Count(p => p.RoleIndex == 2);
+        var left = Ports.Count(p => p.RoleIndex == (int)MotorRole.DriveLeft);
+        var right = Ports.Count(p => p.RoleIndex == (int)MotorRole.DriveRight);
         // The settings reach the hub only while a program is running on it; otherwise the saved
         // profile waits for the next connection.
         if (_robot.IsProgramRunning)

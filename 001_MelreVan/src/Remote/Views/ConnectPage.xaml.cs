@@ -31,7 +31,7 @@ public partial class ConnectPage : ContentPage
     {
         // Navigation failures are swallowed so a tap during a route change cannot crash the async
         // void handler.
-        try { await Shell.Current.GoToAsync("../remote-drive"); }
+        try { await Shell.Current.GoToAsync($"../{RemoteNav.DriveRoute}"); }
         catch { /* no-op */ }
     }
 
