@@ -20,12 +20,12 @@ public sealed class ArenaDrawable : IDrawable
 
     public ArenaDrawable(SimHost host)
     {
-        this.sp = host;
+        this._host = host;
         this._scale = 1f;
         Zoom = 1f;
     }
 
-    private SimHost sp;
+    private SimHost _host;
     private float _scale;
     private float _ox, _oy;
 
@@ -38,7 +38,7 @@ public sealed class ArenaDrawable : IDrawable
 
     public void Draw(ICanvas c, RectF r)
     {
-        PrimeWorld world = sp.World;
+        PrimeWorld world = _host.World;
         Arena a = world.Arena;
         Fit(r, a);
         c.SaveState();
@@ -73,7 +73,7 @@ public sealed class ArenaDrawable : IDrawable
     {
         float pad = 4;
         float aw = r.Width - 24, ah = r.Height - 24;
-        _scale = (float)Math.Min(aw / ((float)a.Width + pad * 2),
+        _scale = Math.Min(aw / ((float)a.Width + pad * 2),
             ah / ((float)a.Height + pad * 2)) * Zoom;
 
         float w = (float)a.Width * _scale, h = (float)a.Height * _scale;
@@ -85,7 +85,7 @@ public sealed class ArenaDrawable : IDrawable
         if (Zoom <= 1f) return;
         // عند التكبير الملعب يتحرّك تحت الروبوت: نُبقي جسمه في مركز اللوحة
         // ما أمكن.
-        RobotBody body = sp.World.Body;
+        RobotBody body = _host.World.Body;
         // The robot position is converted to pixels relative to the arena origin, which is the
         // form Follow expects as target.
         float tx = (float)body.X * _scale, ty = (float)body.Y * _scale;
@@ -200,7 +200,7 @@ public sealed class ArenaDrawable : IDrawable
 
     private void DrawTrail(ICanvas c)
     {
-        IReadOnlyList<PointF> trail = sp.Trail;
+        IReadOnlyList<PointF> trail = _host.Trail;
         if (trail.Count < 2) return;
         PathF p = new(trail[0]);
         for (int i = 1; i < trail.Count; i++) p.LineTo(trail[i]);
@@ -216,7 +216,7 @@ public sealed class ArenaDrawable : IDrawable
         {
             // A negative distance means no reading, so no ray is drawn. Ports without a distance
             // sensor are skipped.
-            if (sp.Engine.Hub[port] is not DistanceSensor d || d.DistanceCm < 0) continue;
+            if (_host.Engine.Hub[port] is not DistanceSensor d || d.DistanceCm < 0) continue;
             (double ox, double oy) = world.MountPoint(m);
             // The ray angle is the body heading plus the mount angle, in degrees converted to
             // radians, using the same y-down convention as c.Rotate.
@@ -236,8 +236,8 @@ public sealed class ArenaDrawable : IDrawable
     private void DrawRobot(ICanvas c, PrimeWorld world)
     {
         RobotBody b = world.Body;
-        Core.PrimeHub hub = sp.Engine.Hub;
-        DerivedRobot rb = sp.Robot;
+        Core.PrimeHub hub = _host.Engine.Hub;
+        DerivedRobot rb = _host.Robot;
         c.SaveState();
         // From here on, x is the robot's forward direction and y is its right. A piece's Left
         // values are therefore negated, and −Left1 is its top edge.
@@ -355,7 +355,7 @@ public sealed class ArenaDrawable : IDrawable
     /// Without a motor on the port, the arm is shown at 0°, lying flat.
     /// </summary>
     private double ArmAngle(Port port) =>
-        sp.Engine.Hub[port] is Motor m ? m.Position : 0;
+        _host.Engine.Hub[port] is Motor m ? m.Position : 0;
 
     /// <summary>الذراع في زاويةٍ ما هو مسطّحها الأصليّ منكمشاً نحو نقطة الوصل
     /// بمعامل cos هذه الزاوية.</summary>
@@ -376,7 +376,7 @@ public sealed class ArenaDrawable : IDrawable
             // الذراع، فيبتعد عنه كلّما ارتفع.
             foreach (TopPiece p in mine)
             {
-                (float x0, float x1) = SqP(p.Forward0, p.Forward1);
+                (float x0, float x1) = Squash(p.Forward0, p.Forward1);
                 // ex is the piece's farthest reach from the pivot. At 90° with a 10 cm reach, the
                 // shadow shifts 0.5 + 10 × 1 × 0.35 = 4 cm.
                 float ex = (float)Math.Max(Math.Abs(p.Forward0 - pv),
@@ -391,7 +391,7 @@ public sealed class ArenaDrawable : IDrawable
             // زاويته بالنسبة إلى نقطة الوصل.
             foreach (TopPiece p in mine)
             {
-                (float x, float x1) = SqP(p.Forward0, p.Forward1);
+                (float x, float x1) = Squash(p.Forward0, p.Forward1);
                 float y = (float)(-p.Left1);
                 float h = (float)(p.Left1 - p.Left0);
                 // The 0.6 cm minimum keeps an arm that stands straight up visible as a sliver.
@@ -404,7 +404,7 @@ public sealed class ArenaDrawable : IDrawable
             }
 
             // حدّا القطعة بعد انكماشهما نحو نقطة الوصل، مرتّبين.
-            (float Sq0, float Sq1) SqP(double f0, double f1)
+            (float Min, float Max) Squash(double f0, double f1)
             {
                 float a = pv + ((float)f0 - pv) * k;
                 float b = pv + ((float)f1 - pv) * k;
@@ -419,7 +419,7 @@ public sealed class ArenaDrawable : IDrawable
     /// الأخرى.</summary>
     private void DrawArmGauge(ICanvas c, RectF r)
     {
-        IReadOnlyList<ArmInfo> arms = sp.Robot.Arms;
+        IReadOnlyList<ArmInfo> arms = _host.Robot.Arms;
         if (arms.Count == 0)
             return;
         // Gauges are laid out at 150×96 units and scaled with the view width, down to 0.6 below
@@ -439,15 +439,15 @@ public sealed class ArenaDrawable : IDrawable
             gy = 0;
             c.FillColor = Color.FromArgb("#2A2D31").WithAlpha(.92f);
             c.FillRoundedRectangle(gx, gy, 150, 96, 8);
-            float bx = gy + 96 - 14;
-            float lx = gx + 18, rx = gx + 78, top = bx - 26;
-            c.StrokeColor = Color.FromArgb("#6C6E68");
+            float baseY = gy + 96 - 14;
+            float lx = gx + 18, rx = gx + 78, top = baseY - 26;
+            c.StrokeColor = LegoPalette.DarkGray;
             c.StrokeSize = 2;
-            c.DrawLine(gx + 8, bx, gx + 150 - 8, bx);
+            c.DrawLine(gx + 8, baseY, gx + 150 - 8, baseY);
             c.FillColor = LegoPalette.Yellow;
-            c.FillRoundedRectangle(lx, top, rx - lx, bx - 6 - top, 3);
+            c.FillRoundedRectangle(lx, top, rx - lx, baseY - 6 - top, 3);
             c.FillColor = Color.FromArgb("#3EB4D6");
-            c.FillCircle(lx + 16, bx - 7, 7);
+            c.FillCircle(lx + 16, baseY - 7, 7);
             float ex = rx - 12, ey = top - 4;
             float len = 52;
             double rad = a * Math.PI / 180;
@@ -458,7 +458,7 @@ public sealed class ArenaDrawable : IDrawable
             c.StrokeSize = 6;
             c.StrokeLineCap = LineCap.Round;
             c.DrawLine(ex, ey, px, py);
-            c.FillColor = Color.FromArgb("#36AEBF");
+            c.FillColor = LegoPalette.Azure;
             c.FillCircle(ex, ey, 6);
             c.FillColor = Colors.White;
             c.FillCircle(ex, ey, 2);
@@ -466,7 +466,7 @@ public sealed class ArenaDrawable : IDrawable
             c.FontSize = 11;
             c.DrawString($"الذراع {arm.Port}", 72, 5, 70, 16,
                 HorizontalAlignment.Center, VerticalAlignment.Top);
-            c.FontColor = Color.FromArgb("#FFB020");
+            c.FontColor = LegoPalette.Amber;
             c.FontSize = 15;
             c.DrawString($"{a:0}°", 8, 4, 56, 18,
                 HorizontalAlignment.Center, VerticalAlignment.Top);

@@ -126,7 +126,7 @@ public sealed class HomeArtDrawable : IDrawable
         i = 0;
         for (float y = 0; y < h; y += step, i++) { c.StrokeColor = Colors.White.WithAlpha(i % 4 == 0 ? .16f : .07f); c.DrawLine(0, y, w, y); }
 
-        // One brick unit is a twelfth... here an eleventh of the tile width, capped by height so
+        // One brick unit is an eleventh of the tile width, capped by height so
         // short wide tiles keep bricks tall enough; for w=330, h=150 it gives min(330, 240)/11 ≈
         // 21.8.
         float u = Math.Min(w, h * 1.6f) / 11;
@@ -165,12 +165,12 @@ public sealed class HomeArtDrawable : IDrawable
         // Maps grid coords (i along width, j along depth, k up) to screen; y grows downward, so
         // moving back or up subtracts. P(1,0,0) lies ax right and ay up from the origin.
         PointF P(float i, float j, float k) => new(x + (i - j) * ax, y - (i + j) * ay - k);
-        void Fc(Color fc, PointF[] pts) { var p = new PathF(); p.MoveTo(pts[0]); foreach (var q in pts.Skip(1)) p.LineTo(q); p.Close(); c.FillColor = fc; c.FillPath(p); }
+        void FillFace(Color fill, PointF[] pts) { var p = new PathF(); p.MoveTo(pts[0]); foreach (var q in pts.Skip(1)) p.LineTo(q); p.Close(); c.FillColor = fill; c.FillPath(p); }
         // Only the two front faces and the top are filled; the hidden back faces are never drawn,
         // and this order puts the top last.
-        Fc(left, new[] { P(0, 0, 0), P(0, ny, 0), P(0, ny, ht), P(0, 0, ht) });
-        Fc(right, new[] { P(0, 0, 0), P(nx, 0, 0), P(nx, 0, ht), P(0, 0, ht) });
-        Fc(top, new[] { P(0, 0, ht), P(nx, 0, ht), P(nx, ny, ht), P(0, ny, ht) });
+        FillFace(left, new[] { P(0, 0, 0), P(0, ny, 0), P(0, ny, ht), P(0, 0, ht) });
+        FillFace(right, new[] { P(0, 0, 0), P(nx, 0, 0), P(nx, 0, ht), P(0, 0, ht) });
+        FillFace(top, new[] { P(0, 0, ht), P(nx, 0, ht), P(nx, ny, ht), P(0, ny, ht) });
         for (int i = 0; i < nx; i++)
             for (int j = 0; j < ny; j++)
             {
@@ -255,13 +255,13 @@ public sealed class HomeArtDrawable : IDrawable
         c.FontColor = C("#1B2A34"); c.FontSize = h * 0.26f;
         c.DrawString("2", w - h * 0.32f, 6, h * 0.26f, h * 0.3f, HorizontalAlignment.Center, VerticalAlignment.Center);
         // build-step card (top right)
-        float cw = h * 0.44f, ch = h * 0.26f, cx = w - h * 0.82f, cyy = 10;
-        c.FillColor = C("#BFE4EC"); c.FillRoundedRectangle(cx, cyy, cw, ch, 4);
-        c.StrokeColor = C("#36AEBF"); c.StrokeSize = 1.2f; c.DrawRoundedRectangle(cx, cyy, cw, ch, 4);
+        float cw = h * 0.44f, ch = h * 0.26f, cx = w - h * 0.82f, cy = 10;
+        c.FillColor = C("#BFE4EC"); c.FillRoundedRectangle(cx, cy, cw, ch, 4);
+        c.StrokeColor = C("#36AEBF"); c.StrokeSize = 1.2f; c.DrawRoundedRectangle(cx, cy, cw, ch, 4);
         float mb = ch * 0.25f;
-        IsoBrick(c, cx + cw * 0.42f, cyy + ch * 0.86f, mb, 2, 1, 1, C("#C91A09"));
+        IsoBrick(c, cx + cw * 0.42f, cy + ch * 0.86f, mb, 2, 1, 1, C("#C91A09"));
         c.FontSize = 10;
-        c.DrawString("1x", cx + cw * 0.62f, cyy + ch * 0.5f, cw * 0.36f, ch * 0.45f, HorizontalAlignment.Center, VerticalAlignment.Center);
+        c.DrawString("1x", cx + cw * 0.62f, cy + ch * 0.5f, cw * 0.36f, ch * 0.45f, HorizontalAlignment.Center, VerticalAlignment.Center);
         // brick + arrow indicating placement
         float u = Math.Min(w, h * 1.5f) / 12, ix = w * 0.4f, iy = h * 0.86f;
         IsoBrick(c, ix - u * 1.8f, iy, u, 4, 2, 1, C("#F2CD37"));

@@ -95,10 +95,10 @@ public sealed class HubFaceDrawable : IDrawable
         c.FillColor = _hub.RightButton ? LegoPalette.Azure : LegoPalette.LightGray; c.FillRoundedRectangle(132, 134, 22, 20, 6);
         c.FillColor = _hub.LeftButton ? Colors.White : LegoPalette.DarkGray; Chevron(c, 77, 144, -1);
         c.FillColor = _hub.RightButton ? Colors.White : LegoPalette.DarkGray; Chevron(c, 139, 144, 1);
-        var symbol = LegoPalette.Of(_hub.CenterLight);
-        c.FillColor = symbol.WithAlpha(.3f); c.FillCircle(108, 144, 15);
+        var lightColor = LegoPalette.Of(_hub.CenterLight);
+        c.FillColor = lightColor.WithAlpha(.3f); c.FillCircle(108, 144, 15);
         c.FillColor = Colors.White; c.FillCircle(108, 144, 11);
-        c.StrokeColor = symbol; c.StrokeSize = 3; c.DrawCircle(108, 144, 11);
+        c.StrokeColor = lightColor; c.StrokeSize = 3; c.DrawCircle(108, 144, 11);
         if (_hub.Speaker.Note is { } tone)
         {
             c.StrokeColor = LegoPalette.Azure; c.StrokeSize = 2;

@@ -6,8 +6,8 @@ namespace MelreVan.Canvas;
 /// clouds and ground on every scene).</summary>
 public sealed class StoryCartoonDrawable : IDrawable
 {
-    private StoryTheme sz;
-    public StoryCartoonDrawable(StoryTheme theme) { sz = theme; }
+    private StoryTheme _theme;
+    public StoryCartoonDrawable(StoryTheme theme) { _theme = theme; }
 
     private static Color C(string hex) => Color.FromArgb(hex);
 
@@ -24,7 +24,7 @@ public sealed class StoryCartoonDrawable : IDrawable
         float w = r.Width, h = r.Height;
         // Each scene is positioned only by fractions of w and h plus a few fixed pixel sizes, so
         // it stretches with the rectangle.
-        switch (sz)
+        switch (_theme)
         {
             case StoryTheme.Space: Space(c, w, h); break;
             case StoryTheme.Environment: River(c, w, h); break;
@@ -206,9 +206,9 @@ public sealed class StoryCartoonDrawable : IDrawable
         c.FillEllipse(w * 0.70f, h * 0.88f, 18, 9);
         // The tail is a triangle starting just inside the body's right end, at x + 17 of the
         // 18-wide ellipse. Its point sits at the body's vertical middle.
-        var lid = new PathF(); lid.MoveTo(w * 0.70f + 17, h * 0.88f + 4.5f);
-        lid.LineTo(w * 0.70f + 24, h * 0.88f); lid.LineTo(w * 0.70f + 24, h * 0.88f + 9); lid.Close();
-        c.FillPath(lid);
+        var tail = new PathF(); tail.MoveTo(w * 0.70f + 17, h * 0.88f + 4.5f);
+        tail.LineTo(w * 0.70f + 24, h * 0.88f); tail.LineTo(w * 0.70f + 24, h * 0.88f + 9); tail.Close();
+        c.FillPath(tail);
         // Prim on the river bank with a recycling bin and a plastic bottle
         float bx = w * 0.45f, by = h * 0.72f;
         // The 0.85 size factor must be repeated in both ToScene calls below, or the bin and the
@@ -557,15 +557,15 @@ public sealed class StoryCartoonDrawable : IDrawable
         c.FillColor = C("#D4A85C");
         c.FillEllipse(w * 0.55f, h * 0.90f, w * 0.30f, h * 0.06f);
         // dig box next to Prim
-        float bx2 = w * 0.72f, by2 = h * 0.76f;
+        float bx = w * 0.72f, by = h * 0.76f;
         // The dig box is placed at fixed fractions of w and h. The marks inside it are offset from
         // its top-left corner.
-        c.FillColor = C("#C9B89A"); c.FillRoundedRectangle(bx2, by2, w * 0.10f, h * 0.18f, 3);
+        c.FillColor = C("#C9B89A"); c.FillRoundedRectangle(bx, by, w * 0.10f, h * 0.18f, 3);
         c.StrokeColor = C("#6B4226"); c.StrokeSize = 1.4f;
-        c.DrawCircle(bx2 + w * 0.03f, by2 + h * 0.04f, 2.5f);
-        c.DrawLine(bx2 + w * 0.065f, by2 + h * 0.02f, bx2 + w * 0.065f, by2 + h * 0.07f);
-        c.DrawLine(bx2 + w * 0.02f, by2 + h * 0.11f, bx2 + w * 0.08f, by2 + h * 0.11f);
-        c.DrawArc(bx2 + w * 0.03f, by2 + h * 0.12f, 8, 6, 0, 180, false, false);
+        c.DrawCircle(bx + w * 0.03f, by + h * 0.04f, 2.5f);
+        c.DrawLine(bx + w * 0.065f, by + h * 0.02f, bx + w * 0.065f, by + h * 0.07f);
+        c.DrawLine(bx + w * 0.02f, by + h * 0.11f, bx + w * 0.08f, by + h * 0.11f);
+        c.DrawArc(bx + w * 0.03f, by + h * 0.12f, 8, 6, 0, 180, false, false);
         // Prim holds up a torch
         float mx = w * 0.46f, my = h * 0.94f;
         Mascot.Draw(c, mx, my, Mh(h), 0.6f, 2.6f, MascotGear.PithHelmet, true);
@@ -613,28 +613,28 @@ public sealed class StoryCartoonDrawable : IDrawable
         }
         // Prim with a flashlight
         float rx = w * 0.42f, ry = h * 0.9f;
-        // The hand position is computed before the mascot is drawn, so the light cone can be
+        // The hand position is computed before the mascot is drawn, lh the light cone can be
         // filled first and appear behind him.
-        PointF erh = Mascot.ToScene(rx, ry, Mh(h) * 0.9f, Mascot.HandAt(1, 1.7f));
+        PointF rh = Mascot.ToScene(rx, ry, Mh(h) * 0.9f, Mascot.HandAt(1, 1.7f));
         // cone of light, drawn behind Prim
         c.FillColor = C("#FFE98A").WithAlpha(0.35f);
         var beam = new PathF();
         // The cone runs from just right of the hand to near the right edge. It widens to 0.34h,
         // mostly upward.
-        beam.MoveTo(erh.X + 6, erh.Y); beam.LineTo(w * 0.98f, erh.Y - h * 0.22f); beam.LineTo(w * 0.98f, erh.Y + h * 0.12f); beam.Close();
+        beam.MoveTo(rh.X + 6, rh.Y); beam.LineTo(w * 0.98f, rh.Y - h * 0.22f); beam.LineTo(w * 0.98f, rh.Y + h * 0.12f); beam.Close();
         c.FillPath(beam);
         // The size and arm values here must match the two ToScene calls, or the flashlight and kit
         // will not meet the hands.
         Mascot.Draw(c, rx, ry, Mh(h) * 0.9f, 0.5f, 1.7f, MascotGear.RescueHelmet, false);
-        // The flashlight body and lens are drawn after the mascot, so they show in front of his
+        // The flashlight body and lens are drawn after the mascot, lh they show in front of his
         // hand.
-        c.FillColor = C("#202830"); c.FillRoundedRectangle(erh.X - 2, erh.Y - 4, 12, 8, 2);
-        c.FillColor = C("#FFE98A"); c.FillRectangle(erh.X + 9, erh.Y - 4, 2.5f, 8);
+        c.FillColor = C("#202830"); c.FillRoundedRectangle(rh.X - 2, rh.Y - 4, 12, 8, 2);
+        c.FillColor = C("#FFE98A"); c.FillRectangle(rh.X + 9, rh.Y - 4, 2.5f, 8);
         // first aid kit in his other hand
-        PointF so = Mascot.ToScene(rx, ry, Mh(h) * 0.9f, Mascot.HandAt(-1, 0.5f));
-        c.FillColor = Colors.White; c.FillRoundedRectangle(so.X - 12, so.Y, 24, 18, 4);
+        PointF lh = Mascot.ToScene(rx, ry, Mh(h) * 0.9f, Mascot.HandAt(-1, 0.5f));
+        c.FillColor = Colors.White; c.FillRoundedRectangle(lh.X - 12, lh.Y, 24, 18, 4);
         c.FillColor = C("#C91A09");
-        c.FillRectangle(so.X - 2, so.Y + 3, 4, 12); c.FillRectangle(so.X - 6, so.Y + 7, 12, 4);
+        c.FillRectangle(lh.X - 2, lh.Y + 3, 4, 12); c.FillRectangle(lh.X - 6, lh.Y + 7, 12, 4);
     }
 
     static void Art(ICanvas c, float w, float h)
@@ -767,13 +767,13 @@ public sealed class StoryCartoonDrawable : IDrawable
             c.FillColor = C("#1B2A34"); c.FillRectangle(x - 1.5f, y - 3, 2, 7); c.FillRectangle(x + 2.5f, y - 2.5f, 1.6f, 6);
         }
         // Prim with antennae and wings, on the lawn near the hive
-        float mx = w * 0.38f, my = h * 0.90f, mScale = Mh(h) * 0.85f;
+        float mx = w * 0.38f, my = h * 0.90f, mHeight = Mh(h) * 0.85f;
         // The point (0, -2) is in the mascot's own units. It is mapped to the scene with the same
         // size used in the Draw call at the end.
-        PointF mLoc = Mascot.ToScene(mx, my, mScale, new PointF(0, -2f));
-        // ms turns the wing sizes into pixels in proportion to mScale, with 86 as the divisor. The
+        PointF mLoc = Mascot.ToScene(mx, my, mHeight, new PointF(0, -2f));
+        // ms turns the wing sizes into pixels in proportion to mHeight, with 86 as the divisor. The
         // wings then grow and shrink with the mascot.
-        float ms = mScale / 86f;
+        float ms = mHeight / 86f;
         c.FillColor = Colors.White.WithAlpha(0.55f);
         // The wings are drawn before the mascot so his body covers their inner ends and they
         // appear behind him.
@@ -782,6 +782,6 @@ public sealed class StoryCartoonDrawable : IDrawable
         c.StrokeColor = C("#36AEBF").WithAlpha(0.7f); c.StrokeSize = 1.2f;
         c.DrawEllipse(mLoc.X - 34 * ms, mLoc.Y - 26 * ms, 28 * ms, 18 * ms);
         c.DrawEllipse(mLoc.X + 6 * ms, mLoc.Y - 26 * ms, 28 * ms, 18 * ms);
-        Mascot.Draw(c, mx, my, mScale, 0.9f, 2.5f, MascotGear.Antennae);
+        Mascot.Draw(c, mx, my, mHeight, 0.9f, 2.5f, MascotGear.Antennae);
     }
 }

@@ -281,8 +281,7 @@ public sealed class ClassroomService
         if (json != "null") return true;
 
         // السجلّ مفقود — تمييز الحذف عن الإقصاء لنخبر الطالب بما جرى فعلاً
-        var exists = await Fb.GetJsonAsync($"classrooms/{code}/info");
-        ClassWasDeleted = exists == "null";
+        ClassWasDeleted = await Fb.GetJsonAsync($"classrooms/{code}/info") == "null";
 
         Preferences.Default.Remove(JoinedCodeKey);
         Preferences.Default.Remove(JoinedNameKey);

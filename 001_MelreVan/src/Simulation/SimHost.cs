@@ -165,10 +165,10 @@ public sealed class SimHost
         int steps = 0;
         // Each pass spends 10 ms of carried real time on one engine step. With one 16 ms frame at
         // speed 1, that is one step and 6 ms carried on to the next frame.
-        while (_carry >= 0.01 && steps < MaxStepsPerFrame)
+        while (_carry >= PrimeEngine.Dt && steps < MaxStepsPerFrame)
         {
             Engine.Step();
-            _carry -= 0.01;
+            _carry -= PrimeEngine.Dt;
             steps++;
         }
         // Reaching the cap means real time outran the simulation. Dropping the leftover keeps the
