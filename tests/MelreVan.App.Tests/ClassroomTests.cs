@@ -76,7 +76,7 @@ public class ClassroomTests
                 ($"classrooms/{code}/members/{uid}", new { name = "عمر", joinedAt = new Dictionary<string, string> { [".sv"] = "timestamp" } }),
                 ($"classrooms/{code}/progress/{uid}", new { name = "عمر", points = 30, lessons = 3, level = "بنّاء", updatedAt = new Dictionary<string, string> { [".sv"] = "timestamp" } }),
             ]);
-            (ClassDashboardPage.Code, ClassDashboardPage.Title0) = (code, "الصف السادس");   // as the class row's button does
+            (ClassDashboardPage.Code, ClassDashboardPage.ClassName) = (code, "الصف السادس");   // as the class row's button does
             await TestApp.Open("classdash");
             Assert.Contains("عمر\nبنّاء · 0 جائزة · نشِط الآن\n30", await TestApp.ScreenWhen(screen => screen.Contains("عمر")));
 

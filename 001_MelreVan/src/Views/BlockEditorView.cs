@@ -10,7 +10,7 @@ using FlowDirection = Microsoft.Maui.FlowDirection;
 namespace MelreVan.Views;
 
 /// <summary>
-/// Blockly szerkesztő HybridWebView-ban; az oldal a "blockly" gyökérből töltődik.
+/// The Blockly editor in a HybridWebView; the page loads from the "blockly" root.
 /// </summary>
 public sealed class BlockEditorView : ContentView
 {

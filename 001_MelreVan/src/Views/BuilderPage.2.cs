@@ -29,8 +29,8 @@ public partial class BuilderPage
             view.Invalidate();
         }
 
-        foreach (var (name, ring) in _swatches)
-            ring.StrokeThickness = name == _color ? 3 : 0;
+        foreach (var (hex, ring) in _swatches)
+            ring.StrokeThickness = hex == _color ? 3 : 0;
 
         // The placing panel shows only while a part is in hand under the Place or Gear tool; the
         // selection panel below stays hidden while it is visible.
@@ -55,7 +55,7 @@ public partial class BuilderPage
         {
             // A port counts as taken by another part only when some part holds it and the selected
             // part does not.
-            var takenByOther = !(part.Port == port)
+            var takenByOther = part.Port != port
                                && Design.Parts.Any(p => p.Port == port);
             btn.BackgroundColor = part.Port == port ? LegoPalette.Yellow
                                  : takenByOther     ? Res("BeamDark")
@@ -70,7 +70,7 @@ public partial class BuilderPage
         WheelToggle.BackgroundColor = part.Wheel ? Color.FromArgb("#2B2E30") : Res("Beam");
         // Any wheel size other than 24 is labelled as the 56 mm wheel.
         WheelLabel.Text = !part.Wheel ? "بلا عجلة"
-                        : part.WheelSize == 24 ? "عجلة 24 ملم" : "عجلة 56 ملم";
+                        : part.WheelSize == Wheels.Small ? "عجلة 24 ملم" : "عجلة 56 ملم";
         WheelLabel.TextColor = Colors.White;
 
         GearChip.IsVisible  = isMotor && part.DriveGear != null;
@@ -206,11 +206,11 @@ public partial class BuilderPage
     {
         // StackOf includes the part itself, so subtracting one counts only the parts above it;
         // with no parts above, deletion proceeds without asking.
-        var stack = Design.StackOf(id).Count - 1;
+        var above = Design.StackOf(id).Count - 1;
         var withAbove = false;
-        if (stack > 0)
+        if (above > 0)
         {
-            var all  = $"القطعة وما فوقها ({stack + 1} قطع)";
+            var all  = $"القطعة وما فوقها ({above + 1} قطع)";
             var pick = await DisplayActionSheetAsync("حذف قطعة عليها قطع أخرى",
                           "إلغاء", null, "هذه القطعة فقط", all);
             // Cancel, or dismissing the sheet, returns null or the cancel text, and neither option

@@ -113,7 +113,7 @@ public partial class BuilderPage : ContentPage
     // الترسانة: مشتريات الموقع أولاً (الإلكترونيات والإطارات)، ثم ليجو إضافية.
     private void BuildTray()
     {
-        var buys = new (string Title, string Price, System.Func<PartDef, bool> Filter)[]
+        var sections = new (string Title, string Tag, System.Func<PartDef, bool> Filter)[]
         {
             ("الإلكترونيات", "SPIKE", d => d.IsDevice || d.Kind == PartKind.Caster),
             ("الإطارات", "FRAMES", d => d.Prime && d.Kind == PartKind.Frame),
@@ -123,15 +123,15 @@ public partial class BuilderPage : ContentPage
             ("التروس: اختر موتوراً ثم ترسين", "GEARS", d => d.Prime && d.Kind == PartKind.Gear),
             ("قطع ليجو إضافية (ليست في طقم برايم)", "EXTRA", d => !d.Prime)
         };
-        foreach (var (title, price, include) in buys)
+        foreach (var (title, tag, include) in sections)
         {
             var header = new Microsoft.Maui.Controls.Grid();
             header.ColumnDefinitions.Add(new Microsoft.Maui.Controls.ColumnDefinition(Microsoft.Maui.GridLength.Star));
             header.ColumnDefinitions.Add(new Microsoft.Maui.Controls.ColumnDefinition(Microsoft.Maui.GridLength.Auto));
             header.Add(new Microsoft.Maui.Controls.Label { Text = title, FontFamily = "TajawalBold",
                                                        FontSize = 16, TextColor = Res("TextOnPlate") });
-            var stock = new Microsoft.Maui.Controls.Label { Text = price, Style = (Microsoft.Maui.Controls.Style)Microsoft.Maui.Controls.Application.Current!.Resources["Mono"], VerticalOptions = Microsoft.Maui.Controls.LayoutOptions.Center };
-            Microsoft.Maui.Controls.GridExtensions.Add(header, (Microsoft.Maui.IView)stock, 1, 0);
+            var tagLabel = new Microsoft.Maui.Controls.Label { Text = tag, Style = (Microsoft.Maui.Controls.Style)Microsoft.Maui.Controls.Application.Current!.Resources["Mono"], VerticalOptions = Microsoft.Maui.Controls.LayoutOptions.Center };
+            Microsoft.Maui.Controls.GridExtensions.Add(header, tagLabel, 1, 0);
             Tray.Children.Add(header);
             var flex = new Microsoft.Maui.Controls.FlexLayout { Wrap = Microsoft.Maui.Layouts.FlexWrap.Wrap, AlignItems = Microsoft.Maui.Layouts.FlexAlignItems.End };
             // Hidden parts are left out. Each section lists the catalogue parts its filter
@@ -169,7 +169,7 @@ public partial class BuilderPage : ContentPage
                         }
                         // اختيار موتور ثم رسم ترسين: قطعة مختارة على موتور؟ جرّب تركيب الترس.
                         // وإلا فوضع الترس.
-                        if (_selected is int sid && Design.Find(sid)?.Def is { Kind: PartKind.Motor } m)
+                        if (_selected is int sid && Design.Find(sid)?.Def is { Kind: PartKind.Motor })
                         { FitGear(sid, def.Teeth); return; }
                         // Otherwise gear mode is armed, and a motor tapped on the board gets the
                         // gear through the gearOn message.
@@ -351,7 +351,7 @@ public partial class BuilderPage : ContentPage
                 if (_placing is not { Kind: PartKind.Gear } gear) break;
                 // The id must point at a motor. Any other part, or no id, keeps gear mode and
                 // shows a hint.
-                if (!((int?)msg["id"] is int mid && Design.Find(mid)?.Def is { Kind: PartKind.Motor } m))
+                if (!((int?)msg["id"] is int mid && Design.Find(mid)?.Def is { Kind: PartKind.Motor }))
                 { Flash("الترس يُركّب على موتور: اضغط على موتور عليه عجلة"); break; }
                 FitGear(mid, gear.Teeth);
                 break;

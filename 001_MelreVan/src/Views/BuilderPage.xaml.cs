@@ -123,7 +123,7 @@ public partial class BuilderPage : ContentPage
         int n = g.Progress(Design);
 
         // قطعة منجزة في الدليل ومنفذها غير المنفذ المطلوب: أعده
-        bool ports = false;
+        bool portsFixed = false;
         // Only steps before the current progress count are checked; a step without a required port
         // is skipped.
         for (int i = 0; i < n; i++)
@@ -132,11 +132,11 @@ public partial class BuilderPage : ContentPage
             var part = g.Match(Design, i);
             if (part is null || part.Port == want) continue;
             Design.SetPort(part.Id, want);
-            ports = true;
+            portsFixed = true;
         }
         // Ports are corrected on the design first, then committed and reloaded once, so the
         // builder view and status show the corrected ports before any step change below.
-        if (ports) { RobotStore.Commit(); Builder.Load(Design, _selected); RefreshStatus(); }
+        if (portsFixed) { RobotStore.Commit(); Builder.Load(Design, _selected); RefreshStatus(); }
         // Returning when the step count is unchanged keeps edits that do not finish a step from
         // rebuilding the panel or resetting the tool, rotation and selection the learner chose.
         if (n == _guideStep) return;
@@ -243,9 +243,9 @@ public partial class BuilderPage : ContentPage
             // صورة القطعة نفسها من كتالوجها (أبعادها الحقيقية)، فوق عدادها «1×»
             _guideDrawable = new PartIconDrawable(def) { Color = def.Color };
             var (gw, gh) = PartIconDrawable.SizeOf(def);
-            var imgW = new Border { BackgroundColor = Colors.White, StrokeThickness = 0, Padding = 6,
+            var iconCard = new Border { BackgroundColor = Colors.White, StrokeThickness = 0, Padding = 6,
                 StrokeShape = new RoundRectangle { CornerRadius = 4 }, VerticalOptions = LayoutOptions.Start };
-            imgW.Content = new VerticalStackLayout
+            iconCard.Content = new VerticalStackLayout
             {
                 Spacing = 2,
                 Children =
@@ -263,7 +263,7 @@ public partial class BuilderPage : ContentPage
                     }
                 }
             };
-            body.Add(imgW);
+            body.Add(iconCard);
             _guideText.Text = s.Text;
             body.Add(_guideText, 1, 0);
             _guideButtons.Children.Add(GuideButton("ضعها لي", "\uF0A7", Res("Ink"), Colors.White,
@@ -362,7 +362,7 @@ public partial class BuilderPage : ContentPage
         Edit(() => Design.Place(s.Key, s.X, s.Z, s.Rot));
     }
     private readonly List<(PartDef def, PartIconDrawable drawable, Microsoft.Maui.Controls.GraphicsView view)> _tray = new();
-    private readonly List<(string key, Microsoft.Maui.Controls.Border chip)> _swatches = new();
+    private readonly List<(string hex, Microsoft.Maui.Controls.Border chip)> _swatches = new();
     private readonly Dictionary<Tool, Microsoft.Maui.Controls.Border> _toolButtons = new();
     private readonly Dictionary<Port, Microsoft.Maui.Controls.Border> _portButtons = new();
     private string _color = PartCatalog.Colors[0].Hex;

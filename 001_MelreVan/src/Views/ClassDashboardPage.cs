@@ -23,7 +23,7 @@ public sealed class ClassDashboardPage : ContentPage
     /// static values.
     /// </summary>
     public static string Code = "";
-    public static string Title0 = "";
+    public static string ClassName = "";
 
     private readonly VerticalStackLayout _body;
     private readonly Microsoft.Maui.Controls.Label _subtitle;
@@ -108,7 +108,7 @@ public sealed class ClassDashboardPage : ContentPage
     private async Task LoadAsync()
     {
         _body.Children.Clear();
-        _body.Children.Add(Ui.Text($"{Title0} · كود {Code}", 18, bold: true));
+        _body.Children.Add(Ui.Text($"{ClassName} · كود {Code}", 18, bold: true));
         _body.Children.Add(new ActivityIndicator { IsRunning = true, Color = LegoPalette.Yellow, HeightRequest = 30 });
 
         // The page stays on "..." while this awaits; a null result means the load failed and is
@@ -124,7 +124,7 @@ public sealed class ClassDashboardPage : ContentPage
         };
         // Falls back to the static title when the server returned nothing, so the header still
         // reads sensibly on failure.
-        titleRow.Add(Ui.Text(view?.Name ?? Title0, 20, bold: true));
+        titleRow.Add(Ui.Text(view?.Name ?? ClassName, 20, bold: true));
         var codeLabel = new Microsoft.Maui.Controls.Label
         {
             Text = Code,
@@ -175,7 +175,7 @@ public sealed class ClassDashboardPage : ContentPage
         var del = Ui.Brick("حذف الفصل", "\uF1F8", Ui.Res("Red"), Colors.White, async () =>
         {
             bool ok = await DisplayAlert("حذف الفصل",
-                $"حذف «{Title0}» نهائياً؟ سيُحذف كل طلابه وتقدّمهم، ولن يعمل كوده {Code} بعد ذلك. لا يمكن التراجع.",
+                $"حذف «{ClassName}» نهائياً؟ سيُحذف كل طلابه وتقدّمهم، ولن يعمل كوده {Code} بعد ذلك. لا يمكن التراجع.",
                 "حذف نهائي", "إلغاء");
             if (!ok) return;
             // Navigates back only when the server confirms deletion; otherwise the user stays here

@@ -211,12 +211,12 @@ public sealed class ClassroomPage : ContentPage
         // The code field is left to right and upper case. "ab12cd" is shown as "AB12CD".
         var codeEntry = Field("كود الفصل (6 خانات)", ltr: true, upper: true);
         var nameEntry = Field("اسمك");
-        ((Entry)((Border)nameEntry).Content).Text = Cls.StudentName;
+        ((Entry)nameEntry.Content).Text = Cls.StudentName;
         panel.Children.Add(codeEntry);
         panel.Children.Add(nameEntry);
         panel.Children.Add(Ui.Brick("انضمام", "\uF2F6", ink, Colors.White,
-            () => JoinAsync(((Entry)((Border)codeEntry).Content).Text ?? "",
-                            ((Entry)((Border)nameEntry).Content).Text ?? ""), 48, 16));
+            () => JoinAsync(((Entry)codeEntry.Content).Text ?? "",
+                            ((Entry)nameEntry.Content).Text ?? ""), 48, 16));
         return ProgressPage.BrickCard(panel, Ui.Res("Azure"));
     }
 
@@ -272,15 +272,15 @@ public sealed class ClassroomPage : ContentPage
         {
             ColumnDefinitions = { new(GridLength.Star), new(GridLength.Auto) },
         };
-        var headInk = new HorizontalStackLayout { Spacing = 8 };
-        headInk.Children.Add(new Label
+        var headTitle = new HorizontalStackLayout { Spacing = 8 };
+        headTitle.Children.Add(new Label
         {
             Text = "\uF51C", FontFamily = "FA", FontSize = 18,
             TextColor = LegoPalette.Yellow,
             VerticalOptions = LayoutOptions.Center,
         });
-        headInk.Children.Add(Ui.Text("أنا معلّم", 18, bold: true));
-        head.Add(headInk);
+        headTitle.Children.Add(Ui.Text("أنا معلّم", 18, bold: true));
+        head.Add(headTitle);
         panel.Children.Add(head);
 
         if (!Cls.IsTeacher)
@@ -300,8 +300,7 @@ public sealed class ClassroomPage : ContentPage
         }
 
         // حالة المعلّم نفسه تكون في ترويسة البطاقة، ولا تتكرّر في جسمها.
-        var top = (Grid)panel.Children[0];
-        top.Add(new Label
+        head.Add(new Label
         {
             Text = "حساب معلّم مفعّل", FontSize = 12, TextColor = Ui.Res("Azure"),
             VerticalOptions = LayoutOptions.Center,
@@ -312,7 +311,7 @@ public sealed class ClassroomPage : ContentPage
         panel.Children.Add(Ui.Brick("إنشاء فصل", "\uF067", LegoPalette.Yellow, Ui.Res("Ink"),
             () => Run(async () =>
             {
-                var (ok, msg, code) = await Cls.CreateClassAsync(((Entry)((Border)name).Content).Text ?? "");
+                var (ok, msg, code) = await Cls.CreateClassAsync(((Entry)name.Content).Text ?? "");
                 if (ok) Build();
                 // The new join code appears in the message only when creation succeeded. On
                 // failure the service's message is shown by itself.
@@ -348,7 +347,7 @@ public sealed class ClassroomPage : ContentPage
             Children =
             {
                 new Label { Text = c.Name, FontFamily = "TajawalBold", FontSize = 16, TextColor = Ui.Res("TextOnPlate") },
-                new Label { Text = $"كود الانضمام", FontSize = 11, TextColor = Ui.Res("TextMuted") },
+                new Label { Text = "كود الانضمام", FontSize = 11, TextColor = Ui.Res("TextMuted") },
             },
         }, 0, 0);
         var codeLabel = new Label
@@ -375,7 +374,7 @@ public sealed class ClassroomPage : ContentPage
             // The dashboard reads these static values, so they must be set before the navigation
             // starts.
             ClassDashboardPage.Code = c.Code;
-            ClassDashboardPage.Title0 = c.Name;
+            ClassDashboardPage.ClassName = c.Name;
             return Shell.Current.GoToAsync("classdash");
         }, 40, 15), 2, 0);
 

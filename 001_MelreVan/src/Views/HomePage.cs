@@ -313,10 +313,10 @@ public sealed class HomePage : ContentPage
         _body.Padding = Edges(new Thickness(20, 14, 20, 30));
 
         var parts = RobotStore.Design.Parts.Count;
-        var project = false;
+        var connected = false;
         // If the controller cannot be resolved or throws, the brick simply shows "not connected"
         // instead of failing the whole page.
-        try { project = Remote.Views.AppServices.Get<Remote.Spike.RobotController>().IsConnected; } catch { }
+        try { connected = Remote.Views.AppServices.Get<Remote.Spike.RobotController>().IsConnected; } catch { }
 
         // The progress fits in the header when the screen is wide.
         var done = LessonCatalog.All.Count(StudioPage.IsDone);
@@ -330,7 +330,7 @@ public sealed class HomePage : ContentPage
         _body.Children.Add(Group("اصنع والعب", "MAKE · PLAY", narrow,
             Brick("studio", "الاستوديو", "برمج بالبلوكات وشاهد الروبوت في الساحة", "STUDIO", "امرح بلا حدود", Res("Green"), Colors.White, () => Shell.Current.GoToAsync("//studio"), Feature.Studio, wide: true),
             Brick("builder", "الباني", "ركّب روبوتك قطعة فوق قطعة", "BUILDER", parts == 0 ? "ابدأ أول روبوت" : $"روبوتك: {parts} قطعة", Res("Azure"), Res("Ink"), () => Shell.Current.GoToAsync("builder"), Feature.Builder),
-            Brick("joystick", "الجويستك", "قُد الروبوت الحقيقي من الهاتف", "REAL HUB", project ? "الهاب متصل ✓" : "صِل بضغطة واحدة", Res("Ink"), Colors.White, () => Shell.Current.GoToAsync("remote"), Feature.Joystick)
+            Brick("joystick", "الجويستك", "قُد الروبوت الحقيقي من الهاتف", "REAL HUB", connected ? "الهاب متصل ✓" : "صِل بضغطة واحدة", Res("Ink"), Colors.White, () => Shell.Current.GoToAsync("remote"), Feature.Joystick)
         ));
 
         _body.Children.Add(Group("تعلّم", "LEARN", narrow,

@@ -34,15 +34,15 @@ public partial class LessonsPage : ContentPage
         base.OnSizeAllocated(width, height);
         // Portrait is judged by aspect only, separately from the 600 width threshold, so padding
         // and layout switch on different rules.
-        bool phone = height > width;
-        HeaderBar.Padding = phone ? new Thickness(16, 2, 16, 10) : SafeEdges.Around(new Thickness(20, 2, 20, 10));
-        Steps.Padding = phone ? new Thickness(14, 16, 14, 30) : SafeEdges.Around(new Thickness(20, 18, 20, 30));
-        bool now = width < 600;  // على الهاتف ينتقل التقدّم تحت الرأس
+        bool portrait = height > width;
+        HeaderBar.Padding = portrait ? new Thickness(16, 2, 16, 10) : SafeEdges.Around(new Thickness(20, 2, 20, 10));
+        Steps.Padding = portrait ? new Thickness(14, 16, 14, 30) : SafeEdges.Around(new Thickness(20, 18, 20, 30));
+        bool narrow = width < 600;  // على الهاتف ينتقل التقدّم تحت الرأس
         // Rebuilds only when the narrow/wide state flips; the width > 0 check skips the zero-size
         // layout pass so it cannot set _narrow before the page has a real size.
-        if (now != _narrow && width > 0)
+        if (narrow != _narrow && width > 0)
         {
-            _narrow = now;
+            _narrow = narrow;
             Build();
         }
     }
@@ -248,7 +248,7 @@ public partial class LessonsPage : ContentPage
         var nodeColor = done ? Color.FromArgb("#237841") : LegoPalette.Yellow;
         node.Add(new GraphicsView { Drawable = new StudStripDrawable(nodeColor, 2),
             HeightRequest = 9, Margin = new Thickness(8, 0), InputTransparent = true });
-        var circle = new Border
+        var brick = new Border
         {
             HeightRequest = 56, StrokeThickness = 0, BackgroundColor = nodeColor,
             StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = 5 },
@@ -259,8 +259,8 @@ public partial class LessonsPage : ContentPage
                 TextColor = done ? Colors.White : ink, HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center,
             },
         };
-        Grid.SetRow(circle, 1);
-        node.Add(circle);
+        Grid.SetRow(brick, 1);
+        node.Add(brick);
 
         var rail = new Grid { WidthRequest = 64, VerticalOptions = LayoutOptions.Fill };
         rail.Add(node);

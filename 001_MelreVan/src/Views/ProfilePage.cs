@@ -164,7 +164,7 @@ public sealed class ProfilePage : ContentPage
         _body.Children.Add(tierCard);
 
         // ——— التقدّم ———
-        var storyGuides = BuildGuides.All.Where(g => !g.InStory).ToList();
+        var guides = BuildGuides.All.Where(g => !g.InStory).ToList();
         var progress = new VerticalStackLayout
         {
             Spacing = 12,
@@ -172,7 +172,7 @@ public sealed class ProfilePage : ContentPage
             {
                 Ui.Text("تقدّمي", 18, bold: true),
                 Meter("دروس البرمجة", LessonCatalog.All.Count(StudioPage.IsDone), LessonCatalog.All.Count, Ui.Res("Red")),
-                Meter("كتيّبات البناء", storyGuides.Count(BuilderPage.IsGuideDone), storyGuides.Count, LegoPalette.Yellow),
+                Meter("كتيّبات البناء", guides.Count(BuilderPage.IsGuideDone), guides.Count, LegoPalette.Yellow),
                 Meter("حكايات SYNEZA-Robot", StoryCatalog.All.Count(s => s.Chapters.All(StoryPage.IsDone)), StoryCatalog.All.Count, Ui.Res("Magenta")),
             },
         };

@@ -78,18 +78,18 @@ public sealed class ProgressPage : ContentPage
         // بطاقة المستوى: اللبنة الذهبية (الحالة الأساسيّة للمستوى الحالي).
         var cur = s.Level;
         var ink = Ui.Res("Ink");
-        var inkGold = Ui.Res("Yellow");
+        var gold = Ui.Res("Yellow");
         var next = s.NextLevel;
-        int floor0 = s.PointsFor(cur);
+        int floor = s.PointsFor(cur);
         // At the top level there is no next level, so the bar's ceiling becomes s.MaxPoints and
         // the text below switches to the "highest level" message.
-        int ceil0 = next is null ? s.MaxPoints : s.PointsFor(next);
+        int ceiling = next is null ? s.MaxPoints : s.PointsFor(next);
         // Fraction of the way from the current level's threshold to the next one, clamped to 0..1.
         // Example: floor 100, ceiling 250, 175 points gives 75/150 = 0.5. When the span is zero or
         // negative (no gap, or MaxPoints not above the last level's threshold) the bar is shown
         // full instead of dividing by zero.
-        double frac = ceil0 > floor0
-            ? Math.Clamp((s.Points - floor0) / (double)(ceil0 - floor0), 0, 1)
+        double frac = ceiling > floor
+            ? Math.Clamp((s.Points - floor) / (double)(ceiling - floor), 0, 1)
             : 1.0;
 
         var levelCard = new VerticalStackLayout
@@ -148,26 +148,26 @@ public sealed class ProgressPage : ContentPage
                 new Label
                 {
                     Text = next is not null
-                        ? $"باقي {ceil0 - s.Points} نقطة لتصل إلى «{next.Name}»"
+                        ? $"باقي {ceiling - s.Points} نقطة لتصل إلى «{next.Name}»"
                         : "وصلت إلى أعلى مستوى! أنت بطل الروبوت",
                     FontSize = 13, TextColor = ink,
                 },
                 LevelSteps(s, ink),
             },
         };
-        _body.Children.Add(BrickCard(levelCard, inkGold));
+        _body.Children.Add(BrickCard(levelCard, gold));
 
         // تقدّم كل قسم +شريط بكل طوبة «مضغوطة».
         var meters = new VerticalStackLayout { Spacing = 12 };
         meters.Children.Add(Ui.Text("تقدّمي في كل قسم", 18, bold: true));
         meters.Children.Add(Meter("دروس البرمجة", s.Lessons, s.LessonsTotal,
-            Ui.Res("Magenta"), "+10"));
+            Ui.Res("Magenta"), $"+{ProgressService.LessonPoints}"));
         meters.Children.Add(Meter("كتيّبات البناء", s.Guides, s.GuidesTotal,
-            Ui.Res("Azure"), "+10"));
+            Ui.Res("Azure"), $"+{ProgressService.GuidePoints}"));
         meters.Children.Add(Meter("فصول الحكايات", s.Chapters, s.ChaptersTotal,
-            Ui.Res("Magenta"), "+15"));
+            Ui.Res("Magenta"), $"+{ProgressService.ChapterPoints}"));
         meters.Children.Add(Meter("حكايات كاملة", s.Stories, s.StoriesTotal,
-            Ui.Res("Green"), "+25"));
+            Ui.Res("Green"), $"+{ProgressService.StoryBonus}"));
         _body.Children.Add(Ui.Panel(meters));
 
         // الجوائز: شبكة أوسمة (ملوّنة للمحققة، رمادية للمقفلة).
@@ -366,16 +366,14 @@ public sealed class ProgressPage : ContentPage
         var plastic = on ? Ui.Res(b.ColorKey) : Ui.Res("PlateStud");
         var tile = new Grid { WidthRequest = 54, HeightRequest = 54,
                               HorizontalOptions = LayoutOptions.Center };
-        // Both names refer to the same Grid. The ellipse, icon and lock overlay are stacked as
-        // layers in its single cell.
-        var disc = tile;
-        disc.Add(new Ellipse
+        // The ellipse, icon and lock overlay are stacked as layers in the tile's single cell.
+        tile.Add(new Ellipse
         {
             Fill = plastic,
             Stroke = on ? Colors.White : Colors.Transparent,
             StrokeThickness = on ? 3 : 0,
         });
-        disc.Add(new Label
+        tile.Add(new Label
         {
             Text = b.Icon, FontFamily = "FA", FontSize = 22,
             TextColor = on ? (b.ColorKey == "Yellow" ? Ui.Res("Ink") : Colors.White)
@@ -385,7 +383,7 @@ public sealed class ProgressPage : ContentPage
         });
         // Locked badges get a small padlock glyph in the corner, drawn over the grey disc.
         if (!on)
-            disc.Add(new Label { Text = "\uF023" /*fa-lock*/, FontFamily = "FA", FontSize = 12,
+            tile.Add(new Label { Text = "\uF023" /*fa-lock*/, FontFamily = "FA", FontSize = 12,
                                  TextColor = Ui.Res("TextMuted"),
                                  HorizontalOptions = LayoutOptions.End,
                                  VerticalOptions = LayoutOptions.End });

@@ -216,7 +216,7 @@ public sealed class StoryPage : ContentPage
 
         var tagColour = done ? Res("Green") : LegoPalette.Yellow;
 
-        var row = new Grid
+        var tag = new Grid
         {
             WidthRequest = 64,
             RowDefinitions = { new RowDefinition(new GridLength(9)), new RowDefinition(GridLength.Auto) },
@@ -224,14 +224,14 @@ public sealed class StoryPage : ContentPage
         };
 
         // The chapter's tag: a stud strip over a brick showing its number, or a check once done.
-        row.Add(new GraphicsView
+        tag.Add(new GraphicsView
         {
             Drawable = new StudStripDrawable(tagColour, 2),
             HeightRequest = 9,
             Margin = new Thickness(8, 0),
             InputTransparent = true,
         });
-        row.Add(new Border
+        tag.Add(new Border
         {
             HeightRequest = 56,
             StrokeThickness = 0,
@@ -251,7 +251,7 @@ public sealed class StoryPage : ContentPage
         // The tag and the dashed rail share one 64-wide column. The rail's top margin of 70 clears
         // the 9-high stud strip plus the 56-high brick with a small gap. The last chapter gets no
         // rail, since nothing follows it.
-        var column = new Grid { WidthRequest = 64, Children = { row } };
+        var column = new Grid { WidthRequest = 64, Children = { tag } };
         if (!last)
             column.Add(new GraphicsView
             {

@@ -24,7 +24,7 @@ public partial class StudioPage : ContentPage
         _showArena = arena;
         Editor.IsVisible = !_compact || !arena;
         // Outside compact mode both panes stay visible whatever the arena flag says.
-        ArenaPane.IsVisible = !_compact | arena;
+        ArenaPane.IsVisible = !_compact || arena;
         // The toggle shows where it leads.
         ViewToggleLabel.Text = arena ? "البرمجة" : "الساحة";
         ViewToggleIcon.Text = arena ? "\uf121" : "\uf1b9";
@@ -225,7 +225,7 @@ public partial class StudioPage : ContentPage
         if (e.Touches.Length == 0) return;
         var under = _hubFace.HitTest(e.Touches[0]);
         Port? port = under >= MelreVan.Canvas.HubPart.PortA
-            ? (Port)(under - MelreVan.Canvas.HubPart.PortA) : (Port?)null;
+            ? (Port)(under - MelreVan.Canvas.HubPart.PortA) : null;
         // Redrawing only when the hovered port changes avoids an invalidate for every pointer
         // move.
         if (port == _hubFace.Hover) return;
@@ -252,7 +252,7 @@ public partial class StudioPage : ContentPage
             ForceSensor => "حساس قوة",
             _ => "لا شيء موصّل",
         };
-        var pick = await base.DisplayActionSheetAsync(
+        var pick = await DisplayActionSheetAsync(
             $"المنفذ {port}: {now}", "إغلاق", null, "افتح الباني");
         if (pick == "افتح الباني")
             await OpenBuilder();

@@ -263,14 +263,14 @@ public partial class StudioPage : ContentPage
         base.OnSizeAllocated(width, height);
         // A zero width comes before the page is measured, and the layout waits for a real size.
         if (width <= 0) return;   // not sized yet — XAML defaults apply
-        var next = width < CompactWidth;
+        var compact = width < CompactWidth;
         var cut = Cutout();
         // Rebuilding clears and re-adds every grid definition, so it runs only when the mode or
         // the cutout changed, or when the body's column count does not yet match the mode.
-        if (next == _compact && cut == _cut
-            && Body.ColumnDefinitions.Count == (next ? 1 : 2)) return;
+        if (compact == _compact && cut == _cut
+            && Body.ColumnDefinitions.Count == (compact ? 1 : 2)) return;
         _cut = cut;
-        _compact = next;
+        _compact = compact;
         ApplyLayout();
     }
 

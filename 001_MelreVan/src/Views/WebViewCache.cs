@@ -25,22 +25,22 @@ internal static class WebViewCache
             if (Preferences.Default.Get(stampKey, "") == current) return;
 
             await platform.EnsureCoreWebView2Async();
-            var source = platform.CoreWebView2;
+            var core = platform.CoreWebView2;
             // Wait for the first real navigation so that Reload targets the loaded page.
-            if (string.IsNullOrEmpty(source.Source) || source.Source == "about:blank")
+            if (string.IsNullOrEmpty(core.Source) || core.Source == "about:blank")
             {
                 var navigated = new TaskCompletionSource();
                 void settle(CoreWebView2 s, CoreWebView2NavigationCompletedEventArgs a) => navigated.TrySetResult();
-                source.NavigationCompleted += settle;
+                core.NavigationCompleted += settle;
                 await navigated.Task;
-                source.NavigationCompleted -= settle;
+                core.NavigationCompleted -= settle;
             }
-            await source.Profile.ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds.DiskCache);
+            await core.Profile.ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds.DiskCache);
             // Stored only after the cache clear succeeds, so a failure retries on the next handler
             // change.
             Preferences.Default.Set(stampKey, current);
             beforeReload();
-            source.Reload();
+            core.Reload();
         };
 #endif
     }
