@@ -53,10 +53,10 @@ public class RemoteControlTests
         bool Driving() => Enum.GetValues<SpikePort>().Where(p => p != SpikePort.D)
             .All(p => motors[(int)p].Velocity == Expected(p, left, right));
         await TestApp.Tap("قُد الروبوت ←");
-        var setup = await Find<Microsoft.Maui.Controls.Switch>(_ => true);
+        var setup = await TestApp.Find<Microsoft.Maui.Controls.Switch>(_ => true);
         await TestApp.OnUi(() => setup.IsToggled = false);   // drive mode
         await TestApp.Settle();
-        var up = await Find<Button>(b => b.Text == "▲" && b.IsVisible && ((View)b.Parent).IsVisible);
+        var up = await TestApp.Find<Button>(b => b.Text == "▲" && b.IsVisible && ((View)b.Parent).IsVisible);
         await TestApp.OnUi(() => ((IButton)up).Pressed());
         await Until(Driving);
         await Holds(TimeSpan.FromSeconds(5), Driving);
@@ -114,9 +114,6 @@ public class RemoteControlTests
             _ => SpikeCrc.Mpeg2(data, 0),
         });
     }
-
-    static Task<T> Find<T>(Func<T, bool> which) where T : VisualElement
-        => TestApp.OnUi(() => TestApp.Host.CurrentPage.GetVisualTreeDescendants().OfType<T>().First(which));
 
     private static async Task Until(Func<bool> condition, double seconds = 3)
     {

@@ -13,18 +13,15 @@ public class RemotePagesTests
         return store.Current;
     }
 
-    static Task<T> Find<T>(Func<T, bool> which) where T : VisualElement
-        => TestApp.OnUi(() => TestApp.Host.CurrentPage.GetVisualTreeDescendants().OfType<T>().First(which));
-
     [Fact]
     public async Task Port_setup_is_saved()
     {
         await TestApp.Open("remote-ports");
-        var reversed = await Find<Switch>(_ => true);   // port A's «عكس اتجاه الدوران»
+        var reversed = await TestApp.Find<Switch>(_ => true);   // port A's «عكس اتجاه الدوران»
         var flipped = !reversed.IsToggled;
         await TestApp.OnUi(() => reversed.IsToggled = flipped);
         await TestApp.Type("الذراع");
-        var topSpeed = await Find<Slider>(_ => true);
+        var topSpeed = await TestApp.Find<Slider>(_ => true);
         var velocity = topSpeed.Value == 720 ? 650 : 720;
         await TestApp.OnUi(() => topSpeed.Value = velocity);
         await TestApp.Tap("حفظ الإعداد");
@@ -37,11 +34,11 @@ public class RemotePagesTests
     public async Task An_arrows_configuration_is_saved()
     {
         await TestApp.Open("remote-drive");
-        var setup = await Find<Switch>(_ => true);
+        var setup = await TestApp.Find<Switch>(_ => true);
         await TestApp.OnUi(() => setup.IsToggled = true);   // setup mode (another test may have left drive mode)
         await TestApp.Tap("▲");   // setup mode: opens the arrow's configuration
         Assert.Contains("السهم الأعلى", await TestApp.Screen());
-        var speed = await Find<Slider>(_ => true);
+        var speed = await TestApp.Find<Slider>(_ => true);
         var percent = speed.Value == 80 ? 70 : 80;
         await TestApp.OnUi(() => speed.Value = percent);
         await TestApp.Tap("تأكيد");

@@ -53,6 +53,10 @@ public static class TestApp
 
     public static Task<T> OnUi<T>(Func<T> work) => OnUi(() => Task.FromResult(work()));
 
+    /// <summary>The first view of type <typeparamref name="T"/> on the current page that matches <paramref name="which"/>.</summary>
+    public static Task<T> Find<T>(Func<T, bool> which) where T : VisualElement
+        => OnUi(() => Host.CurrentPage.GetVisualTreeDescendants().OfType<T>().First(which));
+
     /// <summary>Waits until what the app started has run (or a dialog waits); fails with any
     /// exception that escaped to the UI thread meanwhile.</summary>
     public static async Task Settle(double seconds = 10)
